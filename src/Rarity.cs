@@ -1,0 +1,13 @@
+namespace Realm
+{
+    /// <summary>
+    /// Item rarities from lowest to highest, so ordinal comparisons rank them.
+    /// </summary>
+    public enum Rarity
+    {
+        Common,
+        Magic,
+        Rare,
+        Legendary
+    }
+}
