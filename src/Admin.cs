@@ -51,6 +51,13 @@ namespace Realm {
         }
         public static bool God, OneHit, NoCooldowns;
 
+        /// <summary>
+        /// The local accounts' folder under the data folder (Accounts keeps a home per user in it),
+        /// and whether this PC has one. A server ban does not reach it.
+        /// </summary>
+        public const string HomeInstanceFile = "accounts";
+        public static bool HomeIsInstantiated => System.IO.Directory.Exists(System.IO.Path.Combine(Application.persistentDataPath, HomeInstanceFile));
+
         // Three wrong keys in a row lock the tab for 30s.
         static int fails;
         static float lockedUntil;

@@ -101,9 +101,9 @@ namespace Realm
             if (Today.TrueForAll(x => x.claimed) && hero.bag.Count < 20)
             {
                 Item bonus = null;
-                // Rerolls up to 60 times for an Elite-or-better item bound to the hero's class.
+                // Rerolls up to 60 times for an Epic-or-better item bound to the hero's class.
                 // When none comes up, the last roll is given anyway.
-                for (int i = 0; i < 60 && (bonus == null || bonus.rarity < Rarity.Elite || bonus.bindClass != hero.def.id); i++)
+                for (int i = 0; i < 60 && (bonus == null || bonus.rarity < Rarity.Epic || bonus.bindClass != hero.def.id); i++)
                     bonus = ItemGen.Roll(hero.level + 1, 1f, hero.def.id);
                 hero.bag.Add(bonus);
                 RealmHUD.Banner("All of today's contracts done", "Warriors rewards you: " + bonus.name, UIKit.Accent2);

@@ -96,8 +96,8 @@ namespace Realm
             // 8% bronze. Silver caps at 6% from 15 levels above. The combined chance caps at 30%
             // from 25 levels above.
             float roll = Random.value;
-            Rarity rar = roll < Mathf.Clamp(above * 0.004f, 0, 0.06f) ? Rarity.Silver
-                       : roll < Mathf.Clamp(above * 0.012f, 0, 0.30f) ? Rarity.Bronze
+            Rarity rar = roll < Mathf.Clamp(above * 0.004f, 0, 0.06f) ? Rarity.Rare
+                       : roll < Mathf.Clamp(above * 0.012f, 0, 0.30f) ? Rarity.Magic
                        : Rarity.Common;
             var item = Combat.Create(r.tier, s, rar, hero.def.id);
             hero.bag.Add(item);

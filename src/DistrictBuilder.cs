@@ -71,10 +71,10 @@ namespace Realm
                 Floor(c, new Vector3(0, -0.05f, 0), new Vector3(300, 0.1f, 300), d.id == "mushrif" || d.id == "raha" ? grass : sand);
                 Floor(c, new Vector3(0, 0.01f, -20), new Vector3(56, 0.02f, 44), tiles);
                 // The road runs from z -140 to -42, which stops just short of the tile plaza
-                // spanning z -42 to +2. The small yRise keeps it drawn above the ground at -0.05
+                // spanning z -42 to +2. The small lift keeps it drawn above the ground at -0.05
                 // and the plaza at 0.01.
-                RoadKit.Road(root, new[] { c + new Vector3(0, 0, -140), c + new Vector3(0, 0, -42) }, 10f, asphalt, prom, yRise: 0.035f, yMargin: 0.22f);
-                Waystone.Build(root, d.id, d.name, d.sub, c + new Vector3(0, 0, -30));
+                RoadKit.Road(root, new[] { c + new Vector3(0, 0, -140), c + new Vector3(0, 0, -42) }, 10f, asphalt, prom, lift: 0.035f, uvPerMetre: 0.22f);
+                Waystone.Build(root, d.id, d.name, d.sub, c + new Vector3(0, 0, -30), 0f);
                 for (int n = 0; n < 6; n++)
                 {
                     // Six rows 18m apart run z -130, -112 ... -40, and each lamp sits 9m past its

@@ -98,7 +98,7 @@ namespace Realm
                 i_won ? $"{OpponentName} {(how=="won"?"is beaten":how=="time"?"ran out of time":"yielded")}"
                       : string.IsNullOrEmpty(winner) ? "Time ran out with both standing" : $"{OpponentName} wins the duel",
                 i_won ? UIKit.Accent2 : new Color(.75f, .7f, .65f));
-            RealmAudio.Play(i_won ? Sfx.Rare : Sfx.Hit, 1f, .05f);
+            RealmAudio.Play(i_won ? Sfx.RareDrop : Sfx.Hit, 1f, .05f);
             var h = Hero.Instance;
             // The duel may have left the hero low, so health is restored to full before the duel
             // state is dropped.
@@ -122,7 +122,7 @@ namespace Realm
             // remote player exists.
             if (!RealmOnline.Others.TryGetValue(Opponent ?? "", out var rp) || rp == null) return;
             proxy = Enemy.Spawn(EnemyType.Scorpion, rp.transform.position,
-                Hero.Instance != null ? Hero.Instance.level : 1, boss: false);
+                Hero.Instance != null ? Hero.Instance.level : 1, elite: false);
             proxy.MakeDuelProxy(OpponentName);
         }
         public static void Tick()

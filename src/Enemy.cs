@@ -439,7 +439,7 @@ namespace Realm
                     e.displayName = type == EnemyType.Saqr ? "Saqr the Windborne" : "The Star-Reader";
                     baseHp = 3400; e.damage = 12; e.speed = type == EnemyType.Saqr ? 3.6f : 3.0f;
                     e.xpReward = 2500; e.isBoss = true; e.attackRange = 4.5f; e.aggroRange = 24f; e.attackCooldown = 2f;
-                    e.focus = type == EnemyType.Saqr ? Combat.Line.Arcane : Combat.Line.Ki;
+                    e.focus = type == EnemyType.Saqr ? Combat.Line.Ranged : Combat.Line.Magic;
                     Mats.Prim(PrimitiveType.Capsule, art, new Vector3(0, 2.6f, 0), new Vector3(2f, 2.4f, 2f),
                         type == EnemyType.Saqr ? new Color(0.5f, 0.85f, 0.6f) : new Color(0.6f, 0.4f, 0.9f));
                     cc.height = 5f; cc.radius = 2f; cc.center = new Vector3(0, 2.5f, 0); break;
@@ -448,7 +448,7 @@ namespace Realm
                     e.displayName = type == EnemyType.SandChampion ? "The Sand Champion" : "The Faceless";
                     baseHp = 3400; e.damage = 12; e.speed = type == EnemyType.Faceless ? 4.0f : 3.2f;
                     e.xpReward = 2500; e.isBoss = true; e.attackRange = 3.8f; e.aggroRange = 22f; e.attackCooldown = 1.8f;
-                    e.focus = type == EnemyType.SandChampion ? Combat.Line.Blade : Combat.Line.Flow;
+                    e.focus = type == EnemyType.SandChampion ? Combat.Line.Melee : Combat.Line.Assassin;
                     Mats.Prim(PrimitiveType.Capsule, art, new Vector3(0, 2.6f, 0), new Vector3(1.6f, 2.6f, 1.3f),
                         type == EnemyType.SandChampion ? new Color(0.9f, 0.75f, 0.4f) : new Color(0.3f, 0.18f, 0.4f));
                     cc.height = 5.2f; cc.radius = 1.5f; cc.center = new Vector3(0, 2.6f, 0); break;
@@ -621,7 +621,7 @@ namespace Realm
         /// the miss roll, then level-gap scaling, then award and damage. Hits at 1.5x max health or
         /// more count as executes and skip the focus, miss and gap steps.
         /// </summary>
-        public void TakeHit(float amount, bool crit)
+        public void TakeHit(float amount, bool crit = false)
         {
             if (DuelProxy)
             {
@@ -1343,7 +1343,7 @@ namespace Realm
             FxParticles.Puff(transform.position + Vector3.up * 0.6f, new Color(0.75f, 0.62f, 0.45f, 0.6f), isBoss ? 3f : 1f, isBoss ? 40 : 14);
             FxParticles.Eruption(transform.position, isBoss ? 3f : 1.2f,
                 isBoss ? new Color(1f, 0.5f, 0.2f) : new Color(0.9f, 0.75f, 0.5f));
-            FxParticles.Flash(transform.position + Vector3.up, isBoss ? new Color(1f, 0.6f, 0.3f) : new Color(1f, 0.85f, 0.6f), isBoss ? 6f : 2.5f, isBoss ? 14f : 6f);
+            FxParticles.Flash(transform.position + Vector3.up, isBoss ? new Color(1f, 0.6f, 0.3f) : new Color(1f, 0.85f, 0.6f), isBoss ? 6f : 2.5f, isBoss ? 14f : 6f, 0.25f);
             if (isBoss)
             {
                 RealmAudio.Play(Sfx.BossDie);

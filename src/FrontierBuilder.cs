@@ -88,7 +88,7 @@ namespace Realm
             var rut = R.snow ? Mats.Solid(new Color(.70f, .76f, .86f)) : Mats.Surface(ProcTex.SandAlbedo, ProcTex.SandNormal, new Vector2(1, 1), R.ground * 0.9f, .08f, .9f);
             var approach = C + new Vector3(0f, 0f, -18f);
             RoadKit.Road(root, new[] { C + new Vector3(0, 0, -58), C + new Vector3(0, 0, -44), C + new Vector3(1.5f, 0, -30), approach },
-                4.6f, rock, rut, 2f, lanterns: true);
+                4.6f, rock, rut, 2f);
 
             // Winding tracks to each zone, so a master reads as somewhere reached by
             // something, not a row of statues in an empty field.

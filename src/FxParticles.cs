@@ -632,7 +632,7 @@ namespace Realm
         // Glow rising off an object: steady motes around a point on the
         // parent, drifting on noise.
         public static ParticleSystem Aura(Transform parent, Vector3 localPos, Color color, float radius,
-            float rate, float rise, bool additive = true)
+            float rate, float rise = 0.2f, bool additive = true)
         {
             // The system is placed at the local point in world coordinates and then parented, so
             // it keeps that offset.

@@ -79,7 +79,7 @@ namespace Realm
             g.Begin(hero, 2.6f - Skills.Level(node.skill) * 0.03f);
         }
 
-        public static void Cook(MaterialDef recipe, int count)
+        public static void Cook(MaterialDef recipe, int count = 1)
         {
             var hero = Hero.Instance;
             if (hero == null || recipe == null || !Skills.CanCook(recipe)) return;
@@ -189,7 +189,7 @@ namespace Realm
                         return;
                     }
                     GameStats.All.failed++;
-                    var miss = Node.skill == SkillId.Hunting ? "It got away" : "Nothing";
+                    var miss = Node.skill == SkillId.Fishing ? "It got away" : "Nothing";
                     Fx.DamageNumber(Node.Position + Vector3.up * 1.8f, miss,
                         new Color(0.75f, 0.75f, 0.8f), 0.7f);
                     timer = duration;
@@ -254,5 +254,11 @@ namespace Realm
             // with batch left; starts the next cycle.
             timer = duration;
         }
+    }
+
+    static class VectorExtensions
+    {
+        /// <summary>The same vector with its height replaced.</summary>
+        public static Vector3 WithY(this Vector3 v, float y) { v.y = y; return v; }
     }
 }

@@ -9,6 +9,7 @@ namespace Realm
         Body,
         Head,
         Legs,
-        Offhand
+        Offhand,
+        None
     }
 }

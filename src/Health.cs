@@ -31,7 +31,7 @@ namespace Realm
             current -= amount;
 
             Color col = isPlayer ? new Color(1f, 0.3f, 0.3f) : (crit ? new Color(1f, 0.85f, 0.2f) : Color.white);
-            Fx.DamageNumber(transform.position + Vector3.up * 2.2f, Num.F(amount), col, crit ? 1.45f : (isPlayer ? 0.9f : 1f), crit ? Fx.Kind.Crit : (isPlayer ? Fx.Kind.HurtPlayer : Fx.Kind.Hit));
+            Fx.DamageNumber(transform.position + Vector3.up * 2.2f, Num.F(amount), col, crit ? 1.45f : (isPlayer ? 0.9f : 1f), crit ? Fx.Kind.Crit : (isPlayer ? Fx.Kind.Hurt : Fx.Kind.Hit));
             if (isPlayer)
             {
                 RealmAudio.Play(Sfx.HeroHurt, transform.position, 0.55f, 0.05f);

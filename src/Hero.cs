@@ -701,7 +701,7 @@ namespace Realm
         {
             // Blocks basic attacks before any cost or timer is touched.
             if (Haven) { HavenNote(); return; }
-            if (Mounts.Riding) Mounts.Dismount(push: true);
+            if (Mounts.Riding) Mounts.Dismount(quiet: true);
             RealmOnline.OnCast(15, point);
             // At attack speed 1.25 the next swing is allowed in 0.8 s.
             attackTimer = 1f / def.attackSpeed;
@@ -725,7 +725,7 @@ namespace Realm
                 // a splash shot bursts where it lands
                 Projectile.NextSplash = Combat.Splashes(weapon);
                 Projectile.Fire(mid + transform.forward * 0.6f, Flat(point - transform.position), col, dmg, crit, Reach + 3f,
-                    speed: 0.25f, splash: 0f, homing: null);
+                    size: 0.25f, explodeRadius: 0f, homing: null);
                 Projectile.NextSplash = false;
             }
             else if (target != null)
@@ -821,7 +821,7 @@ namespace Realm
             {
                 HavenNote(); return;
             }
-            if (Mounts.Riding) Mounts.Dismount(push: true);
+            if (Mounts.Riding) Mounts.Dismount(quiet: true);
             if (mana < ManaCost(s)) { RealmGame.Toast("Not enough mana"); return; }
             CancelPortal();
             // A cast cut short by a new ability keeps its mana and cooldown spent.
@@ -979,12 +979,12 @@ namespace Realm
                 case SkillKind.Projectile:
                     {
                         bool c; float d = RollDamage(out c) * s.damageMult;
-                        // A radius of 2 or more marks an exploding bolt. It is faster and doesn't
+                        // A radius of 2 or more marks an exploding bolt. It is bigger and doesn't
                         // home; the narrow bolt homes on the hovered enemy.
                         bool splashSpell = s.radius >= 2f;
                         FxParticles.Muzzle(transform.position + Vector3.up * 1.2f + dir * 0.6f, dir, s.color);
                         Projectile.Fire(transform.position + Vector3.up * 1.2f + dir * 0.6f, dir, s.color, d, c, range,
-                            speed: splashSpell ? 0.55f : 0.4f, splash: splashSpell ? s.radius : 0f,
+                            size: splashSpell ? 0.55f : 0.4f, explodeRadius: splashSpell ? s.radius : 0f,
                             homing: splashSpell ? null : HoverEnemy);
                         break;
                     }
@@ -1002,7 +1002,7 @@ namespace Realm
                             float ang = star ? i * 360f / n : Mathf.Lerp(-20f, 20f, (float)i / (n - 1));
                             var shot = Quaternion.Euler(0, ang, 0) * dir;
                             bool c; float d = RollDamage(out c) * s.damageMult;
-                            Projectile.Fire(transform.position + Vector3.up * 1.2f + shot * 0.5f, shot, s.color, d, c, range, speed: 0.22f, splash: 0f);
+                            Projectile.Fire(transform.position + Vector3.up * 1.2f + shot * 0.5f, shot, s.color, d, c, range, size: 0.22f, explodeRadius: 0f);
                         }
                         break;
                     }
@@ -1111,7 +1111,7 @@ namespace Realm
             Fx.Pulse(at + Vector3.up * 0.5f, WithAlpha(s.color, 0.35f), 0.5f, s.radius, 0.35f);
             FxParticles.Eruption(at, s.radius, s.color);
             if (def.id == HeroClass.NightViper) FxParticles.Puff(at + Vector3.up * 0.5f, new Color(0.25f, 0.8f, 0.25f, 0.5f), s.radius * 0.5f, 18);
-            RealmAudio.Play(def.id == HeroClass.NightViper ? Sfx.TrapSpring : Sfx.GroundBurst, at, 0.8f);
+            RealmAudio.Play(def.id == HeroClass.NightViper ? Sfx.Bite : Sfx.Explosion, at, 0.8f);
             foreach (var e in Enemy.InRadius(at, s.radius))
             {
                 bool crit; float d = RollDamage(out crit) * s.damageMult;
@@ -1352,7 +1352,7 @@ namespace Realm
                 if (Mounts.Riding)
                 {
                     // no riding down in the tunnels
-                    if (Regions.InTunnels(transform.position)) { Mounts.Dismount(push: true); return; }
+                    if (Regions.InTunnels(transform.position)) { Mounts.Dismount(quiet: true); return; }
                     anim.Loop("idle", 1f);
                     // the model has an idle, not a ride: keep it still between strides
                     Mounts.Animate(moving, def.moveSpeed * Mounts.SpeedMult);
@@ -1379,7 +1379,7 @@ namespace Realm
         public void PlayDeath()
         {
             // Dismounting happens before the death pose, so it doesn't play while seated.
-            Mounts.Dismount(push: true); // let go first, so the rider lands with him
+            Mounts.Dismount(quiet: true); // let go first, so the rider lands with him
             if (anim != null) anim.Die();
             else { body.localRotation = Quaternion.Euler(90f, 0f, 0f); body.localPosition = new Vector3(0, 0.3f, 0); }
         }

@@ -3,13 +3,6 @@ using UnityEngine;
 
 namespace Realm
 {
-    public interface IInteractable
-    {
-        string Prompt { get; }
-        Vector3 Position { get; }
-        void Interact();
-    }
-
     // ---------------------------------------------------------------------
     // The interaction manager — single exchange point between the hero
     // and everything he can press [E] on. Each interactable registers at

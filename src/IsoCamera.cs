@@ -23,10 +23,10 @@ namespace Realm
 		void LateUpdate()
 		{
 			// Without a hero: the main menu slowly circles the stage; class select sways gently around the pedestal.
-			if (RealmGame.Current == RealmGame.State.None || RealmGame.Current == RealmGame.State.ChooseClass)
+			if (RealmGame.Current == RealmGame.State.Title || RealmGame.Current == RealmGame.State.ChooseClass)
 			{
 				Vector3 lookAt, flyFrom;
-				if (RealmGame.Current == RealmGame.State.None)
+				if (RealmGame.Current == RealmGame.State.Title)
 				{
 					float ofs = Time.time * 3.5f * Mathf.Deg2Rad;
 					lookAt = new Vector3(0, 1.5f, 2f);

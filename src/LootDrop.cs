@@ -144,7 +144,7 @@ namespace Realm
 			if (item.rarity >= Rarity.Rare && !quiet) // rare and better: a glow, a sound and a notice
 			{
 				var lt = l.gameObject.AddComponent<Light>(); lt.color = c; lt.range = mine ? 4 : 2.5f; lt.intensity = mine ? 1.6f : .8f;
-				RealmAudio.Play(item.rarity == Rarity.Legendary ? Sfx.Legendary : Sfx.Rare, pos);
+				RealmAudio.Play(item.rarity == Rarity.Legendary ? Sfx.Legendary : Sfx.RareDrop, pos);
 				RealmGame.Toast(item.rarity == Rarity.Legendary ? "LEGENDARY: " + item.name + "!" : "Rare drop: " + item.name, c);
 			}
 			return l;

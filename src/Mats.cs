@@ -136,7 +136,7 @@ namespace Realm
             return m;
         }
 
-        public static GameObject Prim(PrimitiveType type, Transform parent, Vector3 localPos, Vector3 scale, Color color, float emission = 0f, bool keepCollider = false)
+        public static GameObject Prim(PrimitiveType type, Transform parent, Vector3 localPos, Vector3 scale, Color color, float glow = 0f, bool keepCollider = false)
         {
             var go = GameObject.CreatePrimitive(type);
             // Destroy takes effect only at the end of the frame, so physics queries made in the
@@ -147,7 +147,7 @@ namespace Realm
             if (parent != null) go.transform.SetParent(parent, false);
             go.transform.localPosition = localPos;
             go.transform.localScale = scale;
-            go.GetComponent<Renderer>().sharedMaterial = Solid(color, emission);
+            go.GetComponent<Renderer>().sharedMaterial = Solid(color, glow);
             return go;
         }
     }

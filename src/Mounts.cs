@@ -31,7 +31,7 @@ namespace Realm
         public Color legs = new Color(0f, 0f, 0f, 0f);
         public Color coat = new Color(0.6f, 0.45f, 0.3f);
         public Color sheen = new Color(1f, 0.9f, 0.75f, 0.25f);
-        public MountArt.Pattern pattern = MountArt.Pattern.Hide;
+        public MountArt.Pattern pattern = MountArt.Pattern.Fur;
         public float legHeight = 0.6f;
         public float gloss = 0.3f;
         public float metallic;

@@ -232,12 +232,12 @@ namespace Realm
                        :                       0.08f;
             for (int i = 0; i < buf.Length; i++)
             {
-                float t = i / (float)Synth.SR;
-                p0 += f / Synth.SR;
+                float t = i / (float)Synth.Rate;
+                p0 += f / Synth.Rate;
                 // The upper voices sit a fifth and an octave above, each slightly detuned so they
                 // beat against the root.
-                p1 += f * 1.5f * 1.003f / Synth.SR;
-                p2 += f * 2f * 0.998f / Synth.SR;
+                p1 += f * 1.5f * 1.003f / Synth.Rate;
+                p2 += f * 2f * 0.998f / Synth.Rate;
                 float saw = Synth.Saw((float)(p0 % 1)) + 0.6f * Synth.Saw((float)(p1 % 1)) + 0.4f * Synth.Saw((float)(p2 % 1));
                 float cutoff = 380f + 220f * Mathf.Sin(2 * Mathf.PI * t / 17f)
                              + (mood == Mood.Boss ? 250f : 0f);
@@ -325,9 +325,9 @@ namespace Realm
             float gustTarget = 0, gust = 0, gustLeft = 0;
             for (int i = 0; i < buf.Length; i++)
             {
-                float t = i / (float)Synth.SR;
+                float t = i / (float)Synth.Rate;
 
-                gustLeft -= 1f / Synth.SR;
+                gustLeft -= 1f / Synth.Rate;
                 // A new gust target is picked every 2.5 to 6 seconds.
                 if (gustLeft <= 0)
                 {

@@ -216,7 +216,7 @@ namespace Realm
             var hedgeMat = Mats.Surface(ProcTex.GrassAlbedo, ProcTex.GrassNormal, new Vector2(8, 1), new Color(0.55f, 0.75f, 0.5f), 0.05f, 2f);
             void Run(Vector3 a, Vector3 e)
             {
-                var seg = Mats.Surface(PrimitiveType.Cube, root, C + (a + e) * 0.5f + Vector3.up * 1.3f, new Vector3(1.6f, 2.6f, (e - a).magnitude), hedgeMat, collide: true);
+                var seg = Mats.Surface(PrimitiveType.Cube, root, C + (a + e) * 0.5f + Vector3.up * 1.3f, new Vector3(1.6f, 2.6f, (e - a).magnitude), hedgeMat, keepCollider: true);
                 var d = e - a; seg.transform.rotation = Quaternion.LookRotation(d.normalized);
             }
             Run(new Vector3(-b, 0, b), new Vector3(b, 0, b)); Run(new Vector3(-b, 0, -b), new Vector3(-b, 0, b));
@@ -315,7 +315,7 @@ namespace Realm
                 float a = i * Mathf.PI * 2 / 36f, b = (i + 1) * Mathf.PI * 2 / 36f;
                 var pa = new Vector3(Mathf.Sin(a) * (r + 0.3f), 0, Mathf.Cos(a) * (r + 0.3f));
                 var pb = new Vector3(Mathf.Sin(b) * (r + 0.3f), 0, Mathf.Cos(b) * (r + 0.3f));
-                var seg = Mats.Prim(PrimitiveType.Cube, root, lk + (pa + pb) * 0.5f + Vector3.up * 0.18f, new Vector3(0.8f, 0.36f, (pb - pa).magnitude + 0.1f), Marble * 0.85f, collide: true);
+                var seg = Mats.Prim(PrimitiveType.Cube, root, lk + (pa + pb) * 0.5f + Vector3.up * 0.18f, new Vector3(0.8f, 0.36f, (pb - pa).magnitude + 0.1f), Marble * 0.85f, keepCollider: true);
                 seg.transform.rotation = Quaternion.LookRotation((pb - pa).normalized);
                 // heighten collider so the lake is never walkable
                 var bc = seg.GetComponent<BoxCollider>(); bc.size = new Vector3(1, 8, 1); bc.center = new Vector3(0, 4, 0);
@@ -405,7 +405,7 @@ namespace Realm
             Vector3 sw = o + new Vector3(-6, 0, 4);
             foreach (float x in new[] { -0.8f, 0.8f }) foreach (float z in new[] { -0.8f, 0.8f })
                     Mats.Prim(PrimitiveType.Cylinder, root, C + sw + new Vector3(x, 1.5f, z), new Vector3(0.18f, 1.5f, 0.18f), rust);
-            Mats.Prim(PrimitiveType.Cube, root, C + sw + new Vector3(0, 3f, 0), new Vector3(2f, 0.15f, 2f), sand, collide: true);
+            Mats.Prim(PrimitiveType.Cube, root, C + sw + new Vector3(0, 3f, 0), new Vector3(2f, 0.15f, 2f), sand, keepCollider: true);
             Mats.Prim(PrimitiveType.Cube, root, C + sw + new Vector3(0, 3.9f, 0), new Vector3(2.2f, 0.15f, 2.2f), steel);
             Mats.Prim(PrimitiveType.Cube, root, C + sw + new Vector3(0, 1.55f, -3f), new Vector3(1.1f, 0.12f, 4.6f), ochre).transform.localRotation = Quaternion.Euler(-38, 0, 0);
             // Swing A-frame with two chains and a seat
@@ -434,7 +434,7 @@ namespace Realm
             }
             // The collider is resized in the slab's local units, making it slightly wider than the
             // slab and much taller, so the frame cannot be walked through.
-            Mats.Prim(PrimitiveType.Cube, root, C + jg + new Vector3(0, 0.1f, 0), new Vector3(4.6f, 0.2f, 4.6f), Wood, collide: true).GetComponent<BoxCollider>().size = new Vector3(1.05f, 20f, 1.05f);
+            Mats.Prim(PrimitiveType.Cube, root, C + jg + new Vector3(0, 0.1f, 0), new Vector3(4.6f, 0.2f, 4.6f), Wood, keepCollider: true).GetComponent<BoxCollider>().size = new Vector3(1.05f, 20f, 1.05f);
             // Fallen plank on a rubble block
             Mats.Prim(PrimitiveType.Cube, root, C + o + new Vector3(-5, 0.45f, -5), new Vector3(0.4f, 0.12f, 4.4f), steel).transform.localRotation = Quaternion.Euler(12, 30, 0);
             Mats.Prim(PrimitiveType.Cube, root, C + o + new Vector3(-5, 0.25f, -5), new Vector3(0.5f, 0.5f, 0.5f), rust);
@@ -496,7 +496,7 @@ namespace Realm
                     // The aisle gap shifts by one segment per ring. In ring 0 it skips segments 3
                     // and 10, and in ring 1 it skips segments 2 and 9.
                     if ((i + ringi) % 7 == 3) continue; // aisle
-                    var seg = Mats.Prim(PrimitiveType.Cube, root, C + o + (pa + pb) * 0.5f + Vector3.up * h * 0.5f, new Vector3(1.6f, h, (pb - pa).magnitude + 0.08f), stone * (0.9f + ringi * 0.03f), collide: true);
+                    var seg = Mats.Prim(PrimitiveType.Cube, root, C + o + (pa + pb) * 0.5f + Vector3.up * h * 0.5f, new Vector3(1.6f, h, (pb - pa).magnitude + 0.08f), stone * (0.9f + ringi * 0.03f), keepCollider: true);
                     seg.transform.rotation = Quaternion.LookRotation((pb - pa).normalized);
                 }
             }
@@ -572,7 +572,7 @@ namespace Realm
             // coordinate differs between a and b.
             Vector3 size = Mathf.Abs(b.x - a.x) > 0.1f ? new Vector3(Mathf.Abs(b.x - a.x) + 1f, 2.3f, 1f) : new Vector3(1f, 2.3f, Mathf.Abs(b.z - a.z) + 1f);
             // The box is lifted by half its 2.3 height so that it sits on the ground.
-            Mats.Surface(PrimitiveType.Cube, root, C + mid + Vector3.up * 2.3f / 2, size, hedgeMat, collide: true);
+            Mats.Surface(PrimitiveType.Cube, root, C + mid + Vector3.up * 2.3f / 2, size, hedgeMat, keepCollider: true);
         }
     }
 }

@@ -110,7 +110,7 @@ namespace Realm
         void Explode()
         {
             RealmAudio.Play(Sfx.Explosion, transform.position, 0.8f, 0.05f);
-            Fx.Pulse(transform.position, color, 0.5f, explodeRadius, 0.35f, PrimitiveType.Sphere, yOffset: -1f);
+            Fx.Pulse(transform.position, color, 0.5f, explodeRadius, 0.35f, PrimitiveType.Sphere, height: -1f);
             // Everything in the blast takes the hit.
             foreach (var e in Enemy.InRadius(transform.position, explodeRadius))
                 e.TakeHit(damage, crit);

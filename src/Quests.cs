@@ -6,8 +6,6 @@ namespace Realm
     /// <summary>Quests: lore-rich objectives handed out in town and turned in for gold, XP and the odd
     /// legendary. Kill and boss quests tick off as foes die, gather quests as materials come in,
     /// visit quests on reaching a place.</summary>
-    public enum QuestState { Locked, Available, Active, Ready, Done }
-    public enum QuestKind { Kill, Boss, Visit, Gather }
 
     public class QuestDef
     {

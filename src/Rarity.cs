@@ -8,6 +8,7 @@ namespace Realm
         Common,
         Magic,
         Rare,
+        Epic,
         Legendary
     }
 }

@@ -13,6 +13,10 @@ namespace Realm
     {
         sealed partial class ds
         {
+            internal Rect c;
+            internal float y, rowH;
+            internal RealmHUD zy;
+
             internal Rect Row(string label, string desc)
             {
                 Rect row = new Rect(c.x, y, c.width - 8f * zy.s, rowH);
@@ -252,7 +256,7 @@ namespace Realm
                 for (int i = 0; i < 12; i++)
                 {
                     float ang = i * Mathf.PI * 2f / 12f;
-                    Enemy.Spawn(i % 2 == 0 ? EnemyType.Critter : EnemyType.Cassowary, at + new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang)) * 6f);
+                    Enemy.Spawn(i % 2 == 0 ? EnemyType.Scorpion : EnemyType.SandLizard, at + new Vector3(Mathf.Cos(ang), 0, Mathf.Sin(ang)) * 6f, 1);
                 }
             float t = 0f;
             var times = new List<float>(2048);

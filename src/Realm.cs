@@ -173,7 +173,7 @@ namespace Realm
         /// Stays -1 for items made by RollLegacy, which never set it.
         /// </summary>
         public int tier = -1;              // index into Combat.Tiers for universal items
-        public GearSlot slot;
+        public GearSlot slot = GearSlot.None;
         public int reqLevel;
         public float accuracy;
         public bool relic;

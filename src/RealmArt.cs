@@ -78,7 +78,7 @@ namespace Realm
         /// A scenery model from the bundle, parented where asked. Variant -1 picks one model at random;
         /// any other number pins it. Colliders come from the set: nothing, a blocking box, or a trunk.
         /// </summary>
-        public static GameObject Prop(string key, Transform parent, Vector3 pos, float yaw,
+        public static GameObject Prop(string key, Transform parent, Vector3 pos, float yaw = 0f,
             float sizeMul = 1f, int variant = -1)
         {
             var set = FindProp(key);

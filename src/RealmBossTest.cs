@@ -229,7 +229,7 @@ namespace Realm
                 if (s.kind == SkillKind.Blink || (s.kind == SkillKind.Heal && hero.Health.Fraction > 0.6f)) continue;
                 // A Strike is only tried when the boss is within the skill's radius plus the
                 // boss's radius.
-                if (s.kind == SkillKind.Strike && (bp - hp).magnitude > s.radius + boss.Radius) continue;
+                if (s.kind == SkillKind.MeleeArc && (bp - hp).magnitude > s.radius + boss.Radius) continue;
                 hero.UseAbility(i, boss.transform.position);
                 return;
             }

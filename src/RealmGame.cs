@@ -130,7 +130,7 @@ namespace Realm
             FrontierBuilder.Build(GameObject.Find("World").transform);
             DungeonGate.Build(GameObject.Find("World").transform,
                 Regions.CastleCenter + new Vector3(-18f, 0, 14f),
-                faceYaw: 60f);
+                yaw: 60f);
             MealShop.BuildAll(GameObject.Find("World").transform);
             DistrictBuilder.Build(GameObject.Find("World").transform);
             // Runs after every builder so it can reach all the geometry they placed.
@@ -309,7 +309,7 @@ namespace Realm
             if (state == State.Playing || state == State.Dead)
                 if (Hero.Instance != null) SaveNow();
             // Dismounts immediately, before the hero object is destroyed below.
-            Mounts.Dismount(immediate: true);
+            Mounts.Dismount(quiet: true);
             Gathering.Stop();
             RealmHUD.CloseTown();
             if (Hero.Instance != null) Destroy(Hero.Instance.gameObject);
@@ -598,7 +598,7 @@ namespace Realm
             // P returns null when the art prop is missing; primitives are built instead.
             if (P(root, "Fountain", new Vector3(0, 0.03f, 4), 0f) == null)
             {
-                var basin = Mats.Prim(PrimitiveType.Cylinder, root, new Vector3(0, 0.35f, 4), new Vector3(4.5f, 0.35f, 4.5f), stone, collider: true);
+                var basin = Mats.Prim(PrimitiveType.Cylinder, root, new Vector3(0, 0.35f, 4), new Vector3(4.5f, 0.35f, 4.5f), stone, keepCollider: true);
                 basin.name = "Spring Basin";
                 Mats.Prim(PrimitiveType.Cylinder, root, new Vector3(0, 0.62f, 4), new Vector3(3.8f, 0.05f, 3.8f), new Color(0.2f, 0.55f, 0.8f), 1.2f);
             }
@@ -618,7 +618,7 @@ namespace Realm
                     AddLight(root, lpos + Vector3.up * 3.1f, new Color(1f, 0.6f, 0.25f), 11, 1.8f);
                 else
                 {
-                    Mats.Prim(PrimitiveType.Cylinder, root, lpos + Vector3.up * 1.5f, new Vector3(0.5f, 1.5f, 0.5f), stone, collider: true);
+                    Mats.Prim(PrimitiveType.Cylinder, root, lpos + Vector3.up * 1.5f, new Vector3(0.5f, 1.5f, 0.5f), stone, keepCollider: true);
                     Mats.Prim(PrimitiveType.Sphere, root, lpos + Vector3.up * 3.2f, Vector3.one * 0.45f, new Color(1f, 0.6f, 0.2f), 4f, false);
                     AddLight(root, lpos + Vector3.up * 3.3f, new Color(1f, 0.6f, 0.25f), 11, 1.8f);
                 }
@@ -643,7 +643,7 @@ namespace Realm
             }
             else
             {
-                Mats.Prim(PrimitiveType.Cube, root, MerchantPoint + new Vector3(-1.5f, 0.5f, 0.5f), new Vector3(2.2f, 1f, 1.2f), new Color(0.45f, 0.3f, 0.18f), collider: true); // counter
+                Mats.Prim(PrimitiveType.Cube, root, MerchantPoint + new Vector3(-1.5f, 0.5f, 0.5f), new Vector3(2.2f, 1f, 1.2f), new Color(0.45f, 0.3f, 0.18f), keepCollider: true); // counter
                 Mats.Prim(PrimitiveType.Cube, root, MerchantPoint + new Vector3(-1.5f, 2.3f, 0.5f), new Vector3(2.6f, 0.08f, 1.8f), new Color(0.6f, 0.15f, 0.12f)); // awning
             }
             // Rashida, a quest giver beside the spring
@@ -665,7 +665,7 @@ namespace Realm
                 // whether or not the art exists.
                 float s = Random.Range(0.8f, 2.6f);
                 if (P(root, "Rock", p, Random.Range(0f, 360f), size: s * 0.75f) != null) continue;
-                var rock = Mats.Prim(PrimitiveType.Cube, root, p + Vector3.up * (s * 0.3f), new Vector3(s, s * 0.8f, s * 1.2f), dark, collider: true);
+                var rock = Mats.Prim(PrimitiveType.Cube, root, p + Vector3.up * (s * 0.3f), new Vector3(s, s * 0.8f, s * 1.2f), dark, keepCollider: true);
                 rock.transform.rotation = Quaternion.Euler(Random.Range(-15, 15), Random.Range(0, 360), Random.Range(-15, 15));
             }
 
@@ -723,7 +723,7 @@ namespace Realm
                 // With the cart art present, one more random tilt and a wheel replace the
                 // primitive cart, so this branch makes different draws from the one below.
                 if (cg != null) { cg.transform.rotation = Quaternion.Euler(0, Random.Range(0f, 360f), Random.Range(-18f, 18f)); var wh = P(root, "Wheel", p + new Vector3(Random.Range(1.4f, 2.2f), 0.1f, Random.Range(-1f, 1f)), 0f); if (wh != null) wh.transform.rotation = Quaternion.Euler(80f, Random.Range(0f, 360f), 0f); continue; }
-                var a = Mats.Prim(PrimitiveType.Cube, root, p + Vector3.up * 0.6f, new Vector3(S, 0.7f, 2.8f), new Color(0.35f, 0.22f, 0.12f), collider: true);
+                var a = Mats.Prim(PrimitiveType.Cube, root, p + Vector3.up * 0.6f, new Vector3(S, 0.7f, 2.8f), new Color(0.35f, 0.22f, 0.12f), keepCollider: true);
                 a.transform.rotation = Quaternion.Euler(0, Random.Range(0, 360), Random.Range(-25, 25));
                 Mats.Prim(PrimitiveType.Cylinder, root, p + new Vector3(1.1f, 0.5f, 0f), new Vector3(1f, 0.08f, 1f), new Color(0.25f, 0.16f, 0.1f)).transform.rotation = Quaternion.Euler(Random.Range(60, 90), Random.Range(0, 360), 0);
             }
@@ -748,7 +748,7 @@ namespace Realm
                 if (Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, 180f)) < 20f) continue; // the mouth
                 float hp = Random.Range(3f, 6f);
                 Mats.Prim(PrimitiveType.Cylinder, root, p + Vector3.up * hp, new Vector3(1.4f, hp, 1.4f),
-                    new Color(0.78f, 0.74f, 0.64f), collider: true);
+                    new Color(0.78f, 0.74f, 0.64f), keepCollider: true);
             }
             // giant ribs over the quarry
             for (int i = 0; i < 5; i++)
@@ -787,7 +787,7 @@ namespace Realm
                 // The boulder's size is scaled against a 6-unit block, times 1.3; sz 6 gives 1.3.
                 if (P(root, "Boulder", p, Random.Range(0f, 360f), size: sz / 6f * 1.3f) != null) continue;
                 var wall = Mats.Prim(PrimitiveType.Cube, root, p + Vector3.up * sz * 0.4f, new Vector3(sz, sz, sz),
-                                     dark * 0.8f, collider: true);
+                                     dark * 0.8f, keepCollider: true);
                 wall.transform.rotation = Quaternion.Euler(Random.Range(-10, 10), Random.Range(0, 360), Random.Range(-10, 10));
             }
         }
@@ -834,6 +834,19 @@ namespace Realm
             var verge = Mats.Surface(ProcTex.SandAlbedo, ProcTex.SandNormal, new Vector2(1f, 1f), new Color(0.6f, 0.47f, 0.3f), 0.08f, 0.9f);
             foreach (var road in duneRoads)
                 RoadKit.Road(root, road, 4.2f, track, verge, 2.2f, false, true, 0.035f, 0.22f);
+        }
+
+        /// <summary>
+        /// Fills the road list once; later calls keep it. The tracks start under the plaza floor
+        /// and leave through the wall openings: north across the wadi to the mouth of the Bone
+        /// Quarry, and south-east to the door of the Serpent Pit. Fixed points and no random
+        /// draws, so the lazy call from DuneRoads cannot shift the seeded sequence.
+        /// </summary>
+        static void MakeDuneRoads()
+        {
+            if (duneRoads.Count > 0) return;
+            duneRoads.Add(new[] { new Vector3(0, 0, 12f), new Vector3(0, 0, 40f), new Vector3(4f, 0, 72f), new Vector3(-3f, 0, 108f), new Vector3(0, 0, 137f) });
+            duneRoads.Add(new[] { new Vector3(9.3f, 0, -7.6f), new Vector3(30f, 0, -22f), new Vector3(60f, 0, -50f), new Vector3(86f, 0, -69f), new Vector3(108f, 0, -88f) });
         }
 
         /// <summary>
@@ -1198,6 +1211,84 @@ namespace Realm
                 p.alive.Add(e);
             }
         }
+
+        /// <summary>
+        /// Lays out the packs on the first call only, region by region, then spawns every pack.
+        /// The order below is the pack index, so it fixes the net ids; add new packs at the end.
+        /// </summary>
+        void SpawnPacks()
+        {
+            void Boss(Vector3 at, EnemyType t, int level) =>
+                packs.Add(new Pack { center = at, types = new[] { t }, minLevel = level, maxLevel = level, size = 1, boss = true });
+            if (packs.Count == 0)
+            {
+                // the Dunes: scorpions and lizards around KLD, the dead in the wadi, vipers on
+                // the Sunken Shore (26 out from the pit), and the two bosses
+                ib(new Vector3(36f, 0, 28f), 14f, 3, new[] { EnemyType.Scorpion }, 1, 1, 2);
+                ib(new Vector3(-38f, 0, 30f), 14f, 2, new[] { EnemyType.Scorpion }, 1, 1, 2);
+                ib(new Vector3(-32f, 0, -50f), 16f, 3, new[] { EnemyType.SandLizard }, 1, 2, 2);
+                ib(new Vector3(62f, 0, -8f), 16f, 2, new[] { EnemyType.SandLizard }, 2, 2, 2);
+                ib(new Vector3(-72f, 0, 40f), 20f, 3, new[] { EnemyType.Scorpion, EnemyType.SandLizard }, 2, 3, 2);
+                ib(new Vector3(-24f, 0, 100f), 16f, 3, new[] { EnemyType.BoneGhoul }, 4, 4, 2);
+                ib(new Vector3(28f, 0, 110f), 16f, 3, new[] { EnemyType.BoneGhoul, EnemyType.HollowShade }, 4, 5, 2);
+                ib(new Vector3(-42f, 0, 140f), 12f, 2, new[] { EnemyType.HollowShade }, 5, 5, 2);
+                foreach (var d in new[] { PitCenter, Vector3.Cross(Vector3.up, PitCenter), Vector3.Cross(PitCenter, Vector3.up) })
+                    ib(PitCenter + hx(d) * 2f, 4f, 1, new[] { EnemyType.PitViper }, 6, 6, 2);
+                Boss(QuarryCenter, EnemyType.TyrantRex, 8);
+                Boss(PitCenter, EnemyType.SerpentKing, 10);
+
+                // Family Park
+                ib(Regions.Playground, 10f, 3, new[] { EnemyType.ParkRat }, 1, 2, 3);
+                ib(Regions.LakeCenter + new Vector3(-17f, 0, 0), 4f, 2, new[] { EnemyType.MarshToad }, 2, 2, 2);
+                ib(Regions.LakeCenter + new Vector3(17f, 0, 0), 4f, 2, new[] { EnemyType.MarshToad, EnemyType.FountainSlime }, 2, 3, 2);
+                ib(Regions.RoseGarden, 10f, 3, new[] { EnemyType.GardenWasp }, 3, 3, 2);
+                ib(Regions.FossilLawn, 10f, 3, new[] { EnemyType.Thornback, EnemyType.Hornbrow }, 5, 6, 1);
+                Boss(Regions.AmphitheatreCenter, EnemyType.GardenWyrm, 9);
+
+                // the Corniche, kept to where the hero can walk: the beach up to z 27, the promenade
+                // and the pier
+                var cc = Regions.CornicheCenter;
+                foreach (float bx in new[] { 20f, 45f, 70f })
+                    ib(cc + new Vector3(bx, 0, 20f), 3f, 1, new[] { EnemyType.ReefCrab }, 7, 7, 3);
+                ib(cc + new Vector3(-85f, 0, 20f), 3f, 2, new[] { EnemyType.BrineSlime }, 7, 8, 2);
+                ib(cc + new Vector3(-40f, 0, 45f), 2f, 2, new[] { EnemyType.CornicheEel }, 8, 8, 1);
+                foreach (float gx in new[] { -90f, 0f, 60f })
+                    ib(cc + new Vector3(gx, 0, 9.5f), 3f, 1, new[] { EnemyType.StormGull }, 8, 9, 2);
+
+                // South Gate Tunnels, one kind per room
+                ib(Regions.RatRun, 5f, 3, new[] { EnemyType.TunnelRat }, 9, 9, 3);
+                ib(Regions.FloodedHall, 5f, 3, new[] { EnemyType.DrownedSailor }, 9, 10, 2);
+                ib(Regions.Ossuary, 4f, 2, new[] { EnemyType.GateBat }, 10, 10, 3);
+                Boss(Regions.VaultCenter, EnemyType.Gatekeeper, 12);
+
+                // the Hollow Cave: bats in the cavern, golems in their chamber, the king on his throne
+                var hc = Regions.HollowCaveCenter;
+                ib(hc + new Vector3(0, 0, 28f), 4f, 3, new[] { EnemyType.CaveBat }, 3, 3, 2);
+                ib(hc + new Vector3(35f, 0, 28f), 3f, 2, new[] { EnemyType.SandGolem }, 3, 4, 1);
+                Boss(hc + new Vector3(36f, 0, 64f), EnemyType.HollowKing, 4);
+
+                // the Tourist Club, one kind of ghost per part of the club, clear of the camp
+                var tc = Regions.TouristClubCenter;
+                ib(tc + new Vector3(4f, 0, -33f), 3f, 2, new[] { EnemyType.DrownedLifeguard }, 7, 8, 3);
+                ib(tc + new Vector3(30f, 0, -6f), 3f, 2, new[] { EnemyType.CafeShade }, 7, 8, 3);
+                ib(tc + new Vector3(-30f, 0, 4f), 4f, 2, new[] { EnemyType.PinsetterWraith }, 8, 8, 3);
+                ib(tc + new Vector3(2f, 0, 4f), 4f, 3, new[] { EnemyType.ClubRevenant }, 8, 9, 3);
+                Boss(tc + new Vector3(0, 0, 40f), EnemyType.LastDancer, 10);
+
+                // the frontier: each zone's own packs, as Frontier lists them
+                foreach (var r in Frontier.All)
+                    foreach (var z in r.zones)
+                        ib(r.center + z.local, z.radius, z.packs, new[] { z.type }, z.minLevel, z.maxLevel, z.size);
+            }
+            foreach (var p in packs) SpawnPack(p);
+        }
+
+        /// <summary>
+        /// A short sign for an emote that the GUI's font can draw (it has no emoji): "waves",
+        /// "dances", "cheers" and "bows"; any other emote shows its own word.
+        /// </summary>
+        public static string EmoteIcon(string e) =>
+            e == "waves" ? "o/" : e == "dances" ? "♪" : e == "cheers" ? "\\o/" : e == "bows" ? "_o_" : e;
 
         // ---- helpers ----
         internal static Vector3 hx(Vector3 toward)

@@ -233,7 +233,7 @@ namespace Realm
             float loreH = loreStyle.CalcHeight(new GUIContent("“" + sq.lore + "”"), dw);
             L.Label(new Rect(dx, dy, dw, loreH), "“" + sq.lore + "”", loreStyle);
             dy += loreH + 22 * s;
-            UIKit.HLine(dx, dy, dw);
+            UIKit.HLine(dx, dy, dw, UIKit.Line);
             dy += 16 * s;
             L.Label(new Rect(dx, dy, dw, 18 * s), UIKit.Caps("Objective", false), St(11, Gold, anchor: TextAnchor.MiddleLeft, f: UIKit.Face.Bold));
             dy += 24 * s;

@@ -557,8 +557,8 @@ namespace Realm
         Color Gold => UIKit.Accent;         // the skin's accent, not one hard-coded gold
         Color GoldHi => UIKit.Accent2;
 
-        static GUIStyle St(float size, Color c, TextAnchor a = TextAnchor.MiddleLeft, UIKit.Face f = UIKit.Face.Body, bool wrap = false)
-            => UIKit.Style(size, c, a, f, wrap);
+        static GUIStyle St(float size, Color c, TextAnchor anchor = TextAnchor.MiddleLeft, UIKit.Face f = UIKit.Face.Body, bool wrap = false)
+            => UIKit.Style(size, c, anchor, f, wrap);
 
         void Vignette(float strength)
         {

@@ -128,7 +128,7 @@ namespace Realm
             bool boss = e.isBoss;
             float w = (boss ? 640 : 400) * s;
             Rect r = Block(new Rect(Screen.width / 2f - w / 2f, M, w, (boss ? 78 : 58) * s));
-            UIKit.Panel(r, hover: false);
+            UIKit.Panel(r, highlight: false);
             Color hue = ThreatColor(e, hero);
             // name first, so the health bar and its counters read together as one strip
             L.Label(new Rect(r.x, r.y + 8 * s, r.width, 28 * s), e.displayName, St(boss ? 20 : 15, boss ? GoldHi : hue, TextAnchor.MiddleCenter, UIKit.Face.DisplayBold, false));
@@ -175,7 +175,7 @@ namespace Realm
             UIKit.Circle(new Rect(np.x - 9 * s, np.y - 9 * s, 18 * s, 18 * s), UIKit.Bg0);
             L.Label(new Rect(np.x - 9 * s, np.y - 9 * s, 18 * s, 18 * s), "N", St(10.5f, GoldHi, TextAnchor.MiddleCenter, UIKit.Face.Bold, false));
 
-            var radar = this;
+            var radar = new dq { rot = rot, hp = hp, range = range, radius = rad, center = center };
             void P(Vector3 w, string label, Color c)
             {
                 Vector3 d = rot * (w - hp);
@@ -191,10 +191,10 @@ namespace Realm
                 {
                     float k = m / Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dy));
                     dx *= k; dy *= k; v = center + new Vector2(dx, dy);
-                    radar.EdgePin(center, dir2 => Mathf.Atan2(dir2.y, dir2.x));
+                    MinimapTag(w, label, c, ref radar);
                     return;
                 }
-                radar.EdgePin(center, dir2 => Mathf.Atan2(dir2.y, dir2.x));
+                MinimapTag(w, label, c, ref radar);
             }
             if (Regions.InCastle(hero.transform.position))
             {
@@ -260,7 +260,7 @@ namespace Realm
             {
                 Vector3 d = rot * (w - hp);
                 Vector2 v = center + new Vector2(d.x, -d.z) / range * rad;
-                v = radar.EdgePin(center, dir2 => Mathf.Atan2(dir2.y, dir2.x), out near);
+                v = MinimapPoint(w, out near, ref radar);
                 return v;
             }
             foreach (LootDrop ld in LootDrop.All)

@@ -49,7 +49,7 @@ namespace Realm
                 L.Label(new Rect(panel.x + 36f * s, y, w - 54f * s, 20f * s), active[i].text,
                     St(14, on ? UIKit.Text : UIKit.Text2, anchor: TextAnchor.MiddleLeft, UIKit.Face.Bold));
                 L.Label(new Rect(panel.x + 36f * s, y + 20f * s, w - 54f * s, 18f * s), active[i].sub,
-                    St(12, UIKit.Text3, anchor: TextAnchor.MiddleLeft, weight: UIKit.Face.Body));
+                    St(12, UIKit.Text3, anchor: TextAnchor.MiddleLeft, f: UIKit.Face.Body));
                 // The distance is measured flat on x and z, so height differences are ignored.
                 if (on && TrackedPointer is Vector3 w3)
                     L.Label(new Rect(panel.x + 36f * s, y, w - 54f * s, 20f * s),

@@ -10,7 +10,7 @@ namespace Realm {
         void ItemTile(Rect r, Item it, Hero hero, bool hover = false, string emptyIcon = null) {
             Color col = it != null ? ItemColor(it) : UIKit.Text3;
             // Rares halo with the rarity's colour.
-            if (it != null && it.rarity >= Item.Rarity.Rare)
+            if (it != null && it.rarity >= Rarity.Rare)
                 UIKit.GlowRect(r, UIKit.A(col, 0.22f), 6f);
             UIKit.Pill(r, hover ? UIKit.Bg3 : UIKit.Bg2, it != null ? UIKit.A(col, hover ? 1f : 0.55f) : UIKit.Line);
 

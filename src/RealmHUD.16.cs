@@ -100,6 +100,9 @@ namespace Realm
             float y = px.y + 50 * s;
             float rowH = 58f * s;
             bool dirty = false;
+            var rows = new ds { c = px, y = y, rowH = rowH, zy = this };
+            Rect Row(string label, string desc) => rows.Row(label, desc);
+            bool Switch(string label, string desc, ref bool v) => rows.Toggle(label, desc, ref v);
 
             // The view is 20 px wider than the page so the vertical scrollbar sits outside the
             // rows; content height is at least the view height, so short pages never scroll.
@@ -229,6 +232,7 @@ namespace Realm
             // Row advances y as rows are laid out, so after the switch y marks the bottom of the
             // page. It is measured only on Repaint because layout and input events would run the
             // same code a second time. Example: 9 rows at s = 1 give 9 × 58 + 12 = 534.
+            y = rows.y;
             if (Event.current.type == EventType.Repaint) settingsPageH = (y - pageView.y) + 12 * s;
             GUI.EndScrollView();
 

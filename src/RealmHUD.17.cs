@@ -192,7 +192,7 @@ namespace Realm
         /// Starts well above any real frame rate so the first measured frame sets the minimum.
         /// </summary>
         static float fpsMin = 999f;
-        static readonly List<(string, string, string, string, Color)> buffs = new List<(string, string, string, string, Color)>();
+        static readonly List<(string icon, string name, string time, string tip, Color c)> buffs = new List<(string, string, string, string, Color)>();
         static int slayerGroup = 1;
         static readonly (string, string)[] SoonDestinations = {
             ("Liwa", "The next skill city: the great dunes and date farms") };
@@ -240,6 +240,14 @@ namespace Realm
             L.Label(new Rect(b.x, b.y, b.cw, 18 * s), UIKit.Caps(t), St(10.5f, Gold, TextAnchor.MiddleLeft, UIKit.Face.Bold));
             // The heading takes TagRange scaled pixels of height before the grid starts under it.
             b.y += TagRange * s;
+        }
+
+        void Section(float x, ref float y, float w, string title)
+        {
+            // GridHeading for the admin pages, which keep their own x, y and width.
+            var b = new eb { x = x, y = y, cw = w };
+            GridHeading(title, ref b);
+            y = b.y;
         }
 
         Vector2 MapPoint(Vector3 p, ref RealmHUD.df c)
@@ -346,7 +354,7 @@ namespace Realm
             UIKit.Shadowed(new Rect(pos.x - (60 * s), pos.y - (8 * s), 120 * s, 16 * s), name, St(10, c, TextAnchor.MiddleCenter, UIKit.Face.Bold), true);
         }
 
-        internal static string Diff(float a, float b, float k = 1f)
+        internal static string iw(float a, float b, float k = 1f)
         {
             // k scales the raw difference before it is shown, for example to turn a fraction into
             // a percentage.
@@ -408,6 +416,21 @@ namespace Realm
             public Color color;
             public float time;
         }
+
+        /// <summary>A button grid's layout and its running cell count k (GridButton, EndGrid, GridHeading).</summary>
+        struct eb { public float x, y, cw, bw, bh, gap; public int k, perRow; }
+
+        /// <summary>A map panel: the world point c at its centre, pixels per unit, and the hovered dot (MapPoint, MapDot).</summary>
+        struct df { public Rect panel, land; public Vector3 c; public float scale, tipDist; public Vector2 mouse, tipAt; public string tip; }
+
+        /// <summary>A stats page: its rect, column width and the top of the columns (StatColumn).</summary>
+        struct dj { public Rect r; public float colW, top; }
+
+        /// <summary>Where the next swatch row goes (SwatchRow).</summary>
+        struct dn { public float x, y, w; }
+
+        /// <summary>The minimap: its turn, the hero's position, the world range shown and the disc in pixels (MinimapPoint, MinimapTag).</summary>
+        struct dq { public Quaternion rot; public Vector3 hp; public float range, radius; public Vector2 center; }
 
     }
 }

@@ -1,6 +1,5 @@
 using UnityEngine;
-using Hero = Game.Hero;
-using L = Realm.UIKit.Label;
+using Hero = Realm.Hero;
 
 namespace Realm
 {
@@ -233,7 +232,7 @@ namespace Realm
                     St(12.5f, UIKit.Text3, TextAnchor.MiddleCenter, UIKit.Face.Body));
                 return;
             }
-            var st = St(13, UIKit.Text, TextAnchor.UpperLeft, UIKit.Face.Body, rich: true);
+            var st = St(13, UIKit.Text, TextAnchor.UpperLeft, UIKit.Face.Body, wrap: true);
             float w = area.width - 18 * s;
             float nameH = 30 * s, pad = 10 * s;
             // Heights are measured in a first pass because BeginScrollView needs the full content
@@ -393,7 +392,7 @@ namespace Realm
             {
                 L.Label(thread,
                     "Pick a conversation, or type a name under To.\nWhispers reach players in the 2D and 3D Realm, and wait for them if they're offline.",
-                    St(12, UIKit.Text3, TextAnchor.MiddleCenter, UIKit.Face.Body, rich: true));
+                    St(12, UIKit.Text3, TextAnchor.MiddleCenter, UIKit.Face.Body, wrap: true));
             }
         }
 
@@ -483,7 +482,7 @@ namespace Realm
             UIKit.Pill(new Rect(bx, y, bw, 54 * s), UIKit.Bg1, UIKit.Line2);
             // The text is capped at 600 characters. A null reportText is drawn as empty.
             reportText = GUI.TextArea(new Rect(bx + 6 * s, y + 4 * s, bw - 12 * s, 46 * s), reportText ?? "", 600,
-                St(12f, UIKit.Text, TextAnchor.UpperLeft, UIKit.Face.Body, rich: true));
+                St(12f, UIKit.Text, TextAnchor.UpperLeft, UIKit.Face.Body, wrap: true));
             if (string.IsNullOrEmpty(reportText))
                 L.Label(new Rect(bx + 8 * s, y + 4 * s, bw, 18 * s), "What happened? (optional)",
                     St(12f, UIKit.Text3, TextAnchor.MiddleLeft, UIKit.Face.Body));

@@ -42,7 +42,7 @@ namespace Realm {
                 var view = RegionView(r.name);
                 // A zero span from RegionView marks a place with no aerial; the snapshot lookup is
                 // skipped and only the tinted box shows.
-                Texture pic = view.span.x > 0 ? MapSnapshots.Get("atlas-" + r.name, view.center, view.span, overview: false) : null;
+                Texture pic = view.span.x > 0 ? MapSnapshots.Get("atlas-" + r.name, view.center, view.span, photo: false) : null;
                 // The dark wash keeps the label and icon readable over the picture, and it is
                 // lighter for the region the hero is in.
                 if (pic != null) { GUI.DrawTexture(new Rect(box.x + 2 * s, box.y + 2 * s, box.width - 4 * s, box.height - 4 * s), pic, ScaleMode.ScaleAndCrop); UIKit.Fill(new Rect(box.x + 2 * s, box.y + 2 * s, box.width - 4 * s, box.height - 4 * s), new Color(0f, 0f, 0f, hit ? 0.25f : 0.42f)); }
@@ -204,11 +204,12 @@ namespace Realm {
             // 3.125.
             float scale = Mathf.Min(panel.width / (span.x * 2), panel.height / (span.y * 2));
             Rect land = new Rect(panel.center.x - span.x * scale, panel.center.y - span.y * scale, span.x * 2 * scale, span.y * 2 * scale);
+            Vector2 WP(Vector3 p) { var m = new df { panel = panel, c = center, scale = scale }; return MapPoint(p, ref m); }
             UIKit.Pill(panel, UIKit.A(UIKit.Bg0, 0.85f), UIKit.Line2);
             UIKit.Rounded(land, UIKit.A(ground, 0.28f));
             // Snapshots are cached by name, so two regions with the same rname would share one
             // picture.
-            var pic = MapSnapshots.Get("region-" + rname, center, span, overview: false); if (pic != null) GUI.DrawTexture(land, pic, ScaleMode.StretchToFill);
+            var pic = MapSnapshots.Get("region-" + rname, center, span, photo: false); if (pic != null) GUI.DrawTexture(land, pic, ScaleMode.StretchToFill);
             // Without a snapshot the Corniche gets a painted sea band, clamped to zero height when
             // the split is above the land.
             if (pic == null && Regions.InCorniche(pos)) {
@@ -249,11 +250,11 @@ namespace Realm {
             }
             foreach (var kv in RealmOnline.Others) {         // party and friends on one layer, everyone else on another
                 var op = kv.Value; if (op == null) continue;
-                // Party members and friends share the Party layer, but only party members get the
+                // Party members and friends share the Friends layer, but only party members get the
                 // ring.
                 bool mine = RealmOnline.IsPartyMember(kv.Key) || Social.IsFriend(kv.Key);
-                if (!MapShows(mine ? MapLayer.Party : MapLayer.Players)) continue;
-                mk(op.transform.position, MapColour(mine ? MapLayer.Party : MapLayer.Players), 9f, $"{op.displayName}  ·  {op.lvl}", RealmOnline.IsPartyMember(kv.Key));
+                if (!MapShows(mine ? MapLayer.Friends : MapLayer.Players)) continue;
+                mk(op.transform.position, MapColour(mine ? MapLayer.Friends : MapLayer.Players), 9f, $"{op.displayName}  ·  {op.lvl}", RealmOnline.IsPartyMember(kv.Key));
             }
             if (MapShows(MapLayer.Landmarks)) foreach (var mk2 in marks) {
                 Vector2 q = WP(mk2.pos);

@@ -211,6 +211,87 @@ namespace Realm
 			tradeGoldText = "0";
 		}
 
+		/// <summary>
+		/// The trade window: your bag, your offer and theirs side by side. Clicking a bag item offers
+		/// it and clicking an offered one takes it back; every change to the items or the gold is sent
+		/// at once. A locked offer can't change. Accept opens once both sides have locked, and the swap
+		/// happens when both have accepted.
+		/// </summary>
+		void DrawTrade(Hero hero)
+		{
+			var t = RealmOnline.Trade;
+			float GW = 1080f * s, GH = 560f * s;
+			var win = Window(GW, GH, "Trade", out bool close, "With " + t.withName + "  ·  both lock their offers, then both accept");
+			if (close) { RealmOnline.CancelTrade(); return; }
+
+			float colW = 320f * s, gap = 40f * s;
+			float x = win.x + 30f * s, y = win.y + 96f * s;
+			Item hover = null; Rect hoverRect = default; string footer = null;
+			// An offered item that has left the bag meanwhile drops out of the offer.
+			bool changed = tradeOffered.RemoveAll(i => !hero.bag.Contains(i)) > 0;
+
+			SectionTitle(x, y, colW, "Your bag", t.locked ? "offer locked" : "click to offer");
+			var bagLeft = hero.bag.FindAll(i => !tradeOffered.Contains(i));
+			Item give = Grid(new Rect(x, y + 28f * s, colW, 0), bagLeft, 20, 5, hero, ref hover, ref hoverRect);
+			if (hover != null) footer = t.locked ? null : "Click to offer it";
+			if (give != null && !t.locked) { tradeOffered.Add(give); changed = true; RealmAudio.Play(Sfx.Click, 1f, 0.05f); }
+
+			float ox = x + colW + gap;
+			UIKit.VLine(ox - gap / 2f, y, GH - 220f * s, UIKit.Line);
+			SectionTitle(ox, y, colW, "Your offer", t.locked ? "locked" : "click to take back");
+			Item mine = null; Rect mineRect = default;
+			Item back = Grid(new Rect(ox, y + 28f * s, colW, 0), tradeOffered, 20, 5, hero, ref mine, ref mineRect);
+			if (mine != null) { hover = mine; hoverRect = mineRect; footer = t.locked ? null : "Click to take it back"; }
+			if (back != null && !t.locked) { tradeOffered.Remove(back); changed = true; RealmAudio.Play(Sfx.Click, 1f, 0.05f); }
+
+			// The gold to give: typed, with commas allowed, and never more than you carry.
+			var goldRow = new Rect(ox, win.yMax - 150f * s, colW, 36f * s);
+			UIKit.Pill(goldRow, UIKit.Bg1, t.locked ? UIKit.Line : UIKit.Line2);
+			UIKit.DrawIcon(new Rect(goldRow.x + 10f * s, goldRow.y + 9f * s, 18f * s, 18f * s), "two-coins", GoldHi);
+			var goldText = new Rect(goldRow.x + 36f * s, goldRow.y, goldRow.width - 46f * s, goldRow.height);
+			if (t.locked) L.Label(goldText, t.myGold.ToString("N0"), St(14f, GoldHi, TextAnchor.MiddleLeft, UIKit.Face.Bold));
+			else tradeGoldText = GUI.TextField(goldText, tradeGoldText ?? "", 12, St(14f, GoldHi, TextAnchor.MiddleLeft, UIKit.Face.Bold));
+			int.TryParse((tradeGoldText ?? "").Replace(",", ""), out int gold);
+			gold = Mathf.Clamp(gold, 0, hero.gold);
+			// A trade with a new partner starts from an empty offer of ours, so the count is compared too.
+			if (!t.locked && (gold != t.myGold || t.mine.Count != tradeOffered.Count)) changed = true;
+			L.Label(new Rect(goldRow.x, goldRow.yMax + 4f * s, colW, 18f * s), "Gold to give  ·  you carry " + hero.gold.ToString("N0"), St(11.5f, UIKit.Text3, TextAnchor.MiddleLeft));
+
+			if (changed && !t.locked)
+			{
+				t.mine.Clear();
+				t.mine.AddRange(tradeOffered);
+				t.myGold = gold;
+				RealmOnline.OfferChanged();
+			}
+
+			float tx = ox + colW + gap;
+			UIKit.VLine(tx - gap / 2f, y, GH - 220f * s, UIKit.Line);
+			SectionTitle(tx, y, win.xMax - 30f * s - tx, t.withName + "'s offer",
+				t.theyAccepted ? "accepted" : t.theyLocked ? "locked" : "still choosing");
+			Item theirs = null; Rect theirsRect = default;
+			Grid(new Rect(tx, y + 28f * s, win.xMax - 30f * s - tx, 0), t.theirs, 20, 5, hero, ref theirs, ref theirsRect);
+			if (theirs != null) { hover = theirs; hoverRect = theirsRect; footer = "Theirs, if you both accept"; }
+			GoldBadge(new Rect(tx, win.yMax - 150f * s, 200f * s, 36f * s), t.theirGold, "Gold");
+
+			// Where the trade stands, then cancel, lock and accept.
+			UIKit.HLine(win.x + 30f * s, win.yMax - 84f * s, GW - 60f * s, UIKit.Line);
+			string state = t.accepted ? "You have accepted. Waiting for " + t.withName + "…"
+				: t.locked && t.theyLocked ? "Both offers are locked. Check theirs, then accept."
+				: t.locked ? "Your offer is locked. Waiting for " + t.withName + " to lock theirs."
+				: "Choose what to give, then lock your offer.";
+			L.Label(new Rect(win.x + 30f * s, win.yMax - 64f * s, GW - 560f * s, 42f * s), state, St(13f, UIKit.Text2, TextAnchor.MiddleLeft, UIKit.Face.Body, true));
+			float bw = 150f * s, by = win.yMax - 64f * s;
+			if (UIKit.GhostButton(new Rect(win.xMax - 30f * s - bw * 3f - 20f * s, by, bw, 42f * s), "Cancel"))
+			{ RealmOnline.CancelTrade(); RealmAudio.Play(Sfx.Click, 1f, 0.05f); }
+			if (UIKit.GhostButton(new Rect(win.xMax - 30f * s - bw * 2f - 10f * s, by, bw, 42f * s), t.locked ? "Unlock" : "Lock offer", !t.accepted))
+			{ RealmOnline.LockTrade(!t.locked); RealmAudio.Play(Sfx.Click, 1f, 0.05f); }
+			if (UIKit.GoldButton(new Rect(win.xMax - 30f * s - bw, by, bw, 42f * s), "Accept", t.locked && t.theyLocked && !t.accepted))
+				RealmOnline.AcceptTradeFinal();
+
+			HoverTip(hero, hover, hoverRect, footer);
+		}
+
 		/// <summary>Party members and friends in green, everyone else in white.</summary>
 		static Color PlayerColour(string user)
 		{
@@ -349,7 +430,7 @@ namespace Realm
 				Item item = rp.Worn(slot);
 				// The offhand row is skipped only when it is empty and the class cannot use a
 				// shield. Any item that is actually worn there is always listed.
-				if (item == null && slot == GearSlot.Offhand && !Combat.HasShield(rp.cls)) continue;
+				if (slot == GearSlot.None || item == null && slot == GearSlot.Offhand && !Combat.HasShield(rp.cls)) continue;
 				L.Label(new Rect(x, y, 90f * s, 22f * s), slot.ToString(), St(12f, UIKit.Text3, TextAnchor.MiddleLeft, UIKit.Face.Bold, false));
 				string worn = "—";
 				if (item != null)

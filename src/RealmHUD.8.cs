@@ -66,7 +66,7 @@ namespace Realm {
                 // this class's skills array.
                 int si = Spellbook.Loadout[i];
                 SkillDef ss = si >= 0 ? c.skills[si] : null;
-                UIKit.Card(sr, highlight: ss != null);
+                UIKit.Card(sr, selected: ss != null);
 
                 Rect icon = new Rect(sr.x + (slotW - 40f * s) / 2f, sr.y + 6f * s, 40f * s, 40f * s);
                 UIKit.Pill(icon, UIKit.Bg0, UIKit.A(Gold, ss != null ? 0.6f : 0.2f));
@@ -130,7 +130,7 @@ namespace Realm {
                 // A negative value means this skill is on no key. It drives both the card
                 // highlight and the status text.
                 int onKey = Spellbook.SlotOf(i);
-                UIKit.Card(cr, highlight: owned && onKey >= 0);
+                UIKit.Card(cr, selected: owned && onKey >= 0);
                 Rect ico = new Rect(cr.x + 14f * s, cr.y + 14f * s, 60f * s, 60f * s);
                 UIKit.Pill(ico, UIKit.Bg0, owned ? UIKit.A(sk.color, 0.8f) : UIKit.Line2);
                 if (owned) UIKit.DrawIcon(new Rect(ico.x + 12f * s, ico.y + 12f * s, 36f * s, 36f * s), RealmIcons.Skill(c.id, i), i >= 4 ? Color.Lerp(GoldHi, sk.color, 0.45f) : GoldHi);

@@ -47,7 +47,7 @@ namespace Realm
                 // A snack is highlighted when it is the current food or drink boost, compared by
                 // reference.
                 bool active = Meals.Food == m || Meals.Drink == m;
-                UIKit.Card(row, highlight: active, row.Contains(Event.current.mousePosition));
+                UIKit.Card(row, selected: active, row.Contains(Event.current.mousePosition));
                 Rect ic = new Rect(row.x + 12f * s, row.y + 14f * s, 50f * s, 50f * s);
                 UIKit.Circle(ic, UIKit.Bg0); UIKit.Ring(ic, m.drink ? new Color(0.45f, 0.65f, 0.95f) : new Color(0.95f, 0.7f, 0.35f));
                 UIKit.DrawIcon(new Rect(ic.x + 12f * s, ic.y + 12f * s, 26f * s, 26f * s), m.drink ? "health-potion" : "cooking-pot",
@@ -306,7 +306,7 @@ namespace Realm
 
             // ---- your bag, on the right
             Rect bagArea = new Rect(win.x + 630f * s, win.y + 104f * s, GW * s - 660f * s, GH - 130 * s);
-            UIKit.VLine(bagArea.x - 20f * s, bagArea.y, bagArea.height);
+            UIKit.VLine(bagArea.x - 20f * s, bagArea.y, bagArea.height, UIKit.Line);
 
             if (shop.buysItems)
             {
@@ -354,7 +354,7 @@ namespace Realm
             Item hover = null; Rect hoverRect = default; string footer = null;
             Rect vaultArea = new Rect(x, y + 52f * s, 600f * s, 0f);
             Rect bagArea = new Rect(win.x + 670f * s, y + 52f * s, GW * s - 700f * s, 0f);
-            UIKit.VLine(bagArea.x - 20f * s, bagArea.y, GH - 170f * s);
+            UIKit.VLine(bagArea.x - 20f * s, bagArea.y, GH - 170f * s, UIKit.Line);
 
             // Materials keep their own two-sided list.
             if (bankTab == 3) { DrawBankMaterials(hero, vaultArea, bagArea, GH); return; }
@@ -474,9 +474,9 @@ namespace Realm
             // The other anchors are cleared so that UpdateTown measures distance to the station.
             // townThing and townSpot are left as they are.
             townNpc = null; townStone = null; townFire = null;
-            // A Forge opens Craft, an Anvil opens Anvil, and every other kind opens Furnace.
-            townWin = st.kind == StationKind.Forge ? TownWin.Craft
-                    : st.kind == StationKind.Anvil ? TownWin.Anvil : TownWin.Furnace;
+            // A Furnace opens Furnace, an Anvil opens Anvil, and every other kind opens Craft.
+            townWin = st.kind == StationKind.Furnace ? TownWin.Furnace
+                    : st.kind == StationKind.Anvil ? TownWin.Anvil : TownWin.Craft;
             RealmAudio.Play(Sfx.Click, 1f, 0.05f);
         }
     }

@@ -313,7 +313,7 @@ public partial class RealmHUD {
         // shows no change and no highlight.
         int total = GearScore.Total(hero), after = can ? GearScore.With(hero, it) : total;
         var sc = new Rect(x, yy, cw, 58f * s);
-        UIKit.Card(sc, highlight: after > total);
+        UIKit.Card(sc, selected: after > total);
         L.Label(new Rect(sc.x + 16f * s, sc.y + 8f * s, cw, 18f * s), UIKit.Caps("Gear Score", false),
                 St(10.5f, Gold, TextAnchor.MiddleLeft, UIKit.Face.Bold));
         L.Label(new Rect(sc.x + 16f * s, sc.y + 26f * s, cw - 32f * s, 26f * s),

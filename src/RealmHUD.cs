@@ -477,7 +477,7 @@ public partial class RealmHUD : MonoBehaviour
             // be handled by hand.
             if (cmd == "ban" && Admin.HomeIsInstantiated)
                 Feed($"To ban them off this account too: {Application.persistentDataPath}/{Admin.HomeInstanceFile}", UIKit.Accent2);
-            RealmAudio.Play(Sfx.Ui);
+            RealmAudio.Play(Sfx.Click);
         }
 
         if (staff)
@@ -578,5 +578,18 @@ public partial class RealmHUD : MonoBehaviour
         GUI.EndScrollView();
         // The input line is drawn outside the scroll view so it stays put while the tools scroll.
         ChatInput(input, admin ? "Notice to everyone, or a /command (/help)…" : "A /command, e.g. /mute name (/help)…", SendChat);
+    }
+
+    /// <summary>Shows why a staff command was refused under the chat line; null clears it.</summary>
+    private void CheckDone(string refused) => chatNote = refused;
+
+    /// <summary>
+    /// The admin chat line: a /command goes the way the Lobby's do; other text is a notice to
+    /// everyone from an admin, and a reminder of the commands for a moderator.
+    /// </summary>
+    private string SendChat(string text)
+    {
+        if (text.StartsWith("/")) return RealmNet.SendWorld(text);
+        return Admin.Role == "admin" ? RealmNet.Staff("notice", text) : "Moderators use /commands here (/help).";
     }
 }}

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using Realm.Data;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -328,6 +327,11 @@ namespace Realm
             AdminAction(body);
             return null;
         }
+
+        /// The Admin window's buttons, as the chat command they stand for: cmd about who, with the
+        /// item and the amount where the command takes them. Returns why it was refused, or null.
+        public static string Staff(string cmd, string who, object amount = null, object item = null) =>
+            StaffCommand(cmd, (who + " " + item + " " + amount).Trim());
 
         /// Staff actions other than chat commands, for the Admin window’s buttons. `done` is told the
         /// server’s own sentence so the caller can show it in the feed or a status line.

@@ -405,7 +405,7 @@ namespace Realm
                 var it = hero.Equipped(slot);
                 // Each slot is packed as tier*10 + rarity, for example tier 3 and rarity 2 give
                 // 32. This only decodes cleanly while the rarity value stays below 10.
-                if (it != null) d[slot.ToString().ToLowerInvariant()] = it.tier * 10 + (int)it.rarity;
+                if (it != null && slot != GearSlot.None) d[slot.ToString().ToLowerInvariant()] = it.tier * 10 + (int)it.rarity;
             }
             d["mount"] = Mounts.Current != null ? Mounts.Current.id : "";
             d["gs"] = GearScore.Total(hero);
@@ -921,7 +921,7 @@ namespace Realm
                     // If the drop is not present on this client, a silent one is spawned at the
                     // hero's feet, so the item that was granted is still picked up.
                     if (pickup == null)
-                        pickup = LootDrop.SpawnItem(h.transform.position, it, silent: true);
+                        pickup = LootDrop.SpawnItem(h.transform.position, it, quiet: true);
                     // The item sent by the server replaces whatever the local drop held.
                     pickup.item = it;                      // the authoritative roll wins
                     pickup.granted = true;

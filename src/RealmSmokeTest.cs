@@ -366,7 +366,7 @@ namespace Realm
                 string tiled = House.Build("floor", 1);
                 if (built != null || tiled != null || !House.Built.ContainsKey("bed") || House.Floor != 1)
                     Debug.LogError($"[Realm] house: build failed ({built}; {tiled})");
-                if (Skills.Xp[(int)SkillId.Masonry] <= 0)
+                if (Skills.Xp[(int)SkillId.Construction] <= 0)
                     Debug.LogError("[Realm] house: no Masonry xp");
                 var blob = new SaveData();
                 House.Store(blob);
@@ -930,7 +930,7 @@ namespace Realm
                     Debug.LogError("[Realm] account hero not saved");
                 game2.LeaveGame(true);
                 yield return null;
-                if (RealmGame.Current != RealmGame.State.Login || Accounts.SignedIn)
+                if (RealmGame.Current != RealmGame.State.Title || Accounts.SignedIn)
                     Debug.LogError("[Realm] log out failed");
                 else
                     Debug.Log("[Realm] accounts, switch hero and log out OK");

@@ -91,7 +91,7 @@ namespace Realm
                 double v = MiniJson.N(look, s.ToString().ToLowerInvariant(), -1);
                 if (v < 0) continue;
                 int i = (int)v;
-                int tier = i / 10, rar = Mathf.Clamp(i % 10, 0, 3);
+                int tier = i / 10, rar = Mathf.Clamp(i % 10, 0, 4);
                 worn[s] = Combat.Create(Mathf.Clamp(tier, 0, Combat.Tiers.Length - 1), s, (Rarity)rar, cls);
             }
             if (gear != null) gear.Refresh(true);
@@ -120,7 +120,7 @@ namespace Realm
             var def = defs.skills[k];
             transform.rotation = Quaternion.LookRotation(Flat(at - transform.position).sqrMagnitude > 0.01f
                 ? Flat(at - transform.position) : transform.forward);
-            modelAnim.OneShot(def.kind == SkillKind.Melee ? "attack2" : def.kind == SkillKind.Dash ? "roll" : "cast", 1.4f);
+            modelAnim.OneShot(def.kind == SkillKind.MeleeArc ? "attack2" : def.kind == SkillKind.Dash ? "roll" : "cast", 1.4f);
             at.y = DuneTerrain.Height(at);
             var c = def.color; c.a = 0.55f;
             Fx.Pulse(at + Vector3.up * 0.6f, c, 0.4f, Mathf.Max(1.2f, def.radius), 0.35f);

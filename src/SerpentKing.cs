@@ -240,7 +240,7 @@ namespace Realm
             if (head.broken || enemy.Health.Dead) { breathing = false; yield break; }
             if (head.anim != null) head.anim.OneShot("attack", 0.9f);
             head.strike = 1f;
-            RealmAudio.Play(head.name == "Fire head" ? Sfx.Fire : head.name == "Frost head" ? Sfx.Frost : Sfx.Venom, start, 1f, 0.03f);
+            RealmAudio.Play(head.name == "Fire head" ? Sfx.FireBreath : head.name == "Frost head" ? Sfx.Frost : Sfx.VenomBreath, start, 1f, 0.03f);
             FxParticles.Breath(start, dir, BreathLength, new Color(head.color.r, head.color.g, head.color.b, 0.8f));
             IsoCamera.ShakeAt(start, 0.15f, 25f);
             for (int i = 1; i <= 6; i++)

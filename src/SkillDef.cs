@@ -41,7 +41,7 @@ namespace Realm
             {
                 switch (kind)
                 {
-                    case SkillKind.Strike: return "Melee";
+                    case SkillKind.MeleeArc: return "Melee";
                     case SkillKind.Dash: return "Charge";
                     case SkillKind.Projectile: return "Missile";
                     case SkillKind.Volley: return "Volley";

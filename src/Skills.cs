@@ -237,7 +237,7 @@ namespace Realm
             return Pouch.TryGetValue(id, out n) ? n : 0;
         }
 
-        public static void Add(string id, int n)
+        public static void Add(string id, int n = 1)
         {
             // Gather hooks fire only for positive amounts, so spending or eating (negative n)
             // never counts toward tutorials or story quests.

@@ -374,7 +374,7 @@ namespace Realm
             }
             else
             {
-                Rarity rarity = r.id == "relic" ? Rarity.Legendary : Rarity.Epic;
+                Rarity rarity = r.id == "relic" ? Rarity.Legendary : Rarity.Rare;
                 Item it = null;
                 // Rerolls up to 80 times until the rarity and class match. If that never happens,
                 // the last roll is kept anyway.

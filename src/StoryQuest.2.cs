@@ -37,7 +37,7 @@ namespace Realm
                 var h = Hero.Instance; if (h != null) h.gold += 60000;
                 Wardrobe.Grant("aura_memory");
                 foreach (var s in new[] { SkillId.Fishing, SkillId.Cooking, SkillId.Construction }) Skills.GainXp(s, 1500);
-                foreach (CombatSkill c in new[] { CombatSkill.Melee, CombatSkill.Ranged, CombatSkill.Evasion, CombatSkill.Defence, CombatSkill.Health, CombatSkill.Slayer }) Combat.Add(c, 2000);
+                foreach (CombatSkill c in new[] { CombatSkill.Attack, CombatSkill.Ranged, CombatSkill.Strength, CombatSkill.Defence, CombatSkill.Hitpoints, CombatSkill.Magic }) Combat.Add(c, 2000);
                 RealmHUD.Banner("The Last Dance", "The music stops and the lights come up. +60,000 gold and the Memory of the Club aura.", new Color(.6f, .95f, 1f));
                 RealmAudio.Play(Sfx.LevelUp, 1f, .05f);
             },

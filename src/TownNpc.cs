@@ -47,7 +47,7 @@ namespace Realm
 
         public static TownNpc Spawn(Transform parent, string artKey, Vector3 pos,
             float yaw, string name, string title, NpcRole role,
-            string shopId = null, string giverId = null)
+            string shop = null, string questId = null)
         {
             var go = new GameObject("NPC " + name).transform;
             go.SetParent(parent, false);
@@ -85,7 +85,7 @@ namespace Realm
             // before its name and role are set.
             var n = go.gameObject.AddComponent<TownNpc>();
             n.displayName = name; n.title = title; n.role = role;
-            n.shopId = shopId; n.giverId = giverId;
+            n.shopId = shop; n.giverId = questId;
             return n;
         }
 

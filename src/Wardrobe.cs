@@ -10,7 +10,6 @@ namespace Realm
     // Two ways to own one: buy it (gold), or earn a seasonal one. The
     // owned set and what's worn are saved.
     // ---------------------------------------------------------------------
-    public enum CosmeticSlot { Aura, Crown, Cloak, Back }
 
     public static class Wardrobe
     {

@@ -59,7 +59,7 @@ namespace Realm
             // Lands 22 units from the boss on the side facing the world origin. A boss at (100, 0,
             // 0) gives a landing point at (78, 0, 0).
             Vector3 at = Current.transform.position + (Vector3.zero - Current.transform.position).normalized * 22f;
-            RealmGame.Instance.StartCoroutine(Waystone.TravelTo(hero, at, "Al-Ghoul of the Dunes", "World boss"));
+            RealmGame.Instance.StartCoroutine(Waystone.TravelTo(hero, at, "Al-Ghoul of the Dunes", "World boss", ""));
         }
     }
 }
