@@ -33,6 +33,16 @@ namespace Realm.Tests
             return game;
         }
 
+        /// <summary>Starts a game and a new hero of the class in slot 0, as a guest on this computer.</summary>
+        public static Hero Play(HeroClass cls = HeroClass.SandKnight, int frames = 3)
+        {
+            Start();
+            Accounts.PlayAsGuest();
+            RealmGame.Instance.StartGame(ClassDef.Get(cls), null, 0, "Tester", null);
+            Steps(frames);
+            return Hero.Instance;
+        }
+
         public static void Steps(int n) { for (int i = 0; i < n; i++) FrameLoop.Step(); }
     }
 }

@@ -17,5 +17,15 @@ namespace Realm.Tests
             Assert.NotNull(Camera.main);
             Assert.Empty(Game.Errors);
         }
+
+        [Fact]
+        public void AGuestHeroEntersTheRealm()
+        {
+            var hero = Game.Play(HeroClass.NightViper, 30);
+            Assert.NotNull(hero);
+            Assert.Equal(RealmGame.State.Playing, RealmGame.Current);
+            Assert.Equal(HeroClass.NightViper, hero.def.id);
+            Assert.Empty(Game.Errors);
+        }
     }
 }

@@ -40,8 +40,14 @@ namespace UnityEngine
         /// <summary>Colliders added or moved since the last sync become visible to queries.</summary>
         public static void SyncTransforms()
         {
+            syncing = true;
             for (int i = 0; i < all.Count; i++) { var c = all[i]; if (!c.destroyed) c.Refresh(); }
+            syncing = false;
+            PhysicsGrid.Rebuild(all);
         }
+
+        internal static bool syncing;
+        static readonly List<Collider> candidates = new List<Collider>();
 
         // Frame hook: called at the start of each frame.
         internal static void AutoSync() => SyncTransforms();
@@ -69,7 +75,8 @@ namespace UnityEngine
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask, QueryTriggerInteraction queryTriggerInteraction)
         {
             BoxOf(center, halfExtents, orientation, out var min, out var max);
-            foreach (var c in all)
+            PhysicsGrid.Query(min, max, candidates);
+            foreach (var c in candidates)
                 if (Usable(c, layermask, queryTriggerInteraction) && Overlaps(min, max, c.cMin, c.cMax)) return true;
             return false;
         }
@@ -78,7 +85,8 @@ namespace UnityEngine
         {
             BoxOf(center, halfExtents, orientation, out var min, out var max);
             var found = new List<Collider>();
-            foreach (var c in all)
+            PhysicsGrid.Query(min, max, candidates);
+            foreach (var c in candidates)
                 if (Usable(c, layerMask, queryTriggerInteraction) && Overlaps(min, max, c.cMin, c.cMax)) found.Add(c);
             return found.ToArray();
         }
@@ -125,7 +133,9 @@ namespace UnityEngine
             if (d.sqrMagnitude < 0.5f) return false;
             var r = new Vector3(radius, radius, radius);
             bool any = false; float best = float.PositiveInfinity;
-            foreach (var c in all)
+            var end = origin + d * Math.Min(maxDistance, 1000f);
+            PhysicsGrid.Query(Vector3.Min(origin, end) - r, Vector3.Max(origin, end) + r, candidates);
+            foreach (var c in candidates)
             {
                 if (!Usable(c, layerMask, queryTriggerInteraction)) continue;
                 if (Slab(origin, d, c.cMin - r, c.cMax + r, maxDistance, out float t) && t < best)

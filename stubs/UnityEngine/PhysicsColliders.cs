@@ -11,6 +11,9 @@ namespace UnityEngine
         internal int regIndex = -1;
         internal bool hasCache;
         internal Vector3 cMin, cMax;               // cached world AABB
+        internal Vector3 gMin, gMax;               // the box the broad phase filed it under
+        internal bool gridded, loose;
+        internal int queryStamp;
         bool enabledValue = true;
 
         internal Collider() { }
@@ -32,11 +35,50 @@ namespace UnityEngine
             var p = transform.position; min = p; max = p;
         }
 
+        // The box is recomputed only when the shape or a local pose up the parent chain changed.
+        internal bool shapeDirty = true;
+        Transform[] chain = new Transform[0];
+        float[] pose = new float[0];
+
         internal void Refresh()
         {
-            if (gameObject is null || transform == null) return;
+            var tr = gameObject is null ? null : transform;
+            if (tr is null) return;
+            if (hasCache && !shapeDirty && SamePose(tr)) return;
             Shape(out cMin, out cMax);
-            hasCache = true;
+            hasCache = true; shapeDirty = false;
+            KeepPose(tr);
+            if (!Physics.syncing) PhysicsGrid.Moved(this);
+        }
+
+        void KeepPose(Transform tr)
+        {
+            int n = 0;
+            for (var t = tr; t is not null; t = t.parentT) n++;
+            if (chain.Length != n) { chain = new Transform[n]; pose = new float[n * 10]; }
+            int i = 0;
+            for (var t = tr; t is not null; t = t.parentT, i++)
+            {
+                chain[i] = t;
+                Vector3 p = t.localPosition, sc = t.localScale; Quaternion q = t.localRotation;
+                int k = i * 10;
+                pose[k] = p.x; pose[k + 1] = p.y; pose[k + 2] = p.z; pose[k + 3] = q.x; pose[k + 4] = q.y;
+                pose[k + 5] = q.z; pose[k + 6] = q.w; pose[k + 7] = sc.x; pose[k + 8] = sc.y; pose[k + 9] = sc.z;
+            }
+        }
+
+        bool SamePose(Transform tr)
+        {
+            int i = 0;
+            for (var t = tr; t is not null; t = t.parentT, i++)
+            {
+                if (i >= chain.Length || !ReferenceEquals(chain[i], t)) return false;
+                Vector3 p = t.localPosition, sc = t.localScale; Quaternion q = t.localRotation;
+                int k = i * 10;
+                if (pose[k] != p.x || pose[k + 1] != p.y || pose[k + 2] != p.z || pose[k + 3] != q.x || pose[k + 4] != q.y
+                    || pose[k + 5] != q.z || pose[k + 6] != q.w || pose[k + 7] != sc.x || pose[k + 8] != sc.y || pose[k + 9] != sc.z) return false;
+            }
+            return i == chain.Length;
         }
 
         // Origin and the three scaled local axes of localToWorldMatrix.
@@ -62,8 +104,10 @@ namespace UnityEngine
     public class BoxCollider : Collider
     {
         internal BoxCollider() { }
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = new Vector3(1f, 1f, 1f);
+        public Vector3 center { get => c_; set { c_ = value; shapeDirty = true; } }
+        Vector3 c_;
+        public Vector3 size { get => s_; set { s_ = value; shapeDirty = true; } }
+        Vector3 s_ = new Vector3(1f, 1f, 1f);
 
         internal override void Shape(out Vector3 min, out Vector3 max)
         {
@@ -78,8 +122,10 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         internal SphereCollider() { }
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        public Vector3 center { get => c_; set { c_ = value; shapeDirty = true; } }
+        Vector3 c_;
+        public float radius { get => r_; set { r_ = value; shapeDirty = true; } }
+        float r_ = 0.5f;
 
         internal override void Shape(out Vector3 min, out Vector3 max)
         {
@@ -94,9 +140,12 @@ namespace UnityEngine
     public class CapsuleCollider : Collider
     {
         internal CapsuleCollider() { }
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        public Vector3 center { get => c_; set { c_ = value; shapeDirty = true; } }
+        Vector3 c_;
+        public float radius { get => r_; set { r_ = value; shapeDirty = true; } }
+        float r_ = 0.5f;
+        public float height { get => h_; set { h_ = value; shapeDirty = true; } }
+        float h_ = 2f;
 
         internal override void Shape(out Vector3 min, out Vector3 max)
         {
@@ -118,9 +167,12 @@ namespace UnityEngine
     public class CharacterController : Collider
     {
         internal CharacterController() { }
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
+        public Vector3 center { get => c_; set { c_ = value; shapeDirty = true; } }
+        Vector3 c_;
+        public float radius { get => r_; set { r_ = value; shapeDirty = true; } }
+        float r_ = 0.5f;
+        public float height { get => h_; set { h_ = value; shapeDirty = true; } }
+        float h_ = 2f;
         public float stepOffset { get; set; } = 0.3f;
 
         float WorldRadius()
@@ -137,7 +189,7 @@ namespace UnityEngine
             CapsuleBox(wc - new Vector3(0f, half, 0f), wc + new Vector3(0f, half, 0f), r, out min, out max);
         }
 
-        static readonly List<Collider> near = new List<Collider>();
+        static readonly List<Collider> near = new List<Collider>(), candidates = new List<Collider>();
 
         /// <summary>
         /// Moves the transform by motion. Sideways motion stops at solid colliders the capsule does
@@ -161,7 +213,8 @@ namespace UnityEngine
                 float feet = smin.y + Math.Max(0f, stepOffset);
                 var wmin = Vector3.Min(smin, smin + h); var wmax = Vector3.Max(smax, smax + h);
                 near.Clear();
-                foreach (var c in Physics.all)
+                PhysicsGrid.Query(wmin, wmax, candidates);
+                foreach (var c in candidates)
                 {
                     if (c == this || !c.hasCache || c.isTrigger || !c.enabled || c.destroyed || c.gameObject is null
                         || !c.gameObject.activeInHierarchy) continue;
