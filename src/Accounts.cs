@@ -119,6 +119,13 @@ namespace Realm
             return null;
         }
 
+        /// <summary>The account kept here takes the password the server has just reset it to.</summary>
+        public static void SetPassword(string user, string pass)
+        {
+            var r = Read(user);
+            if (r != null) Write(r.user, r.email, pass);
+        }
+
         public static void SignOut()
         {
             SignedIn = IsGuest = false;

@@ -42,6 +42,8 @@ namespace Realm
             // Charges reset on every enable, but the rest timer does not.
             left = charges;
         }
+        // OnEnable runs inside AddComponent, before the builders set `charges`: the first round starts here.
+        void Start() => left = charges;
         void OnDisable() => Interactables.All.Remove(this);
 
         public void Interact() => Gathering.Start(this);

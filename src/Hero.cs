@@ -241,7 +241,7 @@ namespace Realm
             var cloth = def.color * 0.55f; cloth.a = 1f;
             // a fallback rig, kept for classes without a model
             Mats.Prim(PrimitiveType.Capsule, body, new Vector3(0, 1f, 0), new Vector3(0.75f, 0.8f, 0.6f), def.color);
-            Mats.Prim(PrimitiveType.Sphere, body, new Vector3(0, 2f, 0), Vector3.one * 0.45f, skin);
+            Mats.Prim(PrimitiveType.Sphere, body, new Vector3(0, 2f, 0), Vector3.one * 0.45f, skin).name = "Head";   // the anchor gear and looks dress
             Mats.Prim(PrimitiveType.Cube, body, new Vector3(0, 1.35f, -0.2f), new Vector3(0.8f, 0.9f, 0.15f), cloth);
             Mats.Prim(PrimitiveType.Capsule, body, new Vector3(0.2f, 0.35f, 0), new Vector3(0.25f, 0.35f, 0.25f), cloth);
             Mats.Prim(PrimitiveType.Capsule, body, new Vector3(-0.2f, 0.35f, 0), new Vector3(0.25f, 0.35f, 0.25f), cloth);

@@ -305,7 +305,7 @@ namespace Realm
             // The 1% low is the mean of the slowest hundredth of sorted frames, at least one; e.g.
             // 480 frames gives the slowest 4.
             int n1 = Mathf.Max(1, times.Count / 100);
-            for (int i = times.Count - n1; i < times.Count; i++) low += times[i];
+            for (int i = Mathf.Max(0, times.Count - n1); i < times.Count; i++) low += times[i];
             low /= n1;
             // An empty sample reports 0 rather than throwing.
             float worst = times.Count > 0 ? times[times.Count - 1] : 0f;

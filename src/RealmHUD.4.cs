@@ -277,13 +277,13 @@ namespace Realm
                             RealmSupport.Reset(u, (fCode ?? "").Trim(), np, delegate(string msg)
                             {
                                 forgotBusy = false;
-                                // Success is found by this exact reply text; any other reply is
-                                // shown as an error, and on success the player is signed in with
-                                // the new password.
-                                if (msg == "Password updated.")
+                                // No reply text is success; any other reply is shown as an error,
+                                // and on success the player is signed in with the new password.
+                                if (msg == null)
                                 {
                                     forgotStep = 0;
                                     inPass = "";
+                                    Accounts.SetPassword(u, np);
                                     loginMsg = Accounts.SignIn(u, np);
                                     if (loginMsg == null) AfterSignIn();
                                 }

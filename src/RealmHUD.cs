@@ -42,7 +42,7 @@ public partial class RealmHUD : MonoBehaviour
     private static bool introImpact, introChime;
     private const float IntroLength = 3.6f;
     private static int loginTab;            // 0 sign in, 1 create account
-    private static string inUser = "";      // user, name, email & password are fields of Net
+    private static string inUser;           // user, name, email & password are fields of Net
     private static string loginMsg;
     private static bool upTerms, showTerms;
     private static string providerMsg;

@@ -105,6 +105,7 @@ namespace Realm
         private IEnumerator Auth()
         {
             Status = "Signing in to the Realm…";
+            int g = generation;      // a later SignIn or SignOut makes this answer stale
             var body = MiniJson.Write(new Dictionary<string, object>
             {
                 { "user", user },
@@ -114,6 +115,7 @@ namespace Realm
             string answer = null;
             long code = 0;
             yield return Post("/api/r3d/auth", body, (c, text) => { code = c; answer = text; });
+            if (g != generation) yield break;
 
             var msg = MiniJson.Parse(answer);
             // A 200 answer without a token string counts as failure; the status then falls back to

@@ -22,9 +22,10 @@ namespace Realm
 
         System.Collections.IEnumerator Start()
         {
-            // Waits one frame so Hero.Instance and the main camera are set up by their own Start
-            // before use.
+            // Waits one frame so the game and the main camera are set up by their own Start
+            // before the hero is made.
             yield return null;
+            RealmGame.Instance.StartGame(ClassDef.All[0]);
 
             // Keep the hero alive for the whole walk.
             StartCoroutine(KeepAlive(Hero.Instance));

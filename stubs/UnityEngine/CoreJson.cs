@@ -11,6 +11,8 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 
+#pragma warning disable SYSLIB0050 // the [Serializable] / [NonSerialized] flags are what Unity reads
+
 namespace UnityEngine
 {
     public static class JsonUtility
@@ -74,7 +76,12 @@ namespace UnityEngine
                     ti.Properties.Add(p);
                 }
             }
-            if (!ti.Type.IsValueType && !ti.Type.IsAbstract) ti.CreateObject = () => NewInstance(ti.Type);
+            if (ti.CreateObject == null && !ti.Type.IsValueType && !ti.Type.IsAbstract)
+            {
+                var type = ti.Type;
+                try { ti.CreateObject = () => NewInstance(type); } // e.g. only a non-public constructor
+                catch (InvalidOperationException) { }               // STJ builds it through a constructor with parameters
+            }
         }
 
         static bool IsSerializedField(FieldInfo f)
