@@ -1346,14 +1346,15 @@ namespace Realm
         void Animate(float dt)
         {
             if (swingTimer > 0f) swingTimer -= dt;
-            if (anim != null)
+            // A rider without a model (the capsule) is carried by the mount all the same.
+            if (anim != null || Mounts.Riding)
             {
                 bool moving = Time.time - lastMoveTime < 0.1f || dashing;
                 if (Mounts.Riding)
                 {
                     // no riding down in the tunnels
                     if (Regions.InTunnels(transform.position)) { Mounts.Dismount(quiet: true); return; }
-                    anim.Loop("idle", 1f);
+                    if (anim != null) anim.Loop("idle", 1f);
                     // the model has an idle, not a ride: keep it still between strides
                     Mounts.Animate(moving, def.moveSpeed * Mounts.SpeedMult);
                 }

@@ -134,8 +134,8 @@ namespace Realm
             float panelH = Rows * sz + 170 * s;
             var r = new Rect(Screen.width / 2f - panelW / 2, Screen.height / 2f - panelH / 2, panelW, panelH);
             RealmHUD.TabTitle("puzzle", "Open the falaj");
-            // A false result still returns true, so the puzzle stays open while it is not drawn.
-            if (!RealmHUD.Frame("puzzle", ref r, out _, out _)) return true;
+            // While minimised it stays open, undrawn; a close from its tab shuts it as "Not now" does.
+            if (!RealmHUD.Frame("puzzle", ref r, out bool close, out _)) { if (close) { tiles = null; onSolved = null; } return !close; }
             UIKit.Panel(r);
             RealmHUD.Chrome("puzzle", r);
             L.Label(new Rect(r.x, r.y + 16 * s, panelW, 30 * s), "Open the falaj", UIKit.Style(20, UIKit.Accent2, TextAnchor.MiddleCenter, UIKit.Face.DisplayBold));

@@ -436,7 +436,7 @@ namespace Realm
                 DrawWorldBossTracker(hero);
             }
             DrawInteractPrompt(hero);
-            DrawTown(hero);
+            if (!PathPuzzle.Open_) DrawTown(hero);   // the puzzle, drawn last, takes the clicks over the window it came from
             EndWindow();
             if (showSkills)
             {

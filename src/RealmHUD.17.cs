@@ -88,7 +88,7 @@ namespace Realm
                 pos = new Vector2(0.530f, 0.300f), size = new Vector2(0.24f, 0.24f),
                 color = new Color(1f, 0.82f, 0.45f), inside = Regions.InCastle },
             new AtlasRegion { name = "KLD & the Dunes", sub = "Lv 1-10  ·  Wadi, Bone Quarry, Serpent Pit",
-                waystone = "kld", icon = "treasure-map",
+                waystone = "galnotec", icon = "treasure-map",
                 pos = new Vector2(0.550f, 0.740f), size = new Vector2(0.42f, 0.36f),
                 color = new Color(0.95f, 0.75f, 0.45f), inside = Regions.InDesert },
             new AtlasRegion { name = "Al Ain", sub = "Skill city  ·  the majlis, 1-99 guide, Hafeet heights",

@@ -212,10 +212,10 @@ namespace Realm
                     St(12.5f, GoldHi, TextAnchor.MiddleLeft, UIKit.Face.Bold));
                 var btn = new Rect(cell.x + 18 * S, cell.yMax - 52 * S, w - 36 * S, 38 * S);
                 if (owned) L.Label(btn, "Owned", St(13, UIKit.Ok, TextAnchor.MiddleCenter, UIKit.Face.Bold));
-                else if (Admin.Unlocked)
+                else if (Admin.Unlocked || !RoyalSouq.TopUpLive)
                 {
-                    // In admin mode, items are bought in game with Buy. Everyone else gets a
-                    // browser checkout instead.
+                    // Items are bought in game with CVT (free in admin mode) while real-money
+                    // top-up is off; once it is live, everyone else gets a browser checkout instead.
                     if (UIKit.GoldButton(btn, "Buy with CVT", true)) RoyalSouq.Buy(hero, o);
                 }
                 else if (UIKit.GoldButton(btn, $"Buy  ·  AED {o.aed:0.00}  ↗", true))

@@ -31,7 +31,7 @@ public partial class RealmHUD : MonoBehaviour
     private static int tkCat;
     private static Vector2 tkScroll, inboxScroll;
     private static bool showGuide;
-    private static int guideSkill = -1;
+    private static int guideSkill;
     private static Vector2 skillGuideScroll;
     private static MonoBehaviour townThing;   // the interior being looked through
     private static HouseSpot townSpot;
@@ -358,9 +358,8 @@ public partial class RealmHUD : MonoBehaviour
         }
         if (Btn("All skills +10", ref i))
         {
-            // Only the first four skill ids are raised. Each is capped at 99 by writing the XP for
-            // the target level.
-            for (int k = 0; k < 4; k++)
+            // Each skill is capped at 99 by writing the XP for the target level.
+            for (int k = 0; k < Skills.Xp.Length; k++)
             {
                 int target = Mathf.Min(99, Skills.Level((SkillId)k) + 10);
                 Skills.Xp[k] = Skills.XpFor(target);

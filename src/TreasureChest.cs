@@ -94,6 +94,7 @@ namespace Realm
             glow.color = new Color(1f, 0.8f, 0.4f);
             glow.range = 5;
             glow.intensity = 1.5f;
+            chest.glow = glow;
             return chest;
         }
 

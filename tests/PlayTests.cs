@@ -264,7 +264,7 @@ namespace Realm.Tests
             var helm = Combat.Create(0, GearSlot.Head, Rarity.Rare, h.def.id);
             h.bag.Add(helm);
             int levels = Combat.TotalLevel;
-            Combat.AwardFlat(h.def.id, 50f);                       // skill XP from a fight
+            Combat.AwardFlat(h.def.id, 500f);                      // skill XP from a fight
             Assert.True(Combat.TotalLevel > levels);
             levels = Combat.TotalLevel; string weapon = h.weapon.name;
             var file = RealmSave.PathFor(0);

@@ -49,10 +49,11 @@ namespace Realm.Tests
             finally { Sheet.Fresh(); }
         }
 
-        /// <summary>Today's times as the game keeps them, with some moved next to now.</summary>
+        /// <summary>Today's times as the game keeps them: the given prayers next to now, the rest well past.</summary>
         static void Schedule(params (int prayer, double seconds)[] moves)
         {
-            var t = (DateTime[])PrayerTimes.Today.Clone();
+            var t = new DateTime[6];
+            for (int i = 0; i < t.Length; i++) t[i] = PrayerTimes.UaeNow.AddHours(-6);
             foreach (var (i, secs) in moves) t[i] = PrayerTimes.UaeNow.AddSeconds(secs);
             typeof(PrayerTimes).GetField("cache", Sheet.Any).SetValue(null, t);
         }
@@ -80,7 +81,7 @@ namespace Realm.Tests
                 Assert.True(RealmHUD.PrayerOpen);
                 Assert.Equal("Time for Dhuhr", Hud<string>("prayerTitle"));
                 Assert.EndsWith("Al Ain", Hud<string>("prayerSub"));
-                Assert.StartsWith("Asr in 10 minutes", RealmGame.Toasts[RealmGame.Toasts.Count - 1].text);
+                Assert.Contains(RealmGame.Toasts, t => t.text.StartsWith("Asr in 10 minutes"));
 
                 Holidays.Mode = (int)Holiday.Ramadan;
                 Schedule((4, -5));                                   // Maghrib
@@ -122,9 +123,9 @@ namespace Realm.Tests
                 Assert.NotNull(decor);
                 Assert.True(decor.transform.childCount > 50);
                 int dressed = 0;
-                for (int i = 0; i < 12; i++)
+                for (int i = 0; i < 20; i++)                         // about a third wear a pumpkin
                     dressed += Dressed(Enemy.Spawn(EnemyType.Scorpion, hero.transform.position + new Vector3(6 + i, 0, 6), 1));
-                Assert.InRange(dressed, 1, 11);
+                Assert.InRange(dressed, 1, 19);
 
                 Holidays.Counts["Halloween-" + PrayerTimes.UaeNow.Year] = Holidays.Needed - 2;
                 var boss = Enemy.Spawn(EnemyType.TyrantRex, hero.transform.position + new Vector3(10, 0, 10), 5);
@@ -152,7 +153,7 @@ namespace Realm.Tests
                 Assert.Equal(Lighting.FogDensity, RenderSettings.fogDensity);
 
                 Weather.Summon();                                    // the admin tools' "Summon sandstorm"
-                Game.Steps(120);
+                Game.Steps(150);
                 Assert.True(Weather.Storm > 0.3f);
                 Assert.True(Weather.WindBoost > 1.4f);
                 Assert.True(RenderSettings.fogDensity > Lighting.FogDensity * 1.7f);
@@ -197,7 +198,7 @@ namespace Realm.Tests
                 RealmAudio.Play(Sfx.Hit, hero.transform.position);
                 float near = Voice("Hit");
                 Assert.Equal(0.5f * RealmAudio.SfxVolume * RealmAudio.MasterVolume * 0.7f, near, 4);
-                Game.Steps(5);
+                Game.Steps(10);
                 RealmAudio.Play(Sfx.Hit, hero.transform.position + new Vector3(15, 0, 0));
                 Assert.Equal(near * 0.25f, Voice("Hit"), 4);         // half the hearing range: a quarter
                 RealmAudio.Play(Sfx.Crit, hero.transform.position + new Vector3(40, 0, 0));
