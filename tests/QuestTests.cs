@@ -90,7 +90,7 @@ namespace Realm.Tests
             const float BtnX = 1145, BtnY = 787;
             // The board in the castle lists every captain's quests and takes them; it selects the
             // first one open. Taken in the castle, the visit there is made at once.
-            Use(h, Interactables.All.OfType<TownNpc>().First(n => n.role == NpcRole.QuestBoard));
+            Use(h, Interactables.All.OfType<TownNpc>().First(n => n.role == NpcRole.QuestBoard && Regions.InCastle(n.Position)));
             Assert.True(RealmHUD.TownOpen);
             Assert.Equal("welcome", QuestSel);
             Click(BtnX, BtnY);
@@ -157,21 +157,11 @@ namespace Realm.Tests
             Assert.Equal("ore", QuestSel);
             Click(BtnX, BtnY);
             InputFeed.Press(KeyCode.E); Game.Steps(3);
-            var rock = Interactables.All.OfType<GatherNode>().Where(n => n.Ready && n.yields.Contains("copper") && n.MinLevel <= 1)
-                .OrderBy(n => (n.Position - h.transform.position).sqrMagnitude).First();
-            Skills.NeverFail = true;
-            try
-            {
-                h.Teleport(rock.Position + new Vector3(1.5f, 0, 0)); Game.Steps(2);
-                InputFeed.Press(KeyCode.E); Game.Steps(2);
-                for (int i = 0; i < 200 && Skills.Count("copper") == 0; i++) Game.Steps(1);
-            }
-            finally { Skills.NeverFail = false; }
+            Gather(h, "copper", 1);
             Assert.Equal(Skills.Count("copper"), QuestLog.Progress("ore").count);
             Assert.True(QuestLog.Progress("ore").count > 0);
             Assert.Empty(Game.Errors);
         }
-
 
         /// <summary>Gathers n of the material from the nearest nodes that give it, E beside each,
         /// waiting out a node's rest when none is ready.</summary>
@@ -288,7 +278,7 @@ namespace Realm.Tests
                 else if (step.kind == "gather" && step.target == "hamour") Gather(h, "hamour", step.count);
                 else if (step.kind == "gather")
                 {
-                    // Cooked at the café's fire: E opens it, its Cook button cooks the batch.
+                    // Cooked at the café's fire: E opens it, then its Cook button's call cooks the batch.
                     var fire = Interactables.All.OfType<CookingFire>().Where(f => Regions.InTouristClub(f.Position)).First();
                     Use(h, fire);
                     Skills.NeverFail = true;
