@@ -3,69 +3,15 @@
 // on the stand-in's 1920x1080 screen, worked out from the HUD's layout code.
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Reflection;
-using System.Runtime.Loader;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
 namespace Realm.Tests
 {
-    /// <summary>The server stand-in, started on first use and killed with the test class.</summary>
-    public sealed class ServerStandIn : IDisposable
-    {
-        Process proc;
-        readonly List<string> lines = new List<string>();
-        public string Url { get; private set; }
-
-        public string Start()
-        {
-            if (proc != null) return Url;
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "server"))) root = Path.GetDirectoryName(root);
-            // The test project builds the stand-in too, in its own configuration.
-            string conf = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            string dll = Path.Combine(root, "stubs", "server", "bin", conf, "net10.0", "RealmServer.dll");
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 0") { RedirectStandardOutput = true, UseShellExecute = false };
-            proc = Process.Start(psi);
-            var ready = new ManualResetEventSlim();
-            proc.OutputDataReceived += (s, e) =>
-            {
-                if (e.Data == null) return;
-                lock (lines) lines.Add(e.Data);
-                var m = Regex.Match(e.Data, @"listening on (http://\S+)");
-                if (m.Success) { Url = m.Groups[1].Value; ready.Set(); }
-            };
-            proc.BeginOutputReadLine();
-            Assert.True(ready.Wait(30000), "the server stand-in did not start");
-            return Url;
-        }
-
-        /// <summary>The reset code the stand-in wrote to its log for the user (it has no mail).</summary>
-        public string CodeFor(string user)
-        {
-            lock (lines)
-                for (int i = lines.Count - 1; i >= 0; i--)
-                {
-                    var m = Regex.Match(lines[i], @"reset code for " + user.ToLowerInvariant() + @": (\d+)");
-                    if (m.Success) return m.Groups[1].Value;
-                }
-            return null;
-        }
-
-        public void Dispose()
-        {
-            if (proc == null) return;
-            try { proc.Kill(); proc.WaitForExit(5000); } catch (InvalidOperationException) { }
-            proc.Dispose();
-        }
-    }
-
     public class AccountTests : IClassFixture<ServerStandIn>
     {
         readonly ServerStandIn server;
@@ -84,23 +30,18 @@ namespace Realm.Tests
         static readonly Vector2 FUser = new Vector2(Cx, 388), SendCode = new Vector2(Cx, 448),
             FCode = new Vector2(Cx, 420), FPass = new Vector2(1163.2f, 482), FConfirm = new Vector2(1371.2f, 482), SetPassword = new Vector2(Cx, 540);
 
-        internal static object Hud(string field) => typeof(RealmHUD).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-
-        static Type freshHud;
+        internal static object Hud(string field) => Game.Hud<object>(field);
 
         /// <summary>The login card as a new process has it, past the intro: the HUD keeps the card in static
-        /// fields, so their start values are read off a second, untouched copy of the game's assembly.</summary>
+        /// fields, so they are put back to their start values (Game.ResetStatics).</summary>
         internal static void ToLoginCard()
         {
-            freshHud ??= new AssemblyLoadContext("fresh", true).LoadFromAssemblyPath(typeof(RealmHUD).Assembly.Location).GetType(typeof(RealmHUD).FullName);
-            foreach (var f in typeof(RealmHUD).GetFields(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static))
-                if (!f.IsInitOnly && !f.IsLiteral && (f.FieldType.IsPrimitive || f.FieldType == typeof(string)))
-                    f.SetValue(null, freshHud.GetField(f.Name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).GetValue(null));
+            Game.ResetStatics(typeof(RealmHUD));
             InputFeed.Press(KeyCode.Space);   // any key ends the intro
             Game.Steps(3);
         }
 
-        internal static void Click(Vector2 at) { InputFeed.Click(at); Game.Steps(2); }
+        internal static void Click(Vector2 at) => Game.Click(at.x, at.y, 2);
 
         /// <summary>Clicks into a text field and types into it, after clearing what was there.</summary>
         internal static void Type(Vector2 field, string text)
@@ -110,12 +51,14 @@ namespace Realm.Tests
             Game.Steps(1);
         }
 
-        /// <summary>Steps frames (the web requests finish on their own threads) until the condition holds.</summary>
-        internal static bool Until(Func<bool> done, int ms = 15000)
+        /// <summary>Game.Until, under the name the online tests call it by.</summary>
+        internal static bool Until(Func<bool> done, int ms = 15000) => Game.Until(done, ms);
+
+        /// <summary>The reset code the stand-in wrote to its log for the user (it has no mail).</summary>
+        string CodeFor(string user)
         {
-            var clock = Stopwatch.StartNew();
-            while (!done() && clock.ElapsedMilliseconds < ms) { Game.Steps(1); Thread.Sleep(5); }
-            return done();
+            var codes = Regex.Matches(server.Log, @"reset code for " + user.ToLowerInvariant() + @": (\d+)");
+            return codes.Count == 0 ? null : codes[codes.Count - 1].Groups[1].Value;
         }
 
         static void Online(string url)
@@ -202,7 +145,7 @@ namespace Realm.Tests
             Type(FUser, "Mariam_R");
             Click(SendCode);
             Assert.True(Until(() => (int)Hud("forgotStep") == 2), Hud("forgotStep") + " " + Hud("loginMsg") + " " + Hud("inUser") + " " + Hud("forgotBusy"));
-            string code = server.CodeFor("Mariam_R");
+            string code = CodeFor("Mariam_R");
             Assert.NotNull(code);
             Type(FCode, code);
             Type(FPass, "newpass34");

@@ -1,23 +1,21 @@
 // Issue 16: Saif's daily contracts, the Slayer masters, the camel race, the treasure chests and the
 // skill guide board, played as a player does: E beside the NPC or thing, clicks on the window's controls
 // at their GUI positions (s = 1 on the stand-in's 1920x1080 screen, worked out from the HUD's layout
-// code). The helpers (Hero, Npc, Use, Click, Kill, Gather) are QuestTests'.
+// code). The helpers Npc, Kill and Gather are QuestTests', Close is ShopTests', Use and Click are Game's.
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 using static Realm.Tests.QuestTests;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
     public class ActivityTests
     {
-        static void CloseTown() { InputFeed.Press(KeyCode.E); Game.Steps(3); Assert.False(RealmHUD.TownOpen); }
-
         [Fact]
         public void SaifPostsThreeContractsThatTickFromWorkAndPayEachAndABonusForAll()
         {
-            var h = Hero();
+            var h = Game.Playing();
             var saif = Npc("Saif");
             Use(h, saif);
             Assert.True(RealmHUD.TownOpen);
@@ -26,7 +24,7 @@ namespace Realm.Tests
             Assert.Equal((int)Contracts.Kind.Gather, today[0].kind);
             Assert.Contains(today[1].kind, new[] { (int)Contracts.Kind.Cook, (int)Contracts.Kind.Earn });
             Assert.Equal((int)Contracts.Kind.Hunt, today[2].kind);
-            CloseTown();
+            ShopTests.Close();
 
             // Gathering: the contract's material, from its nodes.
             Gather(h, today[0].target, today[0].count);
@@ -49,7 +47,7 @@ namespace Realm.Tests
             Gathering.Cook(dish, 1);
             for (int i = 0; i < 90 && Gathering.Busy; i++) Game.Steps(1);
             Skills.NeverFail = false;
-            CloseTown();
+            ShopTests.Close();
             Assert.Equal(earn ? before : 1, mid.progress);
             if (earn) while (mid.progress < mid.count) Market.Sell(h, "seedpearl", 5);
             else
@@ -90,7 +88,7 @@ namespace Realm.Tests
         [Fact]
         public void SlayerMastersGiveTasksThatCountKillsPayPointsWithStreaksAndSkipDropAndTheShop()
         {
-            var h = Hero();
+            var h = Game.Playing();
             // The window (1040 x 560 centred): the task card at the left from y 544, the shop at
             // the right (its buy buttons at x 1378, rows 94 apart from y 424).
             Use(h, Npc("Master Jaber"));
@@ -101,7 +99,7 @@ namespace Realm.Tests
             Assert.Equal(1, Slayer.TaskGroup);
             var hunt = Slayer.Current;
             Assert.InRange(Slayer.TaskTotal, hunt.min, hunt.max);
-            CloseTown();
+            ShopTests.Close();
 
             // Kills of the task's monster count and give Slayer XP; others do neither. The last pays
             // points, gold and the streak.
@@ -153,7 +151,7 @@ namespace Realm.Tests
             var piece = Assert.Single(h.bag);
             Assert.Equal(Rarity.Rare, piece.rarity);
             Assert.Equal(h.def.id, piece.bindClass);
-            CloseTown();
+            ShopTests.Close();
 
             // A regional master offers duo and trio work on his band: more to kill, more pay.
             Admin.AddCombat(h, 30);
@@ -173,7 +171,7 @@ namespace Realm.Tests
         [Fact]
         public void TheCamelRaceRunsRoundItsFlagsInOrderPaysByTimeAndKeepsTheBest()
         {
-            var h = Hero();
+            var h = Game.Playing();
             var race = Interactables.All.OfType<CamelRace>().Single();
             Assert.Contains("none yet", race.Prompt);
             Use(h, race);
@@ -207,7 +205,7 @@ namespace Realm.Tests
         [Fact]
         public void TreasureChestsGiveGoldAPotionAndAnItemDimWhenEmptyAndRefill()
         {
-            var h = Hero();
+            var h = Game.Playing();
             foreach (var chest in Interactables.All.OfType<TreasureChest>().ToList())
             {
                 var glow = chest.GetComponentInChildren<Light>();
@@ -245,18 +243,18 @@ namespace Realm.Tests
         [Fact]
         public void TheSkillGuideBoardInTheAlAinMajlisOpensTheGuideOnItsFirstTab()
         {
-            var h = Hero();
+            var h = Game.Playing();
             var board = Interactables.All.OfType<SkillGuideBoard>().Single();
             Use(h, board);
-            Assert.True((bool)typeof(RealmHUD).GetField("showGuide", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
-            Assert.Equal(0, (int)typeof(RealmHUD).GetField("guideSkill", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            Assert.True(Hud<bool>("showGuide"));
+            Assert.Equal(0, Hud<int>("guideSkill"));
             Assert.Empty(Game.Errors);
             // The guide (1000 x 680 centred): its chapter tabs across the top, seven of them.
             float w = (940f - 6f) / 7f;
             Click(493 + w * 3 + w / 2, 303);
-            Assert.Equal(3, (int)typeof(RealmHUD).GetField("guideSkill", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            Assert.Equal(3, Hud<int>("guideSkill"));
             Click(1414, 228);   // the window's close button
-            Assert.False((bool)typeof(RealmHUD).GetField("showGuide", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            Assert.False(Hud<bool>("showGuide"));
             Assert.Empty(Game.Errors);
         }
     }

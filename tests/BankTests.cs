@@ -1,10 +1,11 @@
 // The vault, reached as a player does: E at a banker (or the house chest's "Open the bank"), then the
 // window's own buttons at their GUI positions (s = 1 on the stand-in's 1920x1080 screen, from the
-// HUD's layout code). Helpers Hero, Open, Close and Click are in ShopTests.
+// HUD's layout code). Helpers Open and Close are in ShopTests, Click in Game.
 using System.Linq;
 using UnityEngine;
 using Xunit;
 using static Realm.Tests.ShopTests;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
@@ -17,7 +18,7 @@ namespace Realm.Tests
 
         static Hero AtBanker()
         {
-            var h = Hero();
+            var h = Game.Playing();
             Open(h, Interactables.All.OfType<TownNpc>().First(n => n.role == NpcRole.Banker));
             return h;
         }
@@ -83,7 +84,7 @@ namespace Realm.Tests
         [Fact]
         public void HouseChestOpensTheVault()
         {
-            var h = Hero();
+            var h = Game.Playing();
             Skills.GainXp(SkillId.Construction, 200000);
             Skills.Add("plank_juniper", 3); Skills.Add("nails", 3);
             Assert.Null(House.Build("chest", 0));

@@ -10,6 +10,7 @@ using System.Net.Http;
 using System.Text;
 using UnityEngine;
 using Xunit;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
@@ -50,7 +51,6 @@ namespace Realm.Tests
         static void Click(float x, float y) => AccountTests.Click(new Vector2(x, y));
         static void Type(float x, float y, string text) => AccountTests.Type(new Vector2(x, y), text);
         static void Say(string text) { Type(294, 925, text + "\n"); Game.Steps(2); }
-        static bool Until(Func<bool> done) => AccountTests.Until(done);
         static string Note => (string)AccountTests.Hud("chatNote");
 
         /// <summary>A new account signed in to the server and its first hero in the world, tour closed.</summary>
@@ -64,10 +64,7 @@ namespace Realm.Tests
             Assert.True(Until(() => RealmOnline.Token != null), RealmOnline.Status);
             RealmGame.Instance.StartGame(ClassDef.Get(HeroClass.SandKnight), null, 0, "Tester", null);
             Game.Steps(3);
-            InputFeed.Clear();
-            InputFeed.Press(KeyCode.Escape);
-            Game.Steps(3);
-            if (RealmHUD.BlocksGameInput) { InputFeed.Press(KeyCode.Escape); Game.Steps(3); }
+            Game.EndTour();
             return Hero.Instance;
         }
 

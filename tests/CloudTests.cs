@@ -43,24 +43,24 @@ namespace Realm.Tests
             RealmGame.Instance.LeaveGame(true);
             Assert.Null(Accounts.Create("Zayed_C", "zayed@example.com", "password1", "password1", true, true));   // bring the guest's heroes
             using var other = new Remote(server.Url, "Zayed_C");
-            Assert.True(AccountTests.Until(() => !CloudSaves.Syncing && Rev(other) == 1), CloudSaves.Note);
+            Assert.True(Game.Until(() => !CloudSaves.Syncing && Rev(other) == 1), CloudSaves.Note);
             Assert.Equal(700, Gold(other));
             Play(900);
-            Assert.True(AccountTests.Until(() => Rev(other) == 2), CloudSaves.Note);
+            Assert.True(Game.Until(() => Rev(other) == 2), CloudSaves.Note);
             Assert.Equal(900, Gold(other));
 
             // Another computer, which has never seen the account: the hero comes down with the sign-in. (The
             // first is left as it is: leaving would save again, and this process would carry that upload over.)
             Computer();
             Assert.Null(Accounts.SignIn("Zayed_C", "password1"));
-            Assert.True(AccountTests.Until(() => RealmOnline.Token != null && !CloudSaves.Syncing && RealmSave.Exists(0)), CloudSaves.Note);
+            Assert.True(Game.Until(() => RealmOnline.Token != null && !CloudSaves.Syncing && RealmSave.Exists(0)), CloudSaves.Note);
             Assert.Equal(900, RealmSave.LoadSlot(0).gold);
 
             // The first computer saves again meanwhile; this one's next save is over a stale copy.
             var first = JsonUtility.ToJson(new SaveData { heroClass = HeroClass.SandKnight, heroName = "Zayed", gold = 1000 });
             Assert.Equal(3.0, MiniJson.N(other.Post("/api/r3d/char/put", new Dictionary<string, object> { { "cls", "slot0" }, { "base", 2 }, { "save", first } }), "rev"));
             Play(1200);
-            Assert.True(AccountTests.Until(() => RealmGame.Toasts.Exists(t => t.text == "This hero was also saved on another PC; this session's progress is kept.")), CloudSaves.Note);
+            Assert.True(Game.Until(() => RealmGame.Toasts.Exists(t => t.text == "This hero was also saved on another PC; this session's progress is kept.")), CloudSaves.Note);
             Assert.Equal((4, 1200), (Rev(other), Gold(other)));
             RealmGame.Instance.LeaveGame(true);
             Assert.Empty(Game.Errors);

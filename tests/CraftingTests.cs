@@ -9,8 +9,8 @@ namespace Realm.Tests
 {
     public class CraftingTests
     {
-        static string Win() => GatheringTests.Hud("townWin").ToString();
-        static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(2); }
+        static string Win() => Game.Hud<object>("townWin").ToString();
+        static void Click(float x, float y) => Game.Click(x, y, 2);
         static void Open(Hero h, Component c)
         {
             h.Teleport(c.transform.position + new Vector3(2f, 0, 0));
@@ -22,7 +22,7 @@ namespace Realm.Tests
         [Fact]
         public void CookOneOrAllAtAFire()
         {
-            var h = GatheringTests.Hero();
+            var h = Game.Playing();
             Random.InitState(3);
             Open(h, Interactables.All.OfType<CookingFire>().First());
             Assert.Equal("Cooking", Win());
@@ -45,7 +45,7 @@ namespace Realm.Tests
         [Fact]
         public void SmeltOneOrAllAtTheFurnace()
         {
-            var h = GatheringTests.Hero();
+            var h = Game.Playing();
             Skills.NeverFail = true;
             try
             {
@@ -68,7 +68,7 @@ namespace Realm.Tests
         [Fact]
         public void ForgeAtTheAnvilByTierLevelAndBagSpace()
         {
-            var h = GatheringTests.Hero();
+            var h = Game.Playing();
             Open(h, Interactables.All.OfType<Workstation>().First(w => w.kind == StationKind.Anvil));
             Assert.Equal("Anvil", Win());
             h.bag.Clear();
@@ -107,7 +107,7 @@ namespace Realm.Tests
         [Fact]
         public void BrazierLoomAndBowyerCraftTheirOwnSkill()
         {
-            var h = GatheringTests.Hero();
+            var h = Game.Playing();
             Skills.NeverFail = true;
             try
             {

@@ -2,7 +2,6 @@
 // a node, K for the window, clicks on its controls at their GUI positions (s = 1 on the stand-in's
 // 1920x1080 screen, worked out from RealmHUD.Extras.cs).
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -10,16 +9,6 @@ namespace Realm.Tests
 {
     public class GatheringTests
     {
-        internal static Hero Hero()
-        {
-            var h = Game.Play();
-            InputFeed.Clear();
-            InputFeed.Press(KeyCode.Escape);   // ends the tour
-            Game.Steps(3);
-            if (RealmHUD.BlocksGameInput) { InputFeed.Press(KeyCode.Escape); Game.Steps(3); }   // the first-run help
-            return h;
-        }
-
         /// <summary>A ready node of the skill that a new hero can work, with no monster about.</summary>
         static GatherNode NodeOf(SkillId skill) => Interactables.All.OfType<GatherNode>().Where(n => n.skill == skill && n.Ready && n.MinLevel <= 1)
             .OrderByDescending(n => Enemy.All.Where(e => e != null).Select(e => (e.transform.position - n.Position).magnitude).DefaultIfEmpty(999f).Min()).First();
@@ -32,13 +21,12 @@ namespace Realm.Tests
             InputFeed.Press(KeyCode.E); Game.Steps(2);
         }
         static int Held(GatherNode n) => n.yields.Distinct().Sum(Skills.Count);
-        internal static object Hud(string field) => typeof(RealmHUD).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-        static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(2); }
+        static void Click(float x, float y) => Game.Click(x, y, 2);
 
         [Fact]
         public void EveryKindOfNodeGivesItsItemAndXp()
         {
-            var h = Hero();
+            var h = Game.Playing();
             Skills.NeverFail = true;
             try
             {
@@ -59,7 +47,7 @@ namespace Realm.Tests
         [Fact]
         public void ClickedNodeRestsAfterItsChargesAndLevelGates()
         {
-            var h = Hero();
+            var h = Game.Playing();
             var rock = NodeOf(SkillId.Mining);
             // A click on the rock walks the hero over and starts the work.
             h.Teleport(rock.Position + new Vector3(-4f, 0, -4f));
@@ -90,7 +78,7 @@ namespace Realm.Tests
         [Fact]
         public void MovingOrBeingHitInterrupts()
         {
-            var h = Hero();
+            var h = Game.Playing();
             var palm = NodeOf(SkillId.Harvesting);
             Work(h, palm);
             Game.Steps(30);   // the camera settles on the hero
@@ -111,16 +99,16 @@ namespace Realm.Tests
         [Fact]
         public void SkillsWindowTabsModesAndAchievementPaysOnce()
         {
-            var h = Hero();
+            var h = Game.Playing();
             InputFeed.Press(KeyCode.K); Game.Steps(3);
-            Assert.True((bool)Hud("showSkills"));
+            Assert.True(Game.Hud<bool>("showSkills"));
             // Combat tab: the second training mode.
             var modes = Combat.Modes(h.def.id);
             Click(1235, 462 + 42);
             Assert.Equal(modes[1].id, Combat.Mode);
             // Gathering tab, gear guide, achievements: each draws.
             foreach (int tab in new[] { 1, 2, 3 }) Click(903 + 118.5f * tab + 59f, 246);
-            Assert.Equal(3, (int)Hud("skillsTab"));
+            Assert.Equal(3, Game.Hud<int>("skillsTab"));
             // The first catch (the call a catch makes) pays its achievement, once.
             long gold = h.gold;
             Achievements.OnMade(SkillId.Fishing);
@@ -129,14 +117,14 @@ namespace Realm.Tests
             Assert.Contains("first_0", Achievements.Unlocked);
             Assert.Equal(gold + first.gold, h.gold);
             InputFeed.Press(KeyCode.K); Game.Steps(3);
-            Assert.False((bool)Hud("showSkills"));
+            Assert.False(Game.Hud<bool>("showSkills"));
             Assert.Empty(Game.Errors);
         }
 
         [Fact]
         public void EatingFromThePouchBoostsForFifteenMinutes()
         {
-            var h = Hero();
+            var h = Game.Playing();
             Skills.Add("grilledhamour", 1);
             InputFeed.Press(KeyCode.K); Game.Steps(3);
             Click(903 + 118.5f + 59f, 246);   // the Gathering tab, with the pouch

@@ -7,23 +7,12 @@ using System;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
     public class HouseTests
     {
-        static void Key(KeyCode k) { InputFeed.Press(k); Game.Steps(3); }
-        static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(3); }
-
-        /// <summary>Stands the hero at the thing and presses E.</summary>
-        static void Use(Hero h, IInteractable it)
-        {
-            h.Teleport(it.Position);
-            Game.Steps(2);
-            Assert.Same(it, Interactables.Nearest(h.transform.position));
-            Key(KeyCode.E);
-        }
-
         /// <summary>The Build/Change button of option i in a spot's window (820 wide, 150 + 80 a row
         /// tall, 60 more once built, centred 10 above the middle), below the use button where there is one.</summary>
         static Vector2 SpotButton(House.Spot sp, int i, bool built)
@@ -40,10 +29,7 @@ namespace Realm.Tests
         [Fact]
         public void BuyThePlotGoHomeBuildAndChangeEverySpotFloorAndWallsAndFindItAllAfterASave()
         {
-            var h = Game.Play(HeroClass.SandKnight);
-            InputFeed.Clear();
-            Key(KeyCode.Escape);
-            if (RealmHUD.BlocksGameInput) Key(KeyCode.Escape);
+            var h = Game.Playing();
             var npcs = Interactables.All.OfType<TownNpc>().ToList();
 
             // Mariam (760 x 520 at (580, 270)): "Buy the plot" at (760, 454).
@@ -108,11 +94,7 @@ namespace Realm.Tests
 
             // Saved, then the game started again in the same data folder and the hero entered from the save.
             RealmGame.Instance.SaveNow();
-            Application.Quit();
-            Game.Steps(1);
-            FrameLoop.Reset();
-            new GameObject("Realm").AddComponent<RealmGame>();
-            Game.Steps(5);
+            Game.Restart();
             Accounts.PlayAsGuest();
             RealmGame.Instance.StartGame(ClassDef.Get(HeroClass.SandKnight), RealmSave.LoadSlot(0), 0, null, null);
             Game.Steps(3);

@@ -45,16 +45,16 @@ namespace Realm.Tests
             Assert.Equal(new[] { helm, starter, sword }, h.bag);
 
             Click(BagCell(0), 1); Click(MenuRow(BagCell(0), 2));   // right-click: Check price
-            Assert.StartsWith(helm.name + ": the Grand Exchange pays", PlayTests.Hud<string>("priceCheck"));
+            Assert.StartsWith(helm.name + ": the Grand Exchange pays", Game.Hud<string>("priceCheck"));
             Click(new Vector2(1393f, 775f));                       // the answer's ×
-            Assert.Null(PlayTests.Hud<string>("priceCheck"));
+            Assert.Null(Game.Hud<string>("priceCheck"));
             Click(BagCell(0), 1); Click(MenuRow(BagCell(0), 3));   // Drop
             Assert.Equal(new[] { starter, sword }, h.bag);
             Assert.Contains(LootDrop.All, l => l.item == helm);
             Click(BagCell(1), 1); Click(MenuRow(BagCell(1), 1));   // Preview
-            Assert.Same(sword, PlayTests.Hud<Item>("previewItem"));
+            Assert.Same(sword, Game.Hud<Item>("previewItem"));
             InputFeed.Press(KeyCode.Escape); Game.Steps(2);        // closes the preview and the bag
-            Assert.Null(PlayTests.Hud<Item>("previewItem"));
+            Assert.Null(Game.Hud<Item>("previewItem"));
 
             // a stall buys from the bag
             var stall = Object.FindObjectsByType<TownNpc>(FindObjectsSortMode.None)

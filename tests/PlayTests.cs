@@ -2,7 +2,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -13,11 +12,7 @@ namespace Realm.Tests
         /// <summary>A new hero in play, the first-visit tour and help closed with Escape as a player does.</summary>
         internal static Hero Hero(HeroClass cls = HeroClass.SandKnight)
         {
-            var h = Game.Play(cls);
-            InputFeed.Clear();
-            InputFeed.Press(KeyCode.Escape);   // ends the tour
-            Game.Steps(3);
-            if (RealmHUD.BlocksGameInput) { InputFeed.Press(KeyCode.Escape); Game.Steps(3); }   // closes the help
+            var h = Game.Playing(cls);
             Game.Steps(30);                    // the camera settles on the hero
             return h;
         }
@@ -33,8 +28,6 @@ namespace Realm.Tests
             var p = ScreenOf(world);
             InputFeed.Click(new Vector2(p.x, UnityEngine.Screen.height - p.y));
         }
-        internal static T Hud<T>(string field) =>
-            (T)typeof(RealmHUD).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         static float Flat(Vector3 v) { v.y = 0; return v.magnitude; }
         static bool Toasted(string text) => RealmGame.Toasts.Any(t => t.text.Contains(text));
 
@@ -154,12 +147,12 @@ namespace Realm.Tests
 
             h.Teleport(rex.transform.position + new Vector3(0, 0, -20f));
             Game.Steps(1);
-            Assert.Equal("THE TYRANT REX", Hud<string>("bannerTitle"));
+            Assert.Equal("THE TYRANT REX", Game.Hud<string>("bannerTitle"));
             h.Teleport(Dunes); Game.Steps(2);
             RealmHUD.Banner("-", "-", Color.white);
             h.Teleport(rex.transform.position + new Vector3(0, 0, -20f));
             Game.Steps(1);
-            Assert.Equal("-", Hud<string>("bannerTitle"));     // once per session
+            Assert.Equal("-", Game.Hud<string>("bannerTitle"));     // once per session
             Assert.Empty(Game.Errors);
         }
 
@@ -277,10 +270,7 @@ namespace Realm.Tests
             Assert.Equal(RealmGame.AutosaveInterval, RealmGame.LastSaveTime - first, 1);   // and again one interval later
 
             // restart: a new game in the same data folder; entering the realm with the slot's hero
-            FrameLoop.Reset();
-            Combat.Reset();                                    // a new process knows no skill XP
-            new GameObject("Realm").AddComponent<RealmGame>();
-            Game.Steps(5);
+            Game.Restart(Combat.Reset);                        // a new process knows no skill XP
             Accounts.PlayAsGuest();
             var save = RealmSave.LoadSlot(0);
             RealmGame.Instance.StartGame(ClassDef.Get(save.heroClass), save, 0, null, null);   // "Enter the Realm"

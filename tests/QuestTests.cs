@@ -6,35 +6,13 @@ using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
     public class QuestTests
     {
-        /// <summary>A new hero in play with the first-visit tour and help closed by Escape.</summary>
-        internal static Hero Hero()
-        {
-            var h = Game.Play(HeroClass.SandKnight);
-            InputFeed.Clear();
-            InputFeed.Press(KeyCode.Escape);
-            Game.Steps(3);
-            if (RealmHUD.BlocksGameInput) { InputFeed.Press(KeyCode.Escape); Game.Steps(3); }
-            return h;
-        }
-
         internal static TownNpc Npc(string name) => Interactables.All.OfType<TownNpc>().First(n => n.displayName == name);
-
-        /// <summary>Stands the hero at the thing and presses E.</summary>
-        internal static void Use(Hero h, IInteractable it)
-        {
-            h.Teleport(it.Position);
-            Game.Steps(2);
-            Assert.Same(it, Interactables.Nearest(h.transform.position));
-            InputFeed.Press(KeyCode.E);
-            Game.Steps(3);
-        }
-
-        internal static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(3); }
 
         /// <summary>Kills a foe of the type near the hero through its health, as a blow does.</summary>
         internal static void Kill(Hero h, EnemyType type)
@@ -84,7 +62,7 @@ namespace Realm.Tests
         [Fact]
         public void GiversAndTheBoardListQuestsThatProgressByKillsGatheringAndVisitsAndPayAtHandInAfterTheFalajPuzzle()
         {
-            var h = Hero();
+            var h = Game.Playing();
             // The window: 960 x 620 centred (its top left at 480, 220); the list at the left (rows of
             // 66 from y 362), the selected quest's button at the bottom right.
             const float BtnX = 1145, BtnY = 787;
@@ -255,7 +233,7 @@ namespace Realm.Tests
         [Fact]
         public void TheLastDanceStartsAtMarwanRunsItsElevenStepsAndPays()
         {
-            var h = Hero();
+            var h = Game.Playing();
             var last = TouristClub.LastDance;
             var marwan = Npc("Marwan");
             // The club's own ghosts are far above a new hero: they are laid to rest first.

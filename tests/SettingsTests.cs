@@ -3,48 +3,31 @@ using System.Reflection;
 using Realm;
 using UnityEngine;
 using Xunit;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
-    /// <summary>Steps shared by SettingsTests and WorldTests: input, the HUD's own state, and a restart
-    /// in the same data folder.</summary>
+    /// <summary>Steps shared by SettingsTests and WorldTests: the settings sheet's layout, a fresh start
+    /// and a restart in the same data folder.</summary>
     static class Sheet
     {
         public const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
-        public static T Hud<T>(string name) => (T)typeof(RealmHUD).GetField(name, Any).GetValue(RealmGame.Instance.GetComponent<RealmHUD>());
-        public static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(3); }
-        public static void Key(KeyCode k) { InputFeed.Press(k); Game.Steps(3); }
 
         // The settings sheet at 1920x1080: tab i, and the control column of page row k.
         public static void Tab(int i) => Click(585, 314 + 48 * i);
         public static float RowY(int k) => 315 + 58 * k;
         public const float Switch = 1393, Done = 1339, Reset = 841, Buttons = 827;
 
-        /// <summary>What a new process starts from: the value-type statics of the classes that keep
-        /// settings, as a second, untouched load of the game's assembly holds them.</summary>
-        static readonly Assembly Pristine = new System.Runtime.Loader.AssemblyLoadContext("pristine").LoadFromAssemblyPath(typeof(RealmGame).Assembly.Location);
+        /// <summary>What a new process starts from: the statics of the classes that keep settings (Game.ResetStatics),
+        /// and no window placed yet.</summary>
         public static void Fresh()
         {
-            foreach (var t in new[] { typeof(RealmSettings), typeof(RealmAudio), typeof(RealmHUD), typeof(Lang), typeof(Holidays), typeof(PrayerTimes) })
-            {
-                var p = Pristine.GetType(t.FullName);
-                foreach (var f in t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (f.FieldType.IsValueType && !f.IsLiteral && !f.IsInitOnly)
-                        f.SetValue(null, p.GetField(f.Name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null));
-            }
+            Game.ResetStatics(typeof(RealmSettings), typeof(RealmAudio), typeof(RealmHUD), typeof(Lang), typeof(Holidays), typeof(PrayerTimes));
             ((IDictionary)typeof(RealmHUD).GetField("wins", Any).GetValue(null)).Clear();
         }
 
         /// <summary>Quits, then starts the game again in the same data folder (REALM_DATA unchanged).</summary>
-        public static void Restart()
-        {
-            Application.Quit();
-            Game.Steps(1);
-            FrameLoop.Reset();
-            Fresh();
-            new GameObject("Realm").AddComponent<RealmGame>();
-            Game.Steps(5);
-        }
+        public static void Restart() => Game.Restart(Fresh);
 
         /// <summary>A new guest hero in play, the first tour ended and the help sheet put away.</summary>
         public static Hero Enter()
@@ -67,10 +50,6 @@ namespace Realm.Tests
 
     public class SettingsTests
     {
-        static T Hud<T>(string name) => Sheet.Hud<T>(name);
-        static void Click(float x, float y) => Sheet.Click(x, y);
-        static void Key(KeyCode k) => Sheet.Key(k);
-
         [Fact]
         public void SettingsTabsApplyTheirChangesKeepThemAcrossARestartAndResetToDefaults()
         {

@@ -3,44 +3,27 @@
 // their GUI positions (s = 1 on the stand-in's 1920x1080 screen, worked out from the HUD's layout code).
 using System.Collections;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
     public class ShopTests
     {
-        /// <summary>A new hero in play with the first-visit tour and help closed by Escape.</summary>
-        internal static Hero Hero()
-        {
-            var h = Game.Play(HeroClass.SandKnight);
-            InputFeed.Clear();
-            InputFeed.Press(KeyCode.Escape);
-            Game.Steps(3);
-            if (RealmHUD.BlocksGameInput) { InputFeed.Press(KeyCode.Escape); Game.Steps(3); }
-            return h;
-        }
-
         /// <summary>Stands the hero at the thing and presses E, as a player opens its window.</summary>
         internal static void Open(Hero h, IInteractable it)
         {
-            h.Teleport(it.Position);
-            Game.Steps(2);
-            Assert.Same(it, Interactables.Nearest(h.transform.position));
-            InputFeed.Press(KeyCode.E);
-            Game.Steps(3);
+            Use(h, it);
             Assert.True(RealmHUD.TownOpen);
         }
 
-        internal static void Close() { InputFeed.Press(KeyCode.E); Game.Steps(3); Assert.False(RealmHUD.TownOpen); }
-
-        internal static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(3); }
+        internal static void Close() { Key(KeyCode.E); Assert.False(RealmHUD.TownOpen); }
 
         [Fact]
         public void EveryPlacedStallSellsGearAndPotionsAndBuysFromTheBag()
         {
-            var h = Hero();
+            var h = Game.Playing();
             var stalls = Interactables.All.OfType<TownNpc>().Where(n => n.role == NpcRole.Merchant)
                 .GroupBy(n => n.shopId).Select(g => g.First()).ToList();
             Assert.Equal(8, stalls.Count);
@@ -99,7 +82,7 @@ namespace Realm.Tests
         [Fact]
         public void MealShopsSellSnacksWhoseBoostShowsAndEnds()
         {
-            var h = Hero();
+            var h = Game.Playing();
             h.gold = 20000;
             // Al Ain has one of each kind of meal shop; row 0 is the cheapest food on the menu.
             foreach (string kind in new[] { "cafeteria", "baqala", "coffee" })
@@ -125,7 +108,7 @@ namespace Realm.Tests
             Assert.True(Meals.DefenceMult < 1f && Meals.RegenMult > 1f);
             // The boosts show in the buff strip, count down in play and end.
             Game.Steps(2);
-            var buffs = (IList)typeof(RealmHUD).GetField("buffs", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var buffs = Hud<IList>("buffs");
             string strip = string.Join("|", buffs.Cast<object>());
             Assert.Contains(Meals.Food.name, strip);
             Assert.Contains("Karak chai", strip);
@@ -143,7 +126,7 @@ namespace Realm.Tests
         [Fact]
         public void GrandExchangeSellsListingsAndBuysTheBag()
         {
-            var h = Hero();
+            var h = Game.Playing();
             h.gold = 20000;
             Open(h, Interactables.All.OfType<TownNpc>().First(n => n.role == NpcRole.Exchange));
             var stock = Commerce.Stock("exchange", h);
@@ -165,7 +148,7 @@ namespace Realm.Tests
         [Fact]
         public void CommoditiesMarketTradesAndItsPricesMove()
         {
-            var h = Hero();
+            var h = Game.Playing();
             h.gold = 1000;
             Open(h, Interactables.All.OfType<TownNpc>().First(n => n.role == NpcRole.Exchange));
             Click(1158, 314);   // the "Commodities market" tab; its first row is the first material

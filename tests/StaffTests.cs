@@ -4,54 +4,18 @@
 // the controls' GUI positions at s = 1 on the stand-in's 1920x1080 screen, worked out from the HUD's
 // layout code; the chat window stands where a new player has it (540x360 at x 24, y 590).
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.Net.Http;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
 namespace Realm.Tests
 {
-    /// <summary>The server stand-in with zayed_a as an admin, started on first use.</summary>
-    public sealed class StaffServer : IDisposable
+    public class StaffTests : IClassFixture<ServerStandIn>
     {
-        Process proc;
-        public string Url { get; private set; }
-
-        public string Start()
-        {
-            if (proc != null) return Url;
-            string root = AppContext.BaseDirectory;
-            while (!System.IO.Directory.Exists(System.IO.Path.Combine(root, "stubs", "server"))) root = System.IO.Path.GetDirectoryName(root);
-            string conf = new System.IO.DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            string dll = System.IO.Path.Combine(root, "stubs", "server", "bin", conf, "net10.0", "RealmServer.dll");
-            proc = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 0 --admin zayed_a") { RedirectStandardOutput = true, UseShellExecute = false });
-            var ready = new ManualResetEventSlim();
-            proc.OutputDataReceived += (s, e) =>
-            {
-                var m = Regex.Match(e.Data ?? "", @"listening on (http://\S+)");
-                if (m.Success) { Url = m.Groups[1].Value; ready.Set(); }
-            };
-            proc.BeginOutputReadLine();
-            Assert.True(ready.Wait(30000), "the server stand-in did not start");
-            return Url;
-        }
-
-        public void Dispose()
-        {
-            if (proc == null) return;
-            try { proc.Kill(); proc.WaitForExit(5000); } catch (InvalidOperationException) { }
-            proc.Dispose();
-        }
-    }
-
-    public class StaffTests : IClassFixture<StaffServer>
-    {
-        readonly StaffServer server;
-        public StaffTests(StaffServer server) { this.server = server; }
+        readonly ServerStandIn server;
+        public StaffTests(ServerStandIn server) { this.server = server; }
+        string Url => server.Start("--admin", "zayed_a");
 
         static bool Until(Func<bool> done) => WorldOnlineTests.Until(done);
         static void Click(float x, float y) => AccountTests.Click(new Vector2(x, y));
@@ -68,7 +32,7 @@ namespace Realm.Tests
         [Fact]
         public void StaffToolsFromTheAdminChatTab()
         {
-            var h = WorldOnlineTests.SignedIn(server.Start(), "Zayed_A");
+            var h = WorldOnlineTests.SignedIn(Url, "Zayed_A");
             Assert.Equal("admin", Admin.Role);
             Assert.Equal("Signed in as admin", AccountTests.Hud("bannerTitle"));
             using var other = new Peer(server.Url, "Rashid_X", "SandKnight", h.transform.position + new Vector3(4, 0, 0));
@@ -101,6 +65,64 @@ namespace Realm.Tests
             Say("/worldboss");
             Assert.True(Until(() => WorldBoss.Active));
             Assert.True(Said("Zayed_A summoned Al-Ghoul of the Dunes for everyone."));
+            Assert.Empty(Game.Errors);
+        }
+
+        // The settings sheet (DrawSettings) with its Admin tab, the 7th down the left at (585, 602);
+        // open and unlocked it is 820 tall, and its grid of hero tools starts at (746, 262).
+        static void SettingsAdminTab()
+        {
+            InputFeed.Press(KeyCode.Escape);
+            Game.Steps(3);
+            Assert.True((bool)AccountTests.Hud("showSettings"));
+            Click(585, 602);
+        }
+
+        [Fact]
+        public void AnAdminsOwnerToolsRaiseEverySkillAndTeleportWhereTheLabelSays()
+        {
+            var h = WorldOnlineTests.SignedIn(Url, "Zayed_A");
+            Assert.True(Admin.Unlocked);                 // by the server's role, with no key on this PC
+            var before = new int[Skills.Xp.Length];
+            for (int k = 0; k < before.Length; k++) before[k] = Skills.Level((SkillId)k);
+            SettingsAdminTab();
+            Click(746 + 2 * 171.5f + 81.75f, 262 + 40 + 16);   // All skills +10
+            for (int k = 0; k < before.Length; k++) Assert.Equal(Mathf.Min(99, before[k] + 10), Skills.Level((SkillId)k));
+            InputFeed.Press(KeyCode.Escape);
+            Game.Steps(3);
+
+            Say("/tp Jebel Jais");
+            var jais = Array.Find(Frontier.All, r => r.name == "Jebel Jais");
+            Assert.True(Until(() => Vector3.Distance(h.transform.position, jais.StonePos) < 6), h.transform.position.ToString());
+            Assert.Empty(Game.Errors);
+        }
+
+        [Fact]
+        public void AWrongAdminKeyIsRefusedAndThreeMissesLockTheInput()
+        {
+            Game.Start();
+            Admin.SetRole("");                           // as a new process has it, whoever signed in before
+            RealmNet.Enabled = false;
+            AccountTests.ToLoginCard();
+            Accounts.PlayAsGuest();
+            WorldOnlineTests.InWorld();
+            SettingsAdminTab();
+            // The key field (row at y 342..386 from x 746) and Unlock beside it.
+            foreach (string key in new[] { "REALM-AAAA-BBBB-CCCC-DDDD", "realm-1111-2222-3333-4444" })
+            {
+                Type(1005, 364, key);
+                Click(1350, 364);
+                Assert.Equal("That key isn't right.", AccountTests.Hud("adminMsg"));
+            }
+            Type(1005, 364, "REALM-0000-0000-0000-0000");
+            Click(1350, 364);
+            Assert.Equal("Too many tries. Wait 30 seconds.", AccountTests.Hud("adminMsg"));
+            Assert.InRange(Admin.LockoutLeft, 29f, 30f);
+            Type(1005, 364, "REALM-9999-9999-9999-9999");
+            Click(1350, 364);                            // locked: Unlock takes nothing
+            Assert.Equal("REALM-9999-9999-9999-9999", AccountTests.Hud("adminKeyInput"));
+            Assert.False(Admin.Unlocked);
+            Assert.Equal("", PlayerPrefs.GetString("realm.admin.token", ""));
             Assert.Empty(Game.Errors);
         }
     }

@@ -2,21 +2,17 @@
 // end to end as a child process of the built example (copied next to this assembly), with a fresh
 // data folder; the log and the exit code show whether the run reached its end.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 namespace Realm.Tests
 {
     public class SwitchTests2 : IDisposable
     {
-        static readonly Regex ErrorLine = new Regex(@"^(Error|Exception)", RegexOptions.Multiline);
         // This test's folder: REALM_DATA is its "data", and the game's cache (its harness saves) lands beside it.
         readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "realm-tests", Guid.NewGuid().ToString("N"))).FullName;
 
@@ -26,9 +22,9 @@ namespace Realm.Tests
         public void BossTestFightsTheChosenBossesAndQuits()
         {
             // A pack boss found in its lair and a class-dungeon boss spawned at its point.
-            var (code, log) = Run("-realmBossTest -bossOnly HollowKing,Saqr", 120);
+            var (code, log) = Run(120, null, "-realmBossTest", "-bossOnly", "HollowKing,Saqr");
             Assert.True(code == 0, "exit " + code + "\n" + log);
-            Assert.DoesNotMatch(ErrorLine, log);
+            Assert.Empty(Game.Problems(log));
             var fights = Regex.Matches(log, @"^\[Realm\] boss (\w+) .+ dodge=\w+: (WIN|LOSS) in", RegexOptions.Multiline);
             Assert.Equal(2 * 2 * ClassDef.All.Length, fights.Count);
             Assert.All(fights, m => Assert.Contains(m.Groups[1].Value, new[] { "HollowKing", "Saqr" }));
@@ -45,9 +41,9 @@ namespace Realm.Tests
             string table = Path.Combine(AppContext.BaseDirectory, "perf-" + tag + ".txt");
             try
             {
-                var (code, log) = Run("-realmPerf -perfTag " + tag, 120);
+                var (code, log) = Run(120, null, "-realmPerf", "-perfTag", tag);
                 Assert.True(code == 0, "exit " + code + "\n" + log);
-                Assert.DoesNotMatch(ErrorLine, log);
+                Assert.Empty(Game.Problems(log));
                 Assert.Contains("[Realm] PERF", log);
                 Assert.True(File.Exists(table), "no " + table);
                 string text = File.ReadAllText(table);
@@ -64,7 +60,7 @@ namespace Realm.Tests
             // The walk (five spots, 1.5 s each) does not quit the game: the run stays in play until it
             // is closed. Once an autosave shows the session past the walk's length, "quit" closes it.
             string save = null;
-            var (code, log) = Run("-realmShots", 120, input =>
+            var (code, log) = Run(120, input =>
             {
                 var until = DateTime.UtcNow.AddSeconds(90);
                 while (Seconds(save = Directory.GetFiles(root, "slot*.json", SearchOption.AllDirectories).FirstOrDefault(f => f.Contains("shot-saves"))) < 7.5f)
@@ -73,9 +69,9 @@ namespace Realm.Tests
                     Thread.Sleep(200);
                 }
                 input.WriteLine("quit");
-            });
+            }, "-realmShots");
             Assert.True(code == 0, "exit " + code + "\n" + log);
-            Assert.DoesNotMatch(ErrorLine, log);
+            Assert.Empty(Game.Problems(log));
             using var doc = JsonDocument.Parse(File.ReadAllText(save));
             Assert.Equal(0, doc.RootElement.GetProperty("stats").GetProperty("deaths").GetInt32());
         }
@@ -83,22 +79,16 @@ namespace Realm.Tests
         [Fact]
         public void UpdateTestAsksTheServerForTheNewestBuildAndQuits()
         {
-            var server = StartServer(out string url, out StringBuilder served);
-            try
-            {
-                var (code, log) = Run("-realmUpdateTest -realmServer " + url, 60);
-                Assert.True(code == 0, "exit " + code + "\n" + log);
-                Assert.DoesNotMatch(ErrorLine, log);
-                // This build carries no BuildStamp, so it never counts as out of date.
-                Assert.Contains("[Realm] update test: newer False", log);
-                var asked = new Regex(@"Request finished HTTP/1.1 GET \S+/download/info - 200");
-                for (int i = 0; i < 50 && !asked.IsMatch(Text(served)); i++) Thread.Sleep(100);
-                Assert.Matches(asked, Text(served));
-            }
-            finally { try { server.Kill(true); server.WaitForExit(5000); } catch (InvalidOperationException) { } server.Dispose(); }
+            using var server = new ServerStandIn { Environment = { ["Logging__LogLevel__Microsoft.AspNetCore.Hosting.Diagnostics"] = "Information" } };
+            var (code, log) = Run(60, null, "-realmUpdateTest", "-realmServer", server.Start());   // the server logs the requests it serves
+            Assert.True(code == 0, "exit " + code + "\n" + log);
+            Assert.Empty(Game.Problems(log));
+            // This build carries no BuildStamp, so it never counts as out of date.
+            Assert.Contains("[Realm] update test: newer False", log);
+            var asked = new Regex(@"Request finished HTTP/1.1 GET \S+/download/info - 200");
+            for (int i = 0; i < 50 && !asked.IsMatch(server.Log); i++) Thread.Sleep(100);
+            Assert.Matches(asked, server.Log);
         }
-
-        static string Text(StringBuilder b) { lock (b) return b.ToString(); }
 
         /// <summary>Game seconds played in the save at the path, or -1 while it is missing or being written.</summary>
         static float Seconds(string path)
@@ -111,54 +101,8 @@ namespace Realm.Tests
             catch (Exception e) when (e is IOException || e is JsonException || e is ArgumentNullException || e is UnauthorizedAccessException) { return -1f; }
         }
 
-        /// <summary>
-        /// Runs the built example with the switches, REALM_DATA in a fresh folder and standard input
-        /// piped (so frames run unpaced); during gets its input while it runs.
-        /// </summary>
-        (int code, string log) Run(string switches, int seconds, Action<StreamWriter> during = null)
-        {
-            var psi = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "RealmExample.dll") + "\" " + switches)
-            { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            psi.Environment["REALM_DATA"] = Path.Combine(root, "data");
-            var log = new StringBuilder();
-            using var p = new Process { StartInfo = psi };
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
-            p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (log) log.AppendLine(e.Data); };
-            p.Start();
-            p.BeginOutputReadLine();
-            p.BeginErrorReadLine();
-            var work = Task.Run(() => during?.Invoke(p.StandardInput));
-            work.ContinueWith(t => { try { p.Kill(true); } catch (InvalidOperationException) { } }, TaskContinuationOptions.OnlyOnFaulted);
-            if (!p.WaitForExit(seconds * 1000)) { p.Kill(true); throw new TimeoutException("the game did not quit in " + seconds + " s\n" + Text(log)); }
-            p.WaitForExit();
-            work.Wait();
-            return (p.ExitCode, Text(log));
-        }
-
-        /// <summary>The server stand-in on a free port (built first if it is not yet), logging the requests it serves.</summary>
-        static Process StartServer(out string url, out StringBuilder served)
-        {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "server"))) root = Path.GetDirectoryName(root);
-            string dir = Path.Combine(root, "stubs", "server"), dll = Path.Combine(dir, "bin", "Release", "net10.0", "RealmServer.dll");
-            if (!File.Exists(dll)) Process.Start("dotnet", "build -c Release \"" + dir + "\"").WaitForExit();
-            var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 0") { RedirectStandardOutput = true, UseShellExecute = false };
-            psi.Environment["Logging__LogLevel__Microsoft.AspNetCore.Hosting.Diagnostics"] = "Information";
-            var p = new Process { StartInfo = psi };
-            var log = served = new StringBuilder();
-            var port = new TaskCompletionSource<string>();
-            p.OutputDataReceived += (s, e) =>
-            {
-                if (e.Data == null) return;
-                lock (log) log.AppendLine(e.Data);
-                var m = Regex.Match(e.Data, @"listening on (http://\S+)");
-                if (m.Success) port.TrySetResult(m.Groups[1].Value);
-            };
-            p.Start();
-            p.BeginOutputReadLine();
-            if (!port.Task.Wait(30000)) { p.Kill(true); throw new Exception("the server stand-in did not start"); }
-            url = port.Task.Result;
-            return p;
-        }
+        /// <summary>The built example with the switches, REALM_DATA at this test's "data" (see Game.RunExample).</summary>
+        (int code, string log) Run(int seconds, Action<StreamWriter> during, params string[] args) =>
+            Game.RunExample(TimeSpan.FromSeconds(seconds), Path.Combine(root, "data"), during, args);
     }
 }

@@ -3,45 +3,18 @@
 // the windows' own buttons at their GUI positions (s = 1 on the stand-in's 1920x1080 screen, worked
 // out from the HUD's layout code).
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
     public class TravelTests
     {
-        /// <summary>A new hero in play with the first-visit tour and help closed by Escape.</summary>
-        static Hero Playing()
-        {
-            var h = Game.Play(HeroClass.SandKnight);
-            InputFeed.Clear();
-            Key(KeyCode.Escape);
-            if (RealmHUD.BlocksGameInput) Key(KeyCode.Escape);
-            return h;
-        }
-
-        static void Key(KeyCode k) { InputFeed.Press(k); Game.Steps(3); }
-        static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(3); }
-
-        /// <summary>Stands the hero at the thing and presses E.</summary>
-        static void Use(Hero h, IInteractable it)
-        {
-            h.Teleport(it.Position);
-            Game.Steps(2);
-            Assert.Same(it, Interactables.Nearest(h.transform.position));
-            Key(KeyCode.E);
-        }
-
         /// <summary>Gold paid by achievements so far (they pay as they unlock, once a second).</summary>
         static int Rewards => Achievements.All.Where(d => Achievements.Unlocked.Contains(d.id)).Sum(d => d.gold);
-        static bool ShowMap => (bool)typeof(RealmHUD).GetField("showMap", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
         static float Fade => (float)typeof(RealmHUD).GetProperty("FadeNow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         /// <summary>Steps until the hero has been moved (at most 2 s), and gives the darkest fade seen before.</summary>
@@ -66,7 +39,7 @@ namespace Realm.Tests
         [Fact]
         public void WaystonesAndTheMapFadeToTheChosenStoneAndCountTheVisit()
         {
-            var h = Playing();
+            var h = Game.Playing();
             QuestLog.Accept("alain");
             // E at the Castle's stone lists every stone; Al Ain is sixth (column 1, row 2 of the
             // 900 x 800 window at (510, 130), whose list starts at (540, 226)).
@@ -94,7 +67,7 @@ namespace Realm.Tests
             Game.Steps(30);
             AssertAt(ClassDungeons.All[0].Start, h);
             Key(KeyCode.M);
-            Assert.False(ShowMap);
+            Assert.False(Hud<bool>("showMap"));
             // Beside a stone outside the safe zones (Airport Road) it takes the hero to the plaza's stone.
             var airport = Waystone.All.Find(w => w.id == "airport");
             h.Teleport(airport.Arrival);
@@ -102,7 +75,7 @@ namespace Realm.Tests
             Assert.False(h.InSafeZone);
             Key(KeyCode.M);
             ClickAtlas(0.55f, 0.74f);
-            Assert.False(ShowMap);
+            Assert.False(Hud<bool>("showMap"));
             Assert.True(UntilMoved(h) > 0.95f);
             AssertAt(Waystone.All.Find(w => w.id == "galnotec").Arrival, h);
             Assert.Empty(Game.Errors);
@@ -111,7 +84,7 @@ namespace Realm.Tests
         [Fact]
         public void DungeonDoorsTakeTheHeroToTheirFarSide()
         {
-            var h = Playing();
+            var h = Game.Playing();
             QuestLog.Accept("southgate");
             var doors = Interactables.All.OfType<DungeonDoor>().ToList();
             // the house's way out, the tunnels in and out, the Hollow Cave in and out, four class dungeon exits
@@ -130,7 +103,7 @@ namespace Realm.Tests
         [Fact]
         public void DungeonFinderOpensTheHollowCaveAtCombat15AndAClassDungeonAt70WhoseBossDropsItsLoot()
         {
-            var h = Playing();
+            var h = Game.Playing();
             var gate = Interactables.All.OfType<DungeonGate>().Single();
             // The finder is 980 x 660 at (470, 200): the Hollow Cave's Enter at (1336, 348), then a
             // row of 112 for each class dungeon from y = 406.
@@ -169,24 +142,23 @@ namespace Realm.Tests
         [Fact]
         public void WorldBossRisesOnTheStaffCommandIsTrackedTeleportsNearAndPaysForItsKill()
         {
-            var server = StartServer("warden_one", out string url);
+            using var server = new ServerStandIn();
+            string url = server.Start("--admin", "warden_one");
             try
             {
                 Game.Start();
                 PlayerPrefs.SetString("realm.net.url", url);
                 Assert.Null(Accounts.Create("warden_one", "warden@example.com", "password1", "password1", true, false));
-                for (int i = 0; i < 600 && Admin.Role != "admin"; i++) { Game.Steps(1); Thread.Sleep(5); }
+                Until(() => Admin.Role == "admin");
                 Assert.Equal("admin", Admin.Role);
                 RealmGame.Instance.StartGame(ClassDef.Get(HeroClass.SandKnight), null, 0, "Tester", null);
                 Game.Steps(3);
                 var h = Hero.Instance;
-                InputFeed.Clear();
-                Key(KeyCode.Escape);
-                if (RealmHUD.BlocksGameInput) Key(KeyCode.Escape);
+                EndTour();
 
                 // The chat line's /worldboss goes to the server, which tells every player through the feed.
                 Assert.Null(RealmNet.SendWorld("/worldboss"));
-                for (int i = 0; i < 900 && !WorldBoss.Active; i++) { Game.Steps(1); Thread.Sleep(5); }
+                Until(() => WorldBoss.Active);
                 Assert.True(WorldBoss.Active);
                 var boss = WorldBoss.Current;
                 Assert.Contains(Enemy.All, e => e == boss);
@@ -207,27 +179,7 @@ namespace Realm.Tests
                 Assert.Contains(h.bag, it => it.itemLevel > 0 && it.rarity >= Rarity.Rare);
                 Assert.Empty(Game.Errors);
             }
-            finally
-            {
-                RealmOnline.SignOut();
-                try { server.Kill(true); server.WaitForExit(5000); } catch (InvalidOperationException) { }
-                server.Dispose();
-            }
-        }
-
-        /// <summary>The server stand-in on a free port with the admin role for one user, and its URL.</summary>
-        static Process StartServer(string admin, out string url)
-        {
-            string root = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "stubs", "server"))) root = Path.GetDirectoryName(root);
-            string dir = Path.Combine(root, "stubs", "server"), dll = Path.Combine(dir, "bin", "Release", "net10.0", "RealmServer.dll");
-            if (!File.Exists(dll)) Process.Start("dotnet", "build -c Release \"" + dir + "\"").WaitForExit();
-            var p = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" --port 0 --admin " + admin) { RedirectStandardOutput = true, UseShellExecute = false });
-            var line = Task.Run(() => { string l; while ((l = p.StandardOutput.ReadLine()) != null && !l.Contains("listening on ")) { } return l; });
-            if (!line.Wait(30000) || line.Result == null) { p.Kill(true); throw new Exception("the server stand-in did not start"); }
-            url = Regex.Match(line.Result, @"http://\S+").Value;
-            Task.Run(() => p.StandardOutput.ReadToEnd());                    // keeps its pipe drained
-            return p;
+            finally { RealmOnline.SignOut(); }
         }
     }
 }

@@ -3,14 +3,12 @@ using System.Collections;
 using Realm;
 using UnityEngine;
 using Xunit;
+using static Realm.Tests.Game;
 
 namespace Realm.Tests
 {
     public class WorldTests
     {
-        static T Hud<T>(string name) => Sheet.Hud<T>(name);
-        static void Click(float x, float y) => Sheet.Click(x, y);
-        static void Key(KeyCode k) => Sheet.Key(k);
         static object Get(object o, string field) => o.GetType().GetField(field, Sheet.Any).GetValue(o);
 
         [Fact]

@@ -435,7 +435,7 @@ namespace RealmServer
             bool fresh = !tags.TryGetValue(id, out var tag) || tag.until < now;
             if (fresh || SameSide(me, tag.by))
             {
-                tag = (fresh ? me.User : tag.by, fresh ? me.Name : tag.byName, now + TagSeconds, fresh ? 0 : tag.told);
+                tag = (fresh ? me.User : tag.by, fresh ? me.Name : tag.byName, now + TagSeconds, fresh ? double.NegativeInfinity : tag.told);
                 if (now - tag.told > TagSeconds / 3)
                 {
                     // a mob_tag never goes to the tagger or the tagger's party
