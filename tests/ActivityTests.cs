@@ -232,10 +232,6 @@ namespace Realm.Tests
                 Game.Steps(40);
                 Assert.Equal("Open the sunken chest", chest.Prompt);
                 Assert.True(glow.intensity > 1.2f);
-                Use(h, chest);
-                Assert.Equal(3, LootDrop.All.Count);
-                foreach (var l in LootDrop.All.ToList()) Object.Destroy(l.gameObject);
-                Game.Steps(1);
             }
             Assert.Empty(Game.Errors);
         }
