@@ -28,6 +28,7 @@ namespace Realm.Tests
             ResetStatics(typeof(RealmHUD));   // the windows a new process starts with
             string data = Path.Combine(Path.GetTempPath(), "realm-tests", Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("REALM_DATA", data);
+            PrayerTimes.Reminders = false;   // they follow the wall clock: only the prayer test turns them on
             Errors.Clear();
             if (!hooked)
             {

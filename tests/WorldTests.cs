@@ -62,6 +62,7 @@ namespace Realm.Tests
             try
             {
                 Sheet.Playing();
+                PrayerTimes.Reminders = true;
                 Key(KeyCode.Escape);
                 Sheet.Tab(5);                                        // Gameplay
                 Click(1400, Sheet.RowY(4));                          // "Prayer times for" ›
