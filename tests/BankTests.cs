@@ -87,6 +87,7 @@ namespace Realm.Tests
             var h = Game.Playing();
             Skills.GainXp(SkillId.Construction, 200000);
             Skills.Add("plank_juniper", 3); Skills.Add("nails", 3);
+            Game.Steps(300);               // the achievements that level pays, one a second, are paid
             Assert.Null(House.Build("chest", 0));
             House.Owned = true;
             h.Teleport(House.Arrival);

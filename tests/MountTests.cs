@@ -10,18 +10,9 @@ namespace Realm.Tests
 {
     public class MountTests
     {
-        /// <summary>A new hero in play with the first-visit tour and help closed by Escape.</summary>
-        static Hero NewHero()
-        {
-            var h = Game.Play(HeroClass.SandKnight);
-            InputFeed.Clear();
-            InputFeed.Press(KeyCode.Escape);
-            Game.Steps(3);
-            if (RealmHUD.BlocksGameInput) { InputFeed.Press(KeyCode.Escape); Game.Steps(3); }
-            return h;
-        }
+        static Hero NewHero() => Game.Playing();
 
-        static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(3); }
+        static void Click(float x, float y) => Game.Click(x, y);
         static void Press(KeyCode k, int frames = 3) { InputFeed.Press(k); Game.Steps(frames); }
         static bool Toasted(string text) => RealmGame.Toasts.Any(t => t.text.Contains(text));
 

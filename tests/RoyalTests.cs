@@ -11,18 +11,10 @@ namespace Realm.Tests
 {
     public class RoyalTests
     {
-        static Hero NewHero()
-        {
-            var h = Game.Play(HeroClass.SandKnight);
-            InputFeed.Clear();
-            InputFeed.Press(KeyCode.Escape);
-            Game.Steps(3);
-            if (RealmHUD.BlocksGameInput) { InputFeed.Press(KeyCode.Escape); Game.Steps(3); }
-            return h;
-        }
+        static Hero NewHero() => Game.Playing();
 
-        static void Click(float x, float y) { InputFeed.Click(new Vector2(x, y)); Game.Steps(3); }
-        static void Press(KeyCode k) { InputFeed.Press(k); Game.Steps(3); }
+        static void Click(float x, float y) => Game.Click(x, y);
+        static void Press(KeyCode k) => Game.Key(k);
         static bool Toasted(string text) => RealmGame.Toasts.Any(t => t.text.Contains(text));
         static bool RoyalOpen => (bool)typeof(RealmHUD).GetField("showRoyal", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
