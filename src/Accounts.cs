@@ -98,17 +98,17 @@ namespace Realm
             return SignIn(user, pass);
         }
 
-        /// <summary>Returns null on success, or why not.</summary>
-        public static string SignIn(string user, string pass)
+        /// <summary>Returns null on success, or why not. serverAccepted: the server has just accepted
+        /// this name and password.</summary>
+        public static string SignIn(string user, string pass, bool serverAccepted = false)
         {
             user = (user ?? "").Trim();
             var r = Read(user);
             if (r == null)
             {
-                // An account this computer has not seen: with online play on, the login card has
-                // asked the server about it first, and the server sign-in below is the check that
-                // counts; the account is kept here from then on.
-                if (!RealmNet.Enabled || !ValidName(user)) return "No account by that name on this computer.";
+                // An account this computer has not seen is kept here only once the server has
+                // accepted its name and password (the login card asks it first).
+                if (!serverAccepted || !ValidName(user)) return "No account by that name on this computer.";
                 r = Write(user, null, pass);
             }
             else if (Hash(pass, r.salt) != r.hash) return "Wrong password.";

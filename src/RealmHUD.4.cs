@@ -224,7 +224,8 @@ namespace Realm
             Ornament(x, Screen.height * .22f + 258 * s, 260 * s);
             L.Label(new Rect(x - 220 * s, Screen.height * .22f + 274 * s, 440 * s, 44 * s), "Abu Dhabi, seen through an older story. The Deep is stirring beneath KLD tonight.", St(13.5f, UIKit.Text2, TextAnchor.UpperCenter, UIKit.Face.Body, true));
 
-            // The panel.
+            // The panel. While the settings sheet or the terms window lies over it, it takes no clicks.
+            GUI.enabled = !showSettings && !showTerms;
             float pw = 470 * s, ph = (loginTab == 0 ? 592 : 716) * s;
             var p = Block(new Rect(w * .66f - pw/2, Screen.height/2 - ph/2, pw, ph));
             UIKit.Panel(p);
@@ -284,7 +285,7 @@ namespace Realm
                                     forgotStep = 0;
                                     inPass = "";
                                     Accounts.SetPassword(u, np);
-                                    loginMsg = Accounts.SignIn(u, np);
+                                    loginMsg = Accounts.SignIn(u, np, true);
                                     if (loginMsg == null) AfterSignIn();
                                 }
                                 else loginMsg = msg;
@@ -321,9 +322,10 @@ namespace Realm
                             // A reply starting with "dev:dev:" is shown to the player as a general
                             // outage message.
                             if (remoteMsg != null && remoteMsg.StartsWith("dev:dev:")) { loginMsg = "Sign-in is unavailable right now. Try again in a moment."; return; }
-                            // The local sign-in runs even when the remote reply is some other
-                            // error, and its result decides the message.
-                            loginMsg = Accounts.SignIn(u, pwd);
+                            // The server's refusal is shown; when it can't be reached, the local
+                            // sign-in finds no account here.
+                            if (remoteMsg != null && remoteMsg != "Can't reach the Realm server.") { loginMsg = remoteMsg; return; }
+                            loginMsg = Accounts.SignIn(u, pwd, remoteMsg == null);
                             if (loginMsg == null) { inPass = ""; AfterSignIn(); }
                         });
                     }
@@ -397,7 +399,8 @@ namespace Realm
                 L.Label(new Rect(pr.x + 18 * s, pr.y + 8 * s, pr.width - 70 * s, pr.height - 16 * s), providerMsg, St(12, UIKit.Text2, TextAnchor.MiddleLeft, UIKit.Face.Body, true));
                 if (UIKit.Link(new Rect(pr.xMax - 50 * s, pr.y + 8 * s, 36 * s, 24 * s), "×", TextAnchor.MiddleRight)) providerMsg = null;
             }
-            // The terms window is drawn after the panel so it sits on top.
+            // The terms window is drawn after the panel, with clicks on again, so it sits on top.
+            GUI.enabled = true;
             if (showTerms) DrawTerms();
             L.Label(new Rect(0, Screen.height - 40 * s, Screen.width, 20 * s), "REALM MMO  ·  KLD, ABU DHABI  ·  v1.0", St(11, UIKit.Text3, TextAnchor.MiddleCenter, UIKit.Face.Bold));
         }

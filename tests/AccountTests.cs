@@ -21,11 +21,12 @@ namespace Realm.Tests
         const float Cx = 1267.2f;
         static readonly Vector2 SignInTab = new Vector2(1167.2f, 290), CreateTab = new Vector2(1367.2f, 290);
         // "Sign in" tab (card top 244).
-        static readonly Vector2 InUser = new Vector2(Cx, 362), InPass = new Vector2(Cx, 432), SignInButton = new Vector2(Cx, 492),
-            Forgot = new Vector2(Cx, 526), Guest = new Vector2(Cx, 626);
+        internal static readonly Vector2 InUser = new Vector2(Cx, 362), InPass = new Vector2(Cx, 432), SignInButton = new Vector2(Cx, 492),
+            Forgot = new Vector2(Cx, 526), Guest = new Vector2(Cx, 626), Settings = new Vector2(1165, 668);
         // "Create account" tab (card top 182).
         static readonly Vector2 UpUser = new Vector2(Cx, 298), UpEmail = new Vector2(Cx, 360), UpPass = new Vector2(1163.2f, 422),
-            UpConfirm = new Vector2(1371.2f, 422), Terms = new Vector2(1447.2f, 470), CreateButton = new Vector2(Cx, 554);
+            UpConfirm = new Vector2(1371.2f, 422), ReadTerms = new Vector2(1370, 470), CreateButton = new Vector2(Cx, 554),
+            IAccept = new Vector2(1190, 722);
         // Forgot password, step 1 then step 2.
         static readonly Vector2 FUser = new Vector2(Cx, 388), SendCode = new Vector2(Cx, 448),
             FCode = new Vector2(Cx, 420), FPass = new Vector2(1163.2f, 482), FConfirm = new Vector2(1371.2f, 482), SetPassword = new Vector2(Cx, 540);
@@ -73,6 +74,11 @@ namespace Realm.Tests
             Game.Start();
             RealmNet.Enabled = false;
             ToLoginCard();
+            Click(Settings);   // the sheet's "Screen shake" lies over the card's "Quit", which takes no click
+            Game.Click(Sheet.Switch, Sheet.RowY(6));
+            Assert.False(RealmSettings.ScreenShake);
+            Assert.False(FrameLoop.QuitRequested);
+            Game.Click(Sheet.Done, Sheet.Buttons);
             Click(CreateTab);
             Type(UpUser, "Zahra_7");
             Type(UpEmail, "zahra@example.com");
@@ -83,7 +89,9 @@ namespace Realm.Tests
             Type(UpConfirm, "sandstorm1");
             Click(CreateButton);
             Assert.Equal("Accept the Terms and Conditions to create an account.", Hud("loginMsg"));
-            Click(Terms);
+            Click(ReadTerms);
+            Click(IAccept);   // the window's button, over the card's guest button
+            Assert.True(Game.Hud<bool>("upTerms"));
             Click(CreateButton);
             Assert.Equal(RealmGame.State.ChooseClass, RealmGame.Current);
             Assert.True(Accounts.SignedIn && !Accounts.IsGuest);
@@ -175,6 +183,11 @@ namespace Realm.Tests
             Online(url);
             ToLoginCard();
             Type(InUser, "Hamdan_S");
+            Type(InPass, "wrongpass99");   // the server refuses, and nothing is kept here
+            Click(SignInButton);
+            Assert.True(Until(() => (string)Hud("loginMsg") == "Wrong password for that account."), (string)Hud("loginMsg"));
+            Assert.Equal(RealmGame.State.Title, RealmGame.Current);
+            Assert.False(Accounts.KnownHere("Hamdan_S"));   // no account file
             Type(InPass, "dunebash5");
             Click(SignInButton);
             Assert.True(Until(() => RealmGame.Current == RealmGame.State.ChooseClass), (string)Hud("loginMsg"));

@@ -87,9 +87,10 @@ namespace Realm.Tests
             var h = Game.Playing();
             Skills.GainXp(SkillId.Construction, 200000);
             Skills.Add("plank_juniper", 3); Skills.Add("nails", 3);
-            Game.Steps(300);               // the achievements that level pays, one a second, are paid
             Assert.Null(House.Build("chest", 0));
             House.Owned = true;
+            int paid;                      // the achievements that level and the house pay, one a second, are paid
+            do { paid = Achievements.Unlocked.Count; Game.Steps(31); } while (Achievements.Unlocked.Count > paid);
             h.Teleport(House.Arrival);
             Game.Steps(2);
             Open(h, Interactables.All.OfType<HouseSpot>().First(sp => sp.spot.id == "chest"));

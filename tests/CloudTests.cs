@@ -52,7 +52,9 @@ namespace Realm.Tests
             // Another computer, which has never seen the account: the hero comes down with the sign-in. (The
             // first is left as it is: leaving would save again, and this process would carry that upload over.)
             Computer();
-            Assert.Null(Accounts.SignIn("Zayed_C", "password1"));
+            AccountTests.Type(AccountTests.InUser, "Zayed_C");
+            AccountTests.Type(AccountTests.InPass, "password1\n");   // Enter: the card asks the server first
+            Assert.True(Game.Until(() => RealmGame.Current == RealmGame.State.ChooseClass));
             Assert.True(Game.Until(() => RealmOnline.Token != null && !CloudSaves.Syncing && RealmSave.Exists(0)), CloudSaves.Note);
             Assert.Equal(900, RealmSave.LoadSlot(0).gold);
 

@@ -9,6 +9,7 @@ namespace UnityEngine
     {
         public static Color color { get; set; } = new Color(1f, 1f, 1f, 1f);
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
+        public static bool enabled { get; set; } = true;
         static GUISkin skinValue;
         public static GUISkin skin => skinValue ?? (skinValue = new GUISkin());
 
@@ -27,6 +28,7 @@ namespace UnityEngine
         internal static void BeginOnGUIInternal()
         {
             matrix = Matrix4x4.identity;
+            enabled = true;
             color = new Color(1f, 1f, 1f, 1f);
             clips.Clear();
             nextName = null;

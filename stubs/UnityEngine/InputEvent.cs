@@ -6,7 +6,7 @@ namespace UnityEngine
     public enum EventType
     {
         MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5,
-        ScrollWheel = 6, Repaint = 7, Layout = 8, Used = 12,
+        ScrollWheel = 6, Repaint = 7, Layout = 8, Ignore = 11, Used = 12,
     }
 
     public sealed class Event
@@ -19,7 +19,8 @@ namespace UnityEngine
 
         public static Event current { get; internal set; } = new Event(EventType.Layout, Vector2.zero);
 
-        public EventType type { get => kind; internal set => kind = value; }
+        /// <summary>Mouse and key events read as Ignore while GUI.enabled is off.</summary>
+        public EventType type { get => !GUI.enabled && kind <= EventType.ScrollWheel ? EventType.Ignore : kind; internal set => kind = value; }
         public int button { get; internal set; }
         public int clickCount { get; internal set; }
         public Vector2 delta { get; internal set; }
@@ -42,7 +43,7 @@ namespace UnityEngine
             foreach (var e in list)
             {
                 yield return new Event(EventType.Layout, e.rawMouse);
-                bool up = e.type == EventType.MouseUp;
+                bool up = e.kind == EventType.MouseUp;
                 yield return e;
                 if (up) GUIUtility.hotControl = 0;
             }
