@@ -181,7 +181,7 @@ namespace Realm
                 char c = shaped[i];
                 // Digits count as 0 here, so numbers stay in Latin runs and keep their
                 // left-to-right order.
-                dir[i] = IsArabic(c) ? 1 : char.IsLetterOrDigit(c) ? 0 : -1;
+                dir[i] = char.IsDigit(c) ? 0 : IsArabic(c) ? 1 : char.IsLetterOrDigit(c) ? 0 : -1;
             }
             for (int i = 0; i < n; i++)
             {
@@ -206,6 +206,12 @@ namespace Realm
                 {
                     char[] rev = run.ToCharArray();
                     System.Array.Reverse(rev);
+                    // Keep each base letter ahead of its marks so they attach to it.
+                    for (int k = 0; k < rev.Length; k++)
+                    {
+                        int m = k; while (m < rev.Length && IsMark(rev[m])) m++;
+                        if (m > k && m < rev.Length) { char bc = rev[m]; System.Array.Copy(rev, k, rev, k + 1, m - k); rev[k] = bc; k = m; }
+                    }
                     for (int k = 0; k < rev.Length; k++) rev[k] = Mirror(rev[k]);
                     run = new string(rev);
                 }
