@@ -178,9 +178,9 @@ namespace Realm
         private static void BankHall()
         {
             // The hall spans x ±8 and z ±6 around o. The side walls step in 4s from -6 to 6, and
-            // the long walls step from -4 to 8.
+            // the long walls step from -4 to 4.
             Vector3 o = new Vector3(26f, 0, 0);                     // interior ~16x12
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < 3; i++)
             {
                 // long side faces the Exchange (towards -X)
                 float t = -4f + i * 4f;
