@@ -19,7 +19,8 @@ namespace Realm
         /// </summary>
         public static CharacterLife Attach(GameObject owner, Transform model, float leanMax = 9f)
         {
-            var self = owner.GetComponent<CharacterLife>() ?? owner.AddComponent<CharacterLife>();
+            var self = owner.GetComponent<CharacterLife>();
+            if (self == null) self = owner.AddComponent<CharacterLife>();
             self.body = model;
             self.baseScale = model.localScale;
             self.baseRot = model.localRotation;
