@@ -146,8 +146,9 @@ namespace Realm
                 string local = Local(i);
 
                 // The legacy per-class saves are taken in once, for the first four slots, when neither this account nor this PC
-                // has a save of its own in that slot
-                if (rev == 0 && local == null && i < 4)
+                // has a save of its own in that slot, and no hero was deleted from that slot here
+                if (rev == 0 && local == null && i < 4
+                    && (!Directory.Exists(RealmSave.Folder) || Directory.GetFiles(RealmSave.Folder, $"slot{i}.deleted-*.json").Length == 0))
                 {
                     long c2 = 0; string t2 = null;
                     yield return Post("/api/r3d/char/get", MiniJson.Write(new Dictionary<string, object> { { "cls", ((HeroClass)i).ToString() } }), (c, t) => { c2 = c; t2 = t; });

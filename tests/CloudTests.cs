@@ -64,6 +64,15 @@ namespace Realm.Tests
             Play(1200);
             Assert.True(Game.Until(() => RealmGame.Toasts.Exists(t => t.text == "This hero was also saved on another PC; this session's progress is kept.")), CloudSaves.Note);
             Assert.Equal((4, 1200), (Rev(other), Gold(other)));
+
+            // The account also holds an old per-class save; a hero deleted here doesn't come back from it at the next sync.
+            other.Post("/api/r3d/char/put", new Dictionary<string, object> { { "cls", "SandKnight" }, { "base", 0 }, { "save", first } });
+            RealmGame.Instance.LeaveGame(false);
+            RealmSave.Delete(0);
+            Assert.True(Game.Until(() => Rev(other) == 0));
+            CloudSaves.Sync();
+            Assert.True(Game.Until(() => !CloudSaves.Syncing), CloudSaves.Note);
+            Assert.False(RealmSave.Exists(0));
             RealmGame.Instance.LeaveGame(true);
             Assert.Empty(Game.Errors);
         }
