@@ -233,7 +233,7 @@ namespace Realm
                 for (int a = 0; a < 5; a++) // a row of arrows
                     Mats.Prim(PrimitiveType.Cylinder, t, new Vector3(-0.6f + a * 0.08f, 1.0f, 0.2f), new Vector3(0.025f, 0.4f, 0.025f), new Color(0.7f, 0.6f, 0.45f), 0, false);
             }
-            else
+            else if (kind != StationKind.Bowyer)
             {
                 // anvil on a wooden stump
                 var stone = new Color(0.30f, 0.30f, 0.33f);
