@@ -407,7 +407,8 @@ namespace Realm
                 FaceTowards(CursorGround());
                 // Fires even with no enemy under the cursor. A melee swing then falls back to
                 // clipping whatever stands in front.
-                if (attackTimer <= 0f) BasicAttack(HoverEnemy, CursorGround());
+                var inReach = HoverEnemy != null && Flat(HoverEnemy.transform.position - transform.position).magnitude <= Reach + HoverEnemy.Radius + Radius ? HoverEnemy : null;
+                if (attackTimer <= 0f) BasicAttack(inReach, CursorGround());
             }
 
             // A right click that isn't a camera drag opens the player menu under the

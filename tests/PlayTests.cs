@@ -123,6 +123,15 @@ namespace Realm.Tests
             InputFeed.Press(KeyCode.Q); Game.Steps(1);
             Assert.Equal(potions - 1, h.potions);
             Assert.True(Toasted("Potion ready in"));
+
+            // shift + click swings where the hero stands: a foe beyond reach under the cursor takes no hit
+            var distant = Enemy.Spawn(EnemyType.Scorpion, h.transform.position + new Vector3(-8f, 0, 0), 3, true);
+            Game.Steps(30);
+            float whole = distant.Health.current;
+            InputFeed.MoveMouse(ScreenOf(distant.transform.position + Vector3.up * 0.5f));
+            InputFeed.KeyDown(KeyCode.LeftShift); InputFeed.MouseDown(0); Game.Steps(1);
+            InputFeed.MouseUp(0); InputFeed.KeyUp(KeyCode.LeftShift); Game.Steps(1);
+            Assert.Equal(whole, distant.Health.current);
             Assert.Empty(Game.Errors);
         }
 
