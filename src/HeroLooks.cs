@@ -56,7 +56,8 @@ namespace Realm
 
         public static HeroLooks Attach(GameObject model, Looks l)
         {
-            var h = model.GetComponent<HeroLooks>() ?? model.AddComponent<HeroLooks>();
+            var h = model.GetComponent<HeroLooks>();
+            if (h == null) h = model.AddComponent<HeroLooks>();
             // A copy is kept so later edits to the caller's Looks don't change this model until
             // the next Attach; null falls back to default looks.
             h.looks = l?.Copy() ?? new Looks();
