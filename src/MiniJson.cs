@@ -129,8 +129,8 @@ namespace Realm
                 // and always uses a dot as the decimal sign.
                 case double d:    sb.Append(d.ToString("R", CultureInfo.InvariantCulture)); break;
                 case float f:     sb.Append(f.ToString("R", CultureInfo.InvariantCulture)); break;
-                case int n:       sb.Append(n); break;
-                case long l:      sb.Append(l); break;
+                case int n:       sb.Append(n.ToString(CultureInfo.InvariantCulture)); break;
+                case long l:      sb.Append(l.ToString(CultureInfo.InvariantCulture)); break;
                 case RawJson raw: sb.Append(raw.json); break;
                 // Must come before IEnumerable, since a dictionary is also enumerable and would
                 // otherwise be written as an array.
