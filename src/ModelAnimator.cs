@@ -201,7 +201,10 @@ namespace Realm
             if (sculpt) { oneShotLeft = 0f; return; }
             // An action can only be cut short once more than 35% of its clip has played.
             if (oneShotLeft > 0f && current >= 0 && playables[current].GetTime() > entry.clips[current].length * 0.35f)
+            {
                 oneShotLeft = 0f;
+                if (!frozen) current = locomotion;
+            }
         }
 
         // Plays the death clip when there is one and freezes the body on it.
