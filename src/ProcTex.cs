@@ -87,8 +87,8 @@ public static class ProcTex {
                 // do not repeat.
                 float u = x / (float)N, v = y / (float)N;
                 float warp = Tile(u, v, 2f) * 1.2f + Tile(u, v, 4f) * 0.5f + Tile(u, v, 16f) * 0.12f;
-                float w = Mathf.Abs(Mathf.Sin((u * 1.5f + v * 1f + warp) * Mathf.PI));
-                vein[y * N + x] = Mathf.Pow(1f - w, 14f) * 0.75f + Mathf.Pow(1f - Mathf.Abs(Mathf.Sin((u * 2f - v * 1.5f + warp * 0.8f) * Mathf.PI)), 40f) * 0.35f + Tile(u, v, 12f) * 0.08f;
+                float w = Mathf.Abs(Mathf.Sin((u * 2f + v * 1f + warp) * Mathf.PI));
+                vein[y * N + x] = Mathf.Pow(1f - w, 14f) * 0.75f + Mathf.Pow(1f - Mathf.Abs(Mathf.Sin((u * 2f - v * 2f + warp * 0.8f) * Mathf.PI)), 40f) * 0.35f + Tile(u, v, 12f) * 0.08f;
 
                 // Distance to the nearest slab edge on a 2 by 2 grid: 0 at an edge, 0.5 at a
                 // slab's centre (u = 0.25 gives 0.5).
@@ -193,7 +193,7 @@ public static class ProcTex {
                 float u = x / (float)N, v = y / (float)N;
                 // Hash(x / 2, y) repeats over pairs of columns, giving short horizontal brush
                 // marks.
-                float grind = Tile(u * 0.25f, v, 128f) * 0.25f + Hash(x / 2, y) * 0.08f;
+                float grind = Tile(u, v * 4f, 32f) * 0.25f + Hash(x / 2, y) * 0.08f;
                 Cells(u * 5f, v * 5f, 5, out float edge, out float _);
                 float fold = Edge(0f, 0.35f, edge);
                 // The height stays above 0.55, so the albedo lerps only in the upper part of the
