@@ -161,7 +161,9 @@ namespace Realm
                 if (key != wornKey || !s.spin.GetComponent<CosmeticRig>())
                 {
                     wornKey = key;
-                    (s.spin.GetComponent<CosmeticRig>() ?? s.spin.gameObject.AddComponent<CosmeticRig>()).Rebuild();
+                    CosmeticRig rig = s.spin.GetComponent<CosmeticRig>();
+                    if (!rig) rig = s.spin.gameObject.AddComponent<CosmeticRig>();
+                    rig.Rebuild();
                 }
             }
             return s;
