@@ -176,6 +176,9 @@ namespace Realm
                 // flag is dropped.
                 if (!data.hasWeapon) data.weapon = null;
                 if (!data.hasArmor) data.armor = null;
+                if (!data.hasHead) data.head = null;
+                if (!data.hasLegs) data.legs = null;
+                if (!data.hasOffhand) data.offhand = null;
                 if (data.bag == null) data.bag = new List<Item>();
                 if (data.bank == null) data.bank = new List<Item>();
                 foreach (Item it in data.bag) Migrate(it, cls);
