@@ -732,7 +732,8 @@ namespace Realm
                     while (tt < 12f && rev2 == rev1)
                     {
                         yield return new WaitForSecondsRealtime(0.5f);
-                        rev2 = System.IO.File.ReadAllText(cloudPath + ".rev").Split('|')[0];
+                        rev2 = System.IO.File.Exists(cloudPath + ".rev")
+                            ? System.IO.File.ReadAllText(cloudPath + ".rev").Split('|')[0] : rev1;
                         tt += 0.5f;
                     }
 
