@@ -133,6 +133,7 @@ namespace Realm
                     }
                 }, false));
             }
+            if (Words.Count == 0) return text;
             if (pattern == null)
                 pattern = new Regex(@"\b(" + string.Join("|", Words.ConvertAll(Regex.Escape)) + @")\w*", RegexOptions.IgnoreCase);
             return pattern.Replace(text, m => m.Value[0] + new string('*', m.Value.Length - 1));
