@@ -156,6 +156,7 @@ namespace Realm
         }
         static void JoinQowm(InboxItem it)
         {
+            if (MyQowm != null) LeaveQowm();
             var members = new List<string>(it.members ?? new string[0]);
             if (!members.Contains(RealmNet.Me)) members.Add(RealmNet.Me);
             d.qowm = new Qowm { leader = it.leader, leaderName = it.leaderName, members = members };
