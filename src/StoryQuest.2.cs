@@ -347,8 +347,8 @@ namespace Realm
         GameObject look;
 
         /// <summary>
-        /// Shared by every photograph and never cleared, so it carries over between builds in the
-        /// same session.
+        /// Shared by every photograph and carried over between builds in the same session; it is
+        /// rebuilt from the quest's progress whenever the two disagree.
         /// </summary>
         static readonly HashSet<int> taken = new HashSet<int>();
 
@@ -382,8 +382,11 @@ namespace Realm
                 if (!q.Active || q.Current.target != id) return false;
                 if (id != "photo") return true;
                 // after a reload, treat the first photographs as already taken
-                if (taken.Count < q.Progress)
+                if (taken.Count != q.Progress)
+                {
+                    taken.Clear();
                     for (int i = 0; i < q.Progress; i++) taken.Add(i);
+                }
                 // Photographs are told apart only by index. After a reload, the first Progress
                 // indices are marked as taken, whichever ones the player actually picked up, so
                 // indices must run 0..count-1 for the count to add up.

@@ -95,6 +95,9 @@ namespace Realm.Tests
             return done();
         }
 
+        /// <summary>Gold paid by achievements so far (they pay as they unlock, once a second).</summary>
+        public static int Rewards => Achievements.All.Where(d => Achievements.Unlocked.Contains(d.id)).Sum(d => d.gold);
+
         /// <summary>A static field of the HUD (it keeps its windows' state in them).</summary>
         public static T Hud<T>(string field) => (T)typeof(RealmHUD).GetField(field, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).GetValue(null);
 

@@ -23,8 +23,6 @@ namespace Realm.Tests
         }
 
         static int Have(string[] ids) => ids.Sum(House.Have);
-        /// <summary>Gold paid by achievements so far (they pay as they unlock, once a second).</summary>
-        static int Rewards => Achievements.All.Where(d => Achievements.Unlocked.Contains(d.id)).Sum(d => d.gold);
 
         [Fact]
         public void BuyThePlotGoHomeBuildAndChangeEverySpotFloorAndWallsAndFindItAllAfterASave()

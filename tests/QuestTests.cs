@@ -243,7 +243,7 @@ namespace Realm.Tests
             Assert.True(RealmHUD.TownOpen);
             Assert.Equal(1, last.Stage);
             InputFeed.Press(KeyCode.E); Game.Steps(3);
-            int gold = 0;
+            int gold = 0, paid = 0;
             for (int stage = 1; stage < last.steps.Length; stage++)
             {
                 Assert.Equal(stage, last.Stage);
@@ -279,6 +279,10 @@ namespace Realm.Tests
                 else if (step.kind == "find")
                 {
                     var photos = Interactables.All.OfType<QuestObject>().Where(q => q.id == "photo").ToList();
+                    // two photographs, then an earlier save is loaded: every photograph can be taken again
+                    var earlier = new SaveData(); StoryQuest.Store(earlier);
+                    Use(h, photos[2]); Use(h, photos[3]);
+                    StoryQuest.Load(earlier);
                     for (int i = 0; i < photos.Count - 1; i++)
                     {
                         Use(h, photos[i]);
@@ -289,14 +293,14 @@ namespace Realm.Tests
                 }
                 else
                 {
-                    gold = h.gold;
+                    gold = h.gold; paid = Rewards;
                     Use(h, marwan);
                     InputFeed.Press(KeyCode.E); Game.Steps(3);
                 }
                 Assert.Equal(stage + 1, last.Stage);
             }
             Assert.True(last.Done);
-            Assert.Equal(gold + 60000, h.gold);
+            Assert.Equal(gold + 60000 + Rewards - paid, h.gold);
             Assert.True(Wardrobe.Owns("aura_memory"));
             Assert.Empty(Game.Errors);
         }

@@ -13,8 +13,6 @@ namespace Realm.Tests
 {
     public class TravelTests
     {
-        /// <summary>Gold paid by achievements so far (they pay as they unlock, once a second).</summary>
-        static int Rewards => Achievements.All.Where(d => Achievements.Unlocked.Contains(d.id)).Sum(d => d.gold);
         static float Fade => (float)typeof(RealmHUD).GetProperty("FadeNow", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
 
         /// <summary>Steps until the hero has been moved (at most 2 s), and gives the darkest fade seen before.</summary>
