@@ -68,7 +68,7 @@ namespace Realm
                 // The wobbly rim runs from 0.83 to 1.01 of the half-width.
                 float edge = 0.92f + 0.06f * Mathf.Sin(a * 7f) + 0.03f * Mathf.Sin(a * 19f);
                 // Peak alpha is 0.9. It fades out between 55% of the rim and the rim itself.
-                return (1f - Mathf.SmoothStep(edge * 0.55f, edge, d)) * 0.9f;
+                return (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(edge * 0.55f, edge, d))) * 0.9f;
             });
             cracks = Make(256, 256, (u, v) =>
             {
@@ -102,7 +102,8 @@ namespace Realm
                 }
                 // The cracks fade out over 0.85 to 1. A hot core of up to 0.6 alpha sits inside d
                 // = 0.18.
-                return glow * (1f - Mathf.SmoothStep(0.85f, 1f, d)) + (1f - Mathf.SmoothStep(0f, 0.18f, d)) * 0.6f;
+                return glow * (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.85f, 1f, d)))
+                    + (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.18f, d))) * 0.6f;
             });
             ring = Make(128, 128, (u, v) =>
             {
@@ -119,8 +120,9 @@ namespace Realm
                 float w = 0.85f + 0.12f * Mathf.Sin(v * 40f) * Mathf.Sin(v * 13f);
                 // The strip fades in over the first and last 5% of its length, so the lane ends
                 // are soft.
-                return (1f - Mathf.SmoothStep(w * 0.5f, w, across)) * 0.85f
-                    * Mathf.SmoothStep(0f, 0.05f, v) * Mathf.SmoothStep(1f, 0.95f, v);
+                return (1f - Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(w * 0.5f, w, across))) * 0.85f
+                    * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0f, 0.05f, v))
+                    * Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(1f, 0.95f, v));
             });
             // One meandering fissure down a strip.
             fissure = Make(64, 256, (u, v) =>
