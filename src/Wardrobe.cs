@@ -138,7 +138,8 @@ namespace Realm
         public static void Refresh(Hero hero)
         {
             if (hero == null) return;
-            CosmeticRig rig = hero.GetComponent<CosmeticRig>() ?? hero.gameObject.AddComponent<CosmeticRig>();
+            CosmeticRig rig = hero.GetComponent<CosmeticRig>();
+            if (rig == null) rig = hero.gameObject.AddComponent<CosmeticRig>();
             rig.Rebuild();
         }
 
