@@ -131,7 +131,8 @@ namespace Realm
                                          Func<GearSlot, Item> source)
         {
             // Reuses an existing component, so attaching again only rebinds the class and source.
-            var gv = model.GetComponent<GearVisuals>() ?? model.AddComponent<GearVisuals>();
+            var gv = model.GetComponent<GearVisuals>();
+            if (gv == null) gv = model.AddComponent<GearVisuals>();
             gv.cls = cls;
             gv.source = source;
             // Forces the next Refresh to rebuild every slot, including empty ones.
