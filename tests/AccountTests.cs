@@ -1,4 +1,4 @@
-// Accounts on the title screen (the login card, RealmHUD.4): create, sign in, guest, forgot password,
+// Accounts on the title screen (the login card, RealmHUD.Login): create, sign in, guest, forgot password,
 // and the server sign-in with the server stand-in. Clicks go to the controls' GUI positions at s = 1
 // on the stand-in's 1920x1080 screen, worked out from the HUD's layout code.
 using System;

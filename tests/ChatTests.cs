@@ -1,4 +1,4 @@
-// The online jobs of the chat window (RealmHUD.2/.3) and the riddle window, signed in with online play
+// The online jobs of the chat window (RealmHUD.Chat and RealmHUD.Services) and the riddle window, signed in with online play
 // on against the server stand-in: world chat, whispers, friends, block and mute, the Qowm, reports and
 // support tickets, the riddle of the hour. Clicks go to the controls' GUI positions at s = 1 on the
 // stand-in's 1920x1080 screen, worked out from the HUD's layout code; the chat window stands where a

@@ -1,6 +1,6 @@
 // Cooking fires, the furnace, the anvil and the crafting stations, played as a player does: E beside
 // the fire or station, then the window's own buttons, clicked at their GUI positions (s = 1 on the
-// stand-in's 1920x1080 screen, worked out from RealmHUD.10.cs and RealmHUD.Extras.cs).
+// stand-in's 1920x1080 screen, worked out from RealmHUD.Stations.cs and RealmHUD.Extras.cs).
 using System.Linq;
 using UnityEngine;
 using Xunit;

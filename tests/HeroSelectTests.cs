@@ -1,4 +1,4 @@
-// The hero list (RealmHUD.12, state ChooseClass) and the settings sheet's Switch hero and Log out, as a
+// The hero list (RealmHUD.Heroes, state ChooseClass) and the settings sheet's Switch hero and Log out, as a
 // guest on this computer. Clicks go to the controls' GUI positions at s = 1 on the 1920x1080 screen.
 using System.IO;
 using UnityEngine;
