@@ -11,15 +11,15 @@ namespace Realm
 {
     public partial class RealmHUD : MonoBehaviour
     {
-        sealed partial class ds
+        sealed partial class SettingsRows
         {
             internal Rect c;
             internal float y, rowH;
-            internal RealmHUD zy;
+            internal RealmHUD hud;
 
             internal Rect Row(string label, string desc)
             {
-                Rect row = new Rect(c.x, y, c.width - 8f * zy.s, rowH);
+                Rect row = new Rect(c.x, y, c.width - 8f * hud.s, rowH);
                 y += rowH;
                 return UIKit.Row(row, label, desc);
             }

@@ -100,7 +100,7 @@ namespace Realm
             float y = px.y + 50 * s;
             float rowH = 58f * s;
             bool dirty = false;
-            var rows = new ds { c = px, y = y, rowH = rowH, zy = this };
+            var rows = new SettingsRows { c = px, y = y, rowH = rowH, hud = this };
             Rect Row(string label, string desc) => rows.Row(label, desc);
             bool Switch(string label, string desc, ref bool v) => rows.Toggle(label, desc, ref v);
 
