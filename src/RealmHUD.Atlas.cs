@@ -204,7 +204,7 @@ namespace Realm {
             // 3.125.
             float scale = Mathf.Min(panel.width / (span.x * 2), panel.height / (span.y * 2));
             Rect land = new Rect(panel.center.x - span.x * scale, panel.center.y - span.y * scale, span.x * 2 * scale, span.y * 2 * scale);
-            Vector2 WP(Vector3 p) { var m = new df { panel = panel, c = center, scale = scale }; return MapPoint(p, ref m); }
+            Vector2 WP(Vector3 p) { var m = new MapPanel { panel = panel, c = center, scale = scale }; return MapPoint(p, ref m); }
             UIKit.Pill(panel, UIKit.A(UIKit.Bg0, 0.85f), UIKit.Line2);
             UIKit.Rounded(land, UIKit.A(ground, 0.28f));
             // Snapshots are cached by name, so two regions with the same rname would share one

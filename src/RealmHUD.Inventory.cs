@@ -80,15 +80,15 @@ namespace Realm {
             // An empty entry becomes a blank line between the header and the stats after the join.
             lines.Add("");
 
-            if (it.damage > 0) lines.Add($"+{Num.F(it.damage)} damage{iw(it.damage, worn != null ? worn.damage : 0, 100f)}");
-            if (it.armor > 0) lines.Add($"+{it.armor:0} defence{iw(it.armor, worn != null ? worn.armor : 0, 1f)}");
-            if (it.accuracy > 0) lines.Add($"+{it.accuracy:0} accuracy{iw(it.accuracy, worn != null ? worn.accuracy : 0, 1f)}");
+            if (it.damage > 0) lines.Add($"+{Num.F(it.damage)} damage{Diff(it.damage, worn != null ? worn.damage : 0, 100f)}");
+            if (it.armor > 0) lines.Add($"+{it.armor:0} defence{Diff(it.armor, worn != null ? worn.armor : 0, 1f)}");
+            if (it.accuracy > 0) lines.Add($"+{it.accuracy:0} accuracy{Diff(it.accuracy, worn != null ? worn.accuracy : 0, 1f)}");
             if (it.TierName != null && it.reqLevel > 0) {
                 CombatSkill skill = Combat.ReqSkill(it);
                 bool met = Combat.Level(skill) >= it.reqLevel;
                 lines.Add($"<color=#{UIKit.Hex(met ? UIKit.Text3 : UIKit.Danger)}>{it.TierName} tier  ·  needs {Combat.Names[(int)skill]} {it.reqLevel}</color>");
             }
-            if (it.bonusHp > 0) lines.Add($"+{Num.F(it.bonusHp)} life{iw(it.bonusHp, worn != null ? worn.bonusHp : 0, 100f)}");
+            if (it.bonusHp > 0) lines.Add($"+{Num.F(it.bonusHp)} life{Diff(it.bonusHp, worn != null ? worn.bonusHp : 0, 100f)}");
             // Item Score is the item's own; Gear Score is the hero's total with it worn.
             int score = GearScore.Item(it, hero.def.id);
             if (score > 0) {
@@ -96,13 +96,13 @@ namespace Realm {
                 // change are left off since they would show no difference.
                 bool self = worn == it;
                 int before = GearScore.Total(hero), after = self ? before : GearScore.With(hero, it);
-                lines.Add($"<color=#{UIKit.Hex(GoldHi)}>Item Score {score:N0}</color>{(self ? "" : iw(score, GearScore.Item(worn, hero.def.id), 1f))}"
+                lines.Add($"<color=#{UIKit.Hex(GoldHi)}>Item Score {score:N0}</color>{(self ? "" : Diff(score, GearScore.Item(worn, hero.def.id), 1f))}"
                     + (self ? "" : $"   <color=#{UIKit.Hex(UIKit.Text3)}>Gear Score {before:N0} → {after:N0}</color>"));
             } else if (it.bound && !it.CanEquip(hero.def.id)) {
                 // Scores zero for your school; say why.
                 lines.Add($"<color=#{UIKit.Hex(UIKit.Text3)}>Item Score 0 for your school</color>");
             }
-            if (it.bonusMana > 0) lines.Add($"+{Num.F(it.bonusMana)} mana{iw(it.bonusMana, worn != null ? worn.bonusMana : 0, 100f)}");
+            if (it.bonusMana > 0) lines.Add($"+{Num.F(it.bonusMana)} mana{Diff(it.bonusMana, worn != null ? worn.bonusMana : 0, 100f)}");
             if (footer != null) { lines.Add(""); lines.Add($"<color=#{UIKit.Hex(UIKit.Text3)}>{footer}</color>"); }
 
             return string.Join("\n", lines);

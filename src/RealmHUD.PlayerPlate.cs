@@ -175,7 +175,7 @@ namespace Realm
             UIKit.Circle(new Rect(np.x - 9 * s, np.y - 9 * s, 18 * s, 18 * s), UIKit.Bg0);
             L.Label(new Rect(np.x - 9 * s, np.y - 9 * s, 18 * s, 18 * s), "N", St(10.5f, GoldHi, TextAnchor.MiddleCenter, UIKit.Face.Bold, false));
 
-            var radar = new dq { rot = rot, hp = hp, range = range, radius = rad, center = center };
+            var radar = new MinimapFrame { rot = rot, heroPos = hp, range = range, radius = rad, center = center };
             void P(Vector3 w, string label, Color c)
             {
                 Vector3 d = rot * (w - hp);

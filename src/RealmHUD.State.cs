@@ -213,7 +213,7 @@ namespace Realm
         static readonly string[] Tabs = {
             "Graphics", "Display & colour", "Audio", "Interface", "Accessibility", "Gameplay", "Admin" };
 
-        bool GridButton(string label, ref RealmHUD.eb b)
+        bool GridButton(string label, ref RealmHUD.ButtonGrid b)
         {
             // Cells fill row by row: the column is k % perRow and the row is k / perRow. With
             // perRow 3, the fifth button (k = 4) lands in column 1 of row 1. perRow must be above
@@ -225,7 +225,7 @@ namespace Realm
             return UIKit.GhostButton(r, label);
         }
 
-        void EndGrid(float extra, ref RealmHUD.eb b)
+        void EndGrid(float extra, ref RealmHUD.ButtonGrid b)
         {
             // Rounds the cell count up to whole rows, so a part-filled last row still takes a full
             // row height. With k = 4 and perRow 3 that is (4 + 2) / 3 = 2 rows. With k = 0 only
@@ -235,7 +235,7 @@ namespace Realm
             b.k = 0;
         }
 
-        void GridHeading(string t, ref RealmHUD.eb b)
+        void GridHeading(string t, ref RealmHUD.ButtonGrid b)
         {
             L.Label(new Rect(b.x, b.y, b.cw, 18 * s), UIKit.Caps(t), St(10.5f, Gold, TextAnchor.MiddleLeft, UIKit.Face.Bold));
             // The heading takes TagRange scaled pixels of height before the grid starts under it.
@@ -245,12 +245,12 @@ namespace Realm
         void Section(float x, ref float y, float w, string title)
         {
             // GridHeading for the admin pages, which keep their own x, y and width.
-            var b = new eb { x = x, y = y, cw = w };
+            var b = new ButtonGrid { x = x, y = y, cw = w };
             GridHeading(title, ref b);
             y = b.y;
         }
 
-        Vector2 MapPoint(Vector3 p, ref RealmHUD.df c)
+        Vector2 MapPoint(Vector3 p, ref RealmHUD.MapPanel c)
         {
             // World z is negated because screen y grows downward, so north sits at the top of the
             // panel. The offset from the map centre c.c is scaled into pixels around the panel
@@ -258,7 +258,7 @@ namespace Realm
             return c.panel.center + (new Vector2(p.x - c.c.x, -(p.z - c.c.z)) * c.scale);
         }
 
-        void MapDot(Vector3 p, Color col, float size, string name, bool ring, ref RealmHUD.df b)
+        void MapDot(Vector3 p, Color col, float size, string name, bool ring, ref RealmHUD.MapPanel b)
         {
             var at = MapPoint(p, ref b);
             // A dot outside the land rect is neither drawn nor considered for the tooltip.
@@ -282,7 +282,7 @@ namespace Realm
             }
         }
 
-        void StatColumn(int i, string title, (string name, string a, string b)[] rows, ref RealmHUD.dj c)
+        void StatColumn(int i, string title, (string name, string a, string b)[] rows, ref RealmHUD.StatsPage c)
         {
             // Columns start 30 px in from the panel's left edge, each colW wide with a 20 px
             // gutter. Column i starts at 30 + i × (colW + 20), scaled by s.
@@ -305,7 +305,7 @@ namespace Realm
             }
         }
 
-        int SwatchRow(string label, Color[] cols, int cur, ref RealmHUD.dn b)
+        int SwatchRow(string label, Color[] cols, int cur, ref RealmHUD.SwatchCursor b)
         {
             L.Label(new Rect(b.x, b.y, b.w, 18 * s), UIKit.Caps(label), St(11, Gold, TextAnchor.MiddleLeft, UIKit.Face.Bold));
             for (var i = 0; i < cols.Length; i++)
@@ -324,11 +324,11 @@ namespace Realm
             return cur;
         }
 
-        Vector2 MinimapPoint(Vector3 world, out bool inside, ref RealmHUD.dq c)
+        Vector2 MinimapPoint(Vector3 world, out bool inside, ref RealmHUD.MinimapFrame c)
         {
-            // Rotates the offset from c.hp into the minimap's frame and drops height, so only the
+            // Rotates the offset from c.heroPos into the minimap's frame and drops height, so only the
             // ground plane counts.
-            var local = c.rot * (world - c.hp);
+            var local = c.rot * (world - c.heroPos);
             local.y = 0f;
             // c.range world units map to c.radius pixels. With range 50 and radius 100, a point 25
             // units to the right lands 50 px right of centre. z is negated so forward points up.
@@ -340,7 +340,7 @@ namespace Realm
             return c.center + at;
         }
 
-        void MinimapTag(Vector3 p, string name, Color c, ref RealmHUD.dq b)
+        void MinimapTag(Vector3 p, string name, Color c, ref RealmHUD.MinimapFrame b)
         {
             var at = MinimapPoint(p, out var inside, ref b);
             UIKit.Diamond(new Rect(at.x - (6 * s), at.y - (6 * s), 12 * s, 12 * s), c);
@@ -354,7 +354,7 @@ namespace Realm
             UIKit.Shadowed(new Rect(pos.x - (60 * s), pos.y - (8 * s), 120 * s, 16 * s), name, St(10, c, TextAnchor.MiddleCenter, UIKit.Face.Bold), true);
         }
 
-        internal static string iw(float a, float b, float k = 1f)
+        internal static string Diff(float a, float b, float k = 1f)
         {
             // k scales the raw difference before it is shown, for example to turn a fraction into
             // a percentage.
@@ -418,19 +418,19 @@ namespace Realm
         }
 
         /// <summary>A button grid's layout and its running cell count k (GridButton, EndGrid, GridHeading).</summary>
-        struct eb { public float x, y, cw, bw, bh, gap; public int k, perRow; }
+        struct ButtonGrid { public float x, y, cw, bw, bh, gap; public int k, perRow; }
 
         /// <summary>A map panel: the world point c at its centre, pixels per unit, and the hovered dot (MapPoint, MapDot).</summary>
-        struct df { public Rect panel, land; public Vector3 c; public float scale, tipDist; public Vector2 mouse, tipAt; public string tip; }
+        struct MapPanel { public Rect panel, land; public Vector3 c; public float scale, tipDist; public Vector2 mouse, tipAt; public string tip; }
 
         /// <summary>A stats page: its rect, column width and the top of the columns (StatColumn).</summary>
-        struct dj { public Rect r; public float colW, top; }
+        struct StatsPage { public Rect r; public float colW, top; }
 
         /// <summary>Where the next swatch row goes (SwatchRow).</summary>
-        struct dn { public float x, y, w; }
+        struct SwatchCursor { public float x, y, w; }
 
         /// <summary>The minimap: its turn, the hero's position, the world range shown and the disc in pixels (MinimapPoint, MinimapTag).</summary>
-        struct dq { public Quaternion rot; public Vector3 hp; public float range, radius; public Vector2 center; }
+        struct MinimapFrame { public Quaternion rot; public Vector3 heroPos; public float range, radius; public Vector2 center; }
 
     }
 }
