@@ -1224,61 +1224,61 @@ namespace Realm
             {
                 // the Dunes: scorpions and lizards around KLD, the dead in the wadi, vipers on
                 // the Sunken Shore (26 out from the pit), and the two bosses
-                ib(new Vector3(36f, 0, 28f), 14f, 3, new[] { EnemyType.Scorpion }, 1, 1, 2);
-                ib(new Vector3(-38f, 0, 30f), 14f, 2, new[] { EnemyType.Scorpion }, 1, 1, 2);
-                ib(new Vector3(-32f, 0, -50f), 16f, 3, new[] { EnemyType.SandLizard }, 1, 2, 2);
-                ib(new Vector3(62f, 0, -8f), 16f, 2, new[] { EnemyType.SandLizard }, 2, 2, 2);
-                ib(new Vector3(-72f, 0, 40f), 20f, 3, new[] { EnemyType.Scorpion, EnemyType.SandLizard }, 2, 3, 2);
-                ib(new Vector3(-24f, 0, 100f), 16f, 3, new[] { EnemyType.BoneGhoul }, 4, 4, 2);
-                ib(new Vector3(28f, 0, 110f), 16f, 3, new[] { EnemyType.BoneGhoul, EnemyType.HollowShade }, 4, 5, 2);
-                ib(new Vector3(-42f, 0, 140f), 12f, 2, new[] { EnemyType.HollowShade }, 5, 5, 2);
+                AddPacks(new Vector3(36f, 0, 28f), 14f, 3, new[] { EnemyType.Scorpion }, 1, 1, 2);
+                AddPacks(new Vector3(-38f, 0, 30f), 14f, 2, new[] { EnemyType.Scorpion }, 1, 1, 2);
+                AddPacks(new Vector3(-32f, 0, -50f), 16f, 3, new[] { EnemyType.SandLizard }, 1, 2, 2);
+                AddPacks(new Vector3(62f, 0, -8f), 16f, 2, new[] { EnemyType.SandLizard }, 2, 2, 2);
+                AddPacks(new Vector3(-72f, 0, 40f), 20f, 3, new[] { EnemyType.Scorpion, EnemyType.SandLizard }, 2, 3, 2);
+                AddPacks(new Vector3(-24f, 0, 100f), 16f, 3, new[] { EnemyType.BoneGhoul }, 4, 4, 2);
+                AddPacks(new Vector3(28f, 0, 110f), 16f, 3, new[] { EnemyType.BoneGhoul, EnemyType.HollowShade }, 4, 5, 2);
+                AddPacks(new Vector3(-42f, 0, 140f), 12f, 2, new[] { EnemyType.HollowShade }, 5, 5, 2);
                 foreach (var d in new[] { PitCenter, Vector3.Cross(Vector3.up, PitCenter), Vector3.Cross(PitCenter, Vector3.up) })
-                    ib(PitCenter + hx(d) * 2f, 4f, 1, new[] { EnemyType.PitViper }, 6, 6, 2);
+                    AddPacks(PitCenter + FlatOutward(d) * 2f, 4f, 1, new[] { EnemyType.PitViper }, 6, 6, 2);
                 Boss(QuarryCenter, EnemyType.TyrantRex, 8);
                 Boss(PitCenter, EnemyType.SerpentKing, 10);
 
                 // Family Park
-                ib(Regions.Playground, 10f, 3, new[] { EnemyType.ParkRat }, 1, 2, 3);
-                ib(Regions.LakeCenter + new Vector3(-17f, 0, 0), 4f, 2, new[] { EnemyType.MarshToad }, 2, 2, 2);
-                ib(Regions.LakeCenter + new Vector3(17f, 0, 0), 4f, 2, new[] { EnemyType.MarshToad, EnemyType.FountainSlime }, 2, 3, 2);
-                ib(Regions.RoseGarden, 10f, 3, new[] { EnemyType.GardenWasp }, 3, 3, 2);
-                ib(Regions.FossilLawn, 10f, 3, new[] { EnemyType.Thornback, EnemyType.Hornbrow }, 5, 6, 1);
+                AddPacks(Regions.Playground, 10f, 3, new[] { EnemyType.ParkRat }, 1, 2, 3);
+                AddPacks(Regions.LakeCenter + new Vector3(-17f, 0, 0), 4f, 2, new[] { EnemyType.MarshToad }, 2, 2, 2);
+                AddPacks(Regions.LakeCenter + new Vector3(17f, 0, 0), 4f, 2, new[] { EnemyType.MarshToad, EnemyType.FountainSlime }, 2, 3, 2);
+                AddPacks(Regions.RoseGarden, 10f, 3, new[] { EnemyType.GardenWasp }, 3, 3, 2);
+                AddPacks(Regions.FossilLawn, 10f, 3, new[] { EnemyType.Thornback, EnemyType.Hornbrow }, 5, 6, 1);
                 Boss(Regions.AmphitheatreCenter, EnemyType.GardenWyrm, 9);
 
                 // the Corniche, kept to where the hero can walk: the beach up to z 27, the promenade
                 // and the pier
                 var cc = Regions.CornicheCenter;
                 foreach (float bx in new[] { 20f, 45f, 70f })
-                    ib(cc + new Vector3(bx, 0, 20f), 3f, 1, new[] { EnemyType.ReefCrab }, 7, 7, 3);
-                ib(cc + new Vector3(-85f, 0, 20f), 3f, 2, new[] { EnemyType.BrineSlime }, 7, 8, 2);
-                ib(cc + new Vector3(-40f, 0, 45f), 2f, 2, new[] { EnemyType.CornicheEel }, 8, 8, 1);
+                    AddPacks(cc + new Vector3(bx, 0, 20f), 3f, 1, new[] { EnemyType.ReefCrab }, 7, 7, 3);
+                AddPacks(cc + new Vector3(-85f, 0, 20f), 3f, 2, new[] { EnemyType.BrineSlime }, 7, 8, 2);
+                AddPacks(cc + new Vector3(-40f, 0, 45f), 2f, 2, new[] { EnemyType.CornicheEel }, 8, 8, 1);
                 foreach (float gx in new[] { -90f, 0f, 60f })
-                    ib(cc + new Vector3(gx, 0, 9.5f), 3f, 1, new[] { EnemyType.StormGull }, 8, 9, 2);
+                    AddPacks(cc + new Vector3(gx, 0, 9.5f), 3f, 1, new[] { EnemyType.StormGull }, 8, 9, 2);
 
                 // South Gate Tunnels, one kind per room
-                ib(Regions.RatRun, 5f, 3, new[] { EnemyType.TunnelRat }, 9, 9, 3);
-                ib(Regions.FloodedHall, 5f, 3, new[] { EnemyType.DrownedSailor }, 9, 10, 2);
-                ib(Regions.Ossuary, 4f, 2, new[] { EnemyType.GateBat }, 10, 10, 3);
+                AddPacks(Regions.RatRun, 5f, 3, new[] { EnemyType.TunnelRat }, 9, 9, 3);
+                AddPacks(Regions.FloodedHall, 5f, 3, new[] { EnemyType.DrownedSailor }, 9, 10, 2);
+                AddPacks(Regions.Ossuary, 4f, 2, new[] { EnemyType.GateBat }, 10, 10, 3);
                 Boss(Regions.VaultCenter, EnemyType.Gatekeeper, 12);
 
                 // the Hollow Cave: bats in the cavern, golems in their chamber, the king on his throne
                 var hc = Regions.HollowCaveCenter;
-                ib(hc + new Vector3(0, 0, 28f), 4f, 3, new[] { EnemyType.CaveBat }, 3, 3, 2);
-                ib(hc + new Vector3(35f, 0, 28f), 3f, 2, new[] { EnemyType.SandGolem }, 3, 4, 1);
+                AddPacks(hc + new Vector3(0, 0, 28f), 4f, 3, new[] { EnemyType.CaveBat }, 3, 3, 2);
+                AddPacks(hc + new Vector3(35f, 0, 28f), 3f, 2, new[] { EnemyType.SandGolem }, 3, 4, 1);
                 Boss(hc + new Vector3(36f, 0, 64f), EnemyType.HollowKing, 4);
 
                 // the Tourist Club, one kind of ghost per part of the club, clear of the camp
                 var tc = Regions.TouristClubCenter;
-                ib(tc + new Vector3(4f, 0, -33f), 3f, 2, new[] { EnemyType.DrownedLifeguard }, 7, 8, 3);
-                ib(tc + new Vector3(30f, 0, -6f), 3f, 2, new[] { EnemyType.CafeShade }, 7, 8, 3);
-                ib(tc + new Vector3(-30f, 0, 4f), 4f, 2, new[] { EnemyType.PinsetterWraith }, 8, 8, 3);
-                ib(tc + new Vector3(2f, 0, 4f), 4f, 3, new[] { EnemyType.ClubRevenant }, 8, 9, 3);
+                AddPacks(tc + new Vector3(4f, 0, -33f), 3f, 2, new[] { EnemyType.DrownedLifeguard }, 7, 8, 3);
+                AddPacks(tc + new Vector3(30f, 0, -6f), 3f, 2, new[] { EnemyType.CafeShade }, 7, 8, 3);
+                AddPacks(tc + new Vector3(-30f, 0, 4f), 4f, 2, new[] { EnemyType.PinsetterWraith }, 8, 8, 3);
+                AddPacks(tc + new Vector3(2f, 0, 4f), 4f, 3, new[] { EnemyType.ClubRevenant }, 8, 9, 3);
                 Boss(tc + new Vector3(0, 0, 40f), EnemyType.LastDancer, 10);
 
                 // the frontier: each zone's own packs, as Frontier lists them
                 foreach (var r in Frontier.All)
                     foreach (var z in r.zones)
-                        ib(r.center + z.local, z.radius, z.packs, new[] { z.type }, z.minLevel, z.maxLevel, z.size);
+                        AddPacks(r.center + z.local, z.radius, z.packs, new[] { z.type }, z.minLevel, z.maxLevel, z.size);
             }
             foreach (var p in packs) SpawnPack(p);
         }
@@ -1291,14 +1291,14 @@ namespace Realm
             e == "waves" ? "o/" : e == "dances" ? "♪" : e == "cheers" ? "\\o/" : e == "bows" ? "_o_" : e;
 
         // ---- helpers ----
-        internal static Vector3 hx(Vector3 toward)
+        internal static Vector3 FlatOutward(Vector3 toward)
         {
             // Height is dropped before normalizing; (3, 5, 4) gives (7.8, 0, 10.4).
             var f = toward; f.y = 0;
             return f.normalized * 13f;
         }
 
-        void ib(Vector3 c, float spread, int count, EnemyType[] types, int min, int max, int size)
+        void AddPacks(Vector3 c, float spread, int count, EnemyType[] types, int min, int max, int size)
         {
             // Adds count packs scattered within spread of c. Sizes are size or size + 1, because
             // the upper bound of the integer Range is exclusive.
