@@ -331,8 +331,8 @@ namespace Realm
             if (UIKit.IconButton(skillsBtn, "fishing-pole", "Skills and pouch  ·  K", showSkills)) showSkills = !showSkills;
             // Slot 3 in this column is left for the mount button drawn further down, so spellbook
             // and statistics take slots 4 and 5.
-            Rect lit = Block(new Rect(c1, M + gap * 4f, bs, bs));
-            if (UIKit.IconButton(lit, "scroll-unfurled", "Spellbook  ·  N", showSpellbook)) showSpellbook = !showSpellbook;
+            Rect spellbookBtn = Block(new Rect(c1, M + gap * 4f, bs, bs));
+            if (UIKit.IconButton(spellbookBtn, "scroll-unfurled", "Spellbook  ·  N", showSpellbook)) showSpellbook = !showSpellbook;
             Rect stats = Block(new Rect(c1, M + gap * 5f, bs, bs));
             if (UIKit.IconButton(stats, "chart", "Statistics  ·  F2", showStats)) showStats = !showStats;
             int owned = Mounts.Owned.Count;

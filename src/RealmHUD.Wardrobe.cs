@@ -94,15 +94,15 @@ namespace Realm
             L.Label(new Rect(badge.xMax + 16 * s, prog.y + 14 * s, 400 * s, 26 * s),
                 tier > 0 ? $"{Season.TierName(tier)} tier  ·  {tier} / 30" : "Tier 0 / 30",
                 St(19, UIKit.Text, TextAnchor.MiddleLeft, UIKit.Face.DisplayBold));
-            string imp = tier >= 30 ? "Season complete" :
+            string progressText = tier >= 30 ? "Season complete" :
                 string.Format("{0:N0} / {1:N0} to tier {2}", Season.Xp % 5000f, 5000, tier + 1);
-            L.Label(new Rect(badge.xMax + 16 * s, prog.y + 42 * s, 400 * s, 18 * s), imp,
+            L.Label(new Rect(badge.xMax + 16 * s, prog.y + 42 * s, 400 * s, 18 * s), progressText,
                 St(12, UIKit.Text2, TextAnchor.MiddleLeft, UIKit.Face.Body));
             UIKit.Bar(new Rect(badge.xMax + 16 * s, prog.y + 64 * s, 420 * s, 8 * s), Season.TierProgress, UIKit.A(tierCol, .6f), tierCol);
 
-            var gst = new Rect(prog.xMax - 300 * s, prog.y + 22 * s, 280 * s, 44 * s);
-            if (Season.Premium) L.Label(gst, "Premium track unlocked", St(14, GoldHi, TextAnchor.MiddleRight, UIKit.Face.Bold));
-            else if (UIKit.GoldButton(gst, "Unlock premium  ·  Royal Souq", true)) royalTab = 2;
+            var premiumRect = new Rect(prog.xMax - 300 * s, prog.y + 22 * s, 280 * s, 44 * s);
+            if (Season.Premium) L.Label(premiumRect, "Premium track unlocked", St(14, GoldHi, TextAnchor.MiddleRight, UIKit.Face.Bold));
+            else if (UIKit.GoldButton(premiumRect, "Unlock premium  ·  Royal Souq", true)) royalTab = 2;
 
             // A negative seasonPage means the page follows the current tier. Tier 0 or 1–10 gives
             // page 0, 11–20 gives page 1, and 21–30 gives page 2, clamped to those three pages.

@@ -419,8 +419,8 @@ public partial class RealmHUD : MonoBehaviour
         Head("Server notice");
         var nrow = new Rect(x, y, cw - 140 * s, 36 * s);
         UIKit.Pill(nrow, UIKit.A(UIKit.Bg0, .8f), UIKit.Line2);
-        var nin = new GUIStyle(St(13.5f, UIKit.Text, TextAnchor.MiddleLeft)) { padding = new RectOffset((int)(12 * s), 8, 0, 0) };
-        adminNotice = GUI.TextField(nrow, adminNotice, 120, nin);
+        var noticeStyle = new GUIStyle(St(13.5f, UIKit.Text, TextAnchor.MiddleLeft)) { padding = new RectOffset((int)(12 * s), 8, 0, 0) };
+        adminNotice = GUI.TextField(nrow, adminNotice, 120, noticeStyle);
         if (UIKit.GoldButton(new Rect(nrow.xMax + 10 * s, y, 130 * s, 36 * s), "Announce", adminNotice.Length > 0))
         {
             Banner("Notice", adminNotice, UIKit.Accent2);

@@ -847,10 +847,10 @@ namespace Realm
                     yield return null;
                     var hero = Hero.Instance;
                     hero.Teleport(new Vector3(0, 0, -1019));
-                    float ow = Time.realtimeSinceStartup;
+                    float waitStart = Time.realtimeSinceStartup;
                     // Waits up to 15 real seconds for a live connection and for the bot to appear.
                     while ((!RealmOnline.Live || !RealmOnline.Others.ContainsKey("netbot"))
-                           && Time.realtimeSinceStartup - ow < 15f) yield return null;
+                           && Time.realtimeSinceStartup - waitStart < 15f) yield return null;
                     if (!RealmOnline.Others.ContainsKey("netbot"))
                         Debug.LogError($"[Realm] online: the bot never appeared (live {RealmOnline.Live}, " +
                                        $"status {RealmOnline.Status}, {RealmOnline.Players} online)");

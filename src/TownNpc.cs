@@ -98,10 +98,10 @@ namespace Realm
             var go = new GameObject("Quest Board").transform;
             go.SetParent(parent, false);
             go.SetPositionAndRotation(pos, Quaternion.Euler(0, yaw, 0));
-            var verd = new Color(0.35f, 0.23f, 0.13f);
-            Mats.Prim(PrimitiveType.Cube, go, new Vector3(-1.1f, 1.2f, 0), new Vector3(0.18f, 2.4f, 0.18f), verd);
-            Mats.Prim(PrimitiveType.Cube, go, new Vector3(1.1f, 1.2f, 0),  new Vector3(0.18f, 2.4f, 0.18f), verd);
-            Mats.Prim(PrimitiveType.Cube, go, new Vector3(0, 1.6f, 0),     new Vector3(2.4f, 1.4f, 0.1f), verd * 1.2f);
+            var boardWood = new Color(0.35f, 0.23f, 0.13f);
+            Mats.Prim(PrimitiveType.Cube, go, new Vector3(-1.1f, 1.2f, 0), new Vector3(0.18f, 2.4f, 0.18f), boardWood);
+            Mats.Prim(PrimitiveType.Cube, go, new Vector3(1.1f, 1.2f, 0),  new Vector3(0.18f, 2.4f, 0.18f), boardWood);
+            Mats.Prim(PrimitiveType.Cube, go, new Vector3(0, 1.6f, 0),     new Vector3(2.4f, 1.4f, 0.1f), boardWood * 1.2f);
             Mats.Prim(PrimitiveType.Cube, go, new Vector3(0, 2.45f, 0),    new Vector3(2.7f, 0.18f, 0.3f), new Color(0.83f, 0.65f, 0.29f), 0.6f);
             var sheet = new Color(0.93f, 0.86f, 0.68f);
             for (int i = 0; i < 5; i++)
