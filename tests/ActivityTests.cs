@@ -1,4 +1,4 @@
-// Issue 16: Saif's daily contracts, the Slayer masters, the camel race, the treasure chests and the
+// Saif's daily contracts, the Slayer masters, the camel race, the treasure chests and the
 // skill guide board, played as a player does: E beside the NPC or thing, clicks on the window's controls
 // at their GUI positions (s = 1 on the stand-in's 1920x1080 screen, worked out from the HUD's layout
 // code). The helpers Npc, Kill and Gather are QuestTests', Close is ShopTests', Use and Click are Game's.

@@ -58,7 +58,7 @@ namespace Realm.Tests
             for (int i = 0; i < 90 && !Gathering.Busy; i++) Game.Steps(1);
             Assert.Same(rock, Gathering.Node);
             for (int i = 0; i < 3000 && Gathering.Busy; i++) Game.Steps(1);
-            // An ore rock gives its 4 charges from the first round (GAPS 7), then rests; misses cost none.
+            // An ore rock gives its 4 charges from the first round, then rests; misses cost none.
             Assert.Equal(rock.charges, Held(rock));
             Assert.Equal(rock.charges, GameStats.All.gathered);
             Assert.False(rock.Ready);

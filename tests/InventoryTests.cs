@@ -1,4 +1,4 @@
-// Issue 13: the inventory (I or B) and the spellbook (N), worked through their windows with the mouse.
+// The inventory (I or B) and the spellbook (N), worked through their windows with the mouse.
 using System.Linq;
 using System.Reflection;
 using UnityEngine;

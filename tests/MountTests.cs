@@ -1,4 +1,4 @@
-// Issue 18: the stables and riding, and flying mounts, reached as a player does: the hero stands at a
+// The stables and riding, and flying mounts, reached as a player does: the hero stands at a
 // stable keeper, E opens the stables, clicks go to the window's buttons at their GUI positions (s = 1 on
 // the stand-in's 1920x1080 screen, worked out from RealmHUD.DrawStable, DrawMountPicker and DrawDock).
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 13: playing a hero - moving, fighting, monster packs, dying, the portal home, loot and saving.
+// Playing a hero - moving, fighting, monster packs, dying, the portal home, loot and saving.
 using System;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Issue 16: quest givers and the board, the falaj path puzzle, the Grand Tour and its camera tour, and
+// Quest givers and the board, the falaj path puzzle, the Grand Tour and its camera tour, and
 // The Last Dance, played as a player does: E beside the NPC, clicks on the window's controls at their
 // GUI positions (s = 1 on the stand-in's 1920x1080 screen, worked out from the HUD's layout code).
 using System.Collections.Generic;

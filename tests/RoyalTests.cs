@@ -1,4 +1,4 @@
-// Issue 18: the wardrobe (J), the season pass (P) and the Royal Souq, reached as a player does: keys
+// The wardrobe (J), the season pass (P) and the Royal Souq, reached as a player does: keys
 // open the royal window, clicks go to its buttons at their GUI positions (s = 1 on the stand-in's
 // 1920x1080 screen, worked out from RealmHUD.DrawRoyal, DrawWardrobe, DrawSeason and DrawSouq).
 using System.IO;
