@@ -46,7 +46,7 @@ namespace Realm
             // The start message carries the same "hp" and "max" maps as an update, so the bars are
             // filled before the banner shows.
             OnHp(msg);
-            RealmHUD.Banner("Duel!", $"You against {OpponentName}  ·  fight in {Mathf.CeilToInt((float)(StartsAt-Time.time))}", new Color(1f, .55f, .3f));
+            RealmHUD.Banner("Duel!", $"You against {OpponentName}  ·  fight in {Mathf.CeilToInt(StartsAt-Time.time)}", new Color(1f, .55f, .3f));
             RealmAudio.Play(Sfx.Warning, 1f, .05f);
             SpawnProxy();
         }

@@ -123,7 +123,7 @@ namespace Realm
                 // Looks the stock weapon up lazily. Once found, the lookup is skipped.
                 FindWeapon();
                 // A dressed prop takes precedence over the stock weapon renderer.
-                return weaponModelRenderer != null ? (Renderer)weaponModelRenderer : weapon;
+                return weaponModelRenderer != null ? weaponModelRenderer : weapon;
             }
         }
 

@@ -213,7 +213,7 @@ namespace Realm
             {
                 // Imported rigs supply their own saddle, so they return early and skip the
                 // procedural saddle.
-                anim = (m.id == "falcon") ? (ModelAnimator)RealmArt.BuildSculpt("TMountFalcon", parent, 1f) : RealmArt.Build("Rig_mount_" + m.id, parent, 1f, Color.white);
+                anim = (m.id == "falcon") ? RealmArt.BuildSculpt("TMountFalcon", parent, 1f) : RealmArt.Build("Rig_mount_" + m.id, parent, 1f, Color.white);
                 float rigSeat;
                 // Writes into the shared MountDef, so the rigged seat height sticks for every
                 // later use of that mount.

@@ -335,7 +335,7 @@ namespace Realm
             // The scale stays between 0.6 and 1.5, and also within what fits the screen. The outer
             // Max keeps the upper bound at least 0.6, so Clamp never gets a max below its min on a
             // small screen.
-            w.k = Mathf.Clamp(w.k, 0.6f, Mathf.Max(0.6f, Mathf.Min(1.5f, Mathf.Min((float)Screen.width / r.width, (float)Screen.height / r.height))));
+            w.k = Mathf.Clamp(w.k, 0.6f, Mathf.Max(0.6f, Mathf.Min(1.5f, Mathf.Min(Screen.width / r.width, Screen.height / r.height))));
             // Keep the window on screen at its final size (edges, too), or a dragged-down
             // larger window slides out of bounds.
             var pos = r.position + w.offset;

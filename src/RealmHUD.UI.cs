@@ -242,7 +242,7 @@ public partial class RealmHUD {
 
         // The hero wearing the item, on a stage you can turn.
         var stage = PreviewStage.Show(hero.def.id,
-            sl => sl == it.Slot ? it : hero.Equipped((GearSlot)sl));
+            sl => sl == it.Slot ? it : hero.Equipped(sl));
         var pane = new Rect(r.x + 30f * s, r.y + 96f * s, 380f * s, h - 126f * s);
         UIKit.Pill(pane, UIKit.Bg0, UIKit.A(Gold, 0.5f));
         GUI.DrawTexture(new Rect(pane.x + 6f * s, pane.y + 6f * s, pane.width - 12f * s, pane.height - 12f * s),
