@@ -92,11 +92,10 @@ namespace Realm
                 (u, v) =>
                 {
                     // long soft strokes plus a finer mottle
-                    float o = 0.72f
+                    return 0.72f
                         + 0.22f * Noise(u * 96, v * 10, 96, 10)
                         + 0.12f * (Noise(u * 12, v * 6, 12, 6) - 0.5f)
                         - 0.10f * Noise(u * 160, v * 24, 160, 24);
-                    return o;
                 }
             ));
 
@@ -120,11 +119,10 @@ namespace Realm
                     // Elliptical distance from the plate centre, which sits 0.35 up the row.
                     // Plates are wider than tall because cu is weighted 1.4.
                     float d = Mathf.Sqrt(cu * cu * 1.4f + cv * cv);
-                    // The plate fades to zero once d reaches 0.625. At the centre plate = 1, so o
-                    // is about 0.95 plus a little noise.
+                    // The plate fades to zero once d reaches 0.625. At the centre plate = 1, so the
+                    // value is about 0.95 plus a little noise.
                     float plate = Mathf.Clamp01(1f - d * 1.6f);
-                    float o = 0.45f + 0.5f * Mathf.Pow(plate, 0.6f) + 0.06f * Noise(u * 64, v * 64, 64, 64);
-                    return o;
+                    return 0.45f + 0.5f * Mathf.Pow(plate, 0.6f) + 0.06f * Noise(u * 64, v * 64, 64, 64);
                 }
             ));
 
@@ -157,8 +155,7 @@ namespace Realm
                 (u, v) =>
                 {
                     // pebbled grain for sewn leather (saddles and tack)
-                    float o = 0.78f + 0.16f * Noise(u * 48, v * 48, 48, 48) - 0.12f * Mathf.Pow(Noise(u * 20, v * 20, 20, 20), 3f);
-                    return o;
+                    return 0.78f + 0.16f * Noise(u * 48, v * 48, 48, 48) - 0.12f * Mathf.Pow(Noise(u * 20, v * 20, 20, 20), 3f);
                 }
             ));
 

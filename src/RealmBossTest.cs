@@ -28,10 +28,9 @@ namespace Realm
 
         static List<Case> Cases()
         {
-            var hc = Regions.HollowCaveCenter;
             var list = new List<Case>
             {
-                new Case { type = EnemyType.HollowKing, level = 4, pack = true, from = hc + new Vector3(36f, 0f, 54f) },
+                new Case { type = EnemyType.HollowKing, level = 4, pack = true, from = Regions.HollowCaveCenter + new Vector3(36f, 0f, 54f) },
                 new Case { type = EnemyType.TyrantRex, level = 8, pack = true },
                 new Case { type = EnemyType.GardenWyrm, level = 9, pack = true, from = Regions.ParkCenter },
                 new Case { type = EnemyType.SerpentKing, level = 10, pack = true },

@@ -126,8 +126,7 @@ public partial class RealmHUD {
 		UIKit.VLine(pick.x - 15f * s, pick.y, pick.height, UIKit.Line);
 		L.Label(new Rect(pick.x, pick.y, pick.width, 18f * s), UIKit.Caps("Combat level"), St(11f, Gold, TextAnchor.MiddleLeft, UIKit.Face.Bold, false));
 		Rect big = new Rect(pick.x, pick.y + 18f * s, pick.width, 50f * s);
-		int level = hero.CombatLevel;
-		UIKit.Shadowed(big, level.ToString(), St(40f, GoldHi, TextAnchor.MiddleLeft, UIKit.Face.DisplayBold, false), true);
+		UIKit.Shadowed(big, hero.CombatLevel.ToString(), St(40f, GoldHi, TextAnchor.MiddleLeft, UIKit.Face.DisplayBold, false), true);
 		L.Label(new Rect(pick.x, pick.y + 66f * s, pick.width, 18f * s), "Total level " + Combat.TotalLevel + "  ·  world tier " + hero.level,
 			St(12f, UIKit.Text2, TextAnchor.MiddleLeft, UIKit.Face.Body, false));
 		y = pick.y + 104f * s;

@@ -506,8 +506,7 @@ namespace Realm
             if (Input.GetKeyDown(KeyCode.O)) { showSettings = true; settingsTab = 2; }
             if (Input.GetKeyDown(KeyCode.F2)) { showStats = !showStats; RealmAudio.Play(Sfx.Click, 1f, 0.05f); }
             if (Input.GetKeyDown(KeyCode.F3)) showPerf = !showPerf;
-            var hero = Hero.Instance;
-            UpdateTown(hero);
+            UpdateTown(Hero.Instance);
         }
 
         static void SaveAll()

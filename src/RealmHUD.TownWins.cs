@@ -18,8 +18,6 @@ namespace Realm
                     : "Master Jaber  ·  every hunt makes you sharper; every streak makes you richer");
             if (close) { CloseTown(); return; }
 
-            Color edge = UIKit.Accent2;
-
             // Left column: status + task
             Rect left = new Rect(r.x + 30 * s, r.y + 104 * s, 470 * s, h - 130 * s);
             float my = left.y;
@@ -77,7 +75,7 @@ namespace Realm
                     Slayer.TaskCount / (float)Mathf.Max(1, Slayer.TaskTotal), Gold, GoldHi);
                 L.Label(new Rect(task.x + 20 * s, task.y + 84 * s, task.width - 40 * s, 18 * s),
                     "Slayer's edge: +15% damage to them while on task",
-                    St(11.5f, edge, TextAnchor.MiddleLeft, UIKit.Face.Body));
+                    St(11.5f, UIKit.Accent2, TextAnchor.MiddleLeft, UIKit.Face.Body));
                 float gw = (task.width - 50 * s) / 2f;
                 if (UIKit.GhostButton(new Rect(task.x + 20 * s, task.yMax - 46 * s, gw, 36 * s), "Skip  ·  20 points", Slayer.Points >= 20))
                     Slayer.Cancel(true);
@@ -182,9 +180,8 @@ namespace Realm
                 if (UIKit.GoldButton(new Rect(hr.xMax - 150 * s, hr.y + 28 * s, 132 * s, 40 * s), "Enter", open))
                 {
                     CloseTown();
-                    var cg = Regions.HollowCaveCenter;
                     // The arrival point is moved 2 units along -z from the cave centre.
-                    RealmGame.Instance.StartCoroutine(Waystone.TravelTo(hero, cg + new Vector3(0f, 0f, -2f), "The Hollow Cave", "Something old has woken under the mountains", "hollowcave"));
+                    RealmGame.Instance.StartCoroutine(Waystone.TravelTo(hero, Regions.HollowCaveCenter + new Vector3(0f, 0f, -2f), "The Hollow Cave", "Something old has woken under the mountains", "hollowcave"));
                 }
                 y += 106 * s;
             }

@@ -32,8 +32,7 @@ namespace Realm
 
             for (int i = 0; i < 5; i++)
             {
-                Vector3 spot = Spots[i];
-                yield return Snap(spot);
+                yield return Snap(Spots[i]);
             }
         }
 

@@ -62,9 +62,8 @@ namespace Realm
                 || Regions.InClassDungeons(pos) || Regions.InHouse(pos) || Regions.InTouristClub(pos)
                 || (Frontier.At(pos) is Frontier.Region region && region.id != "empty") ? 0f
                 : !hero.InSafeZone ? 1f : 0.35f;
-            float scene = exposure;
             // At 0.08 per second, going from calm to full takes 12.5 s.
-            Storm = Mathf.MoveTowards(Storm, target * scene, Time.deltaTime * 0.08f);
+            Storm = Mathf.MoveTowards(Storm, target * exposure, Time.deltaTime * 0.08f);
 
             // The world's fog and light can change at any time, so re-read them from the live
             // settings rather than at Start.
