@@ -24,7 +24,7 @@ namespace Realm
         /// <summary>
         /// There is one flag per slot, six in all; the loop in SyncAll covers the same six.
         /// </summary>
-        static readonly bool[] pending = new bool[6];
+        static readonly bool[] pending = new bool[RealmSave.MaxSlots];
         static float uploadAt;
         static Runner runner;
 
@@ -133,7 +133,7 @@ namespace Realm
             Syncing = true;
             Note = "Syncing your heroes with the Realm server…";
             int moved = 0, fetched = 0, failed = 0;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < RealmSave.MaxSlots; i++)
             {
                 long code = 0; string text = null;
                 yield return Post("/api/r3d/char/get", MiniJson.Write(new Dictionary<string, object> { { "cls", $"slot{i}" } }), (c, t) => { code = c; text = t; });

@@ -19,14 +19,14 @@ namespace Realm
             }
             L.Label(new Rect(Screen.width - M - 360f * s, 30f * s, 360f * s, 36f * s), "Signed in as <b>" + Accounts.Display + "</b>", St(13f, UIKit.Text2, TextAnchor.MiddleRight, UIKit.Face.Body, false));
             UIKit.Shadowed(new Rect(0f, 22f * s, Screen.width, 40f * s), UIKit.Caps("Your heroes", true), St(26f, GoldHi, TextAnchor.MiddleCenter, UIKit.Face.DisplayBold, false), true);
-            L.Label(new Rect(0f, 60f * s, Screen.width, 20f * s), string.Format("Up to {0} heroes, any school. Choose one to enter the Realm, or make a new one.", 6), St(13f, UIKit.Text2, TextAnchor.MiddleCenter, UIKit.Face.Body, false));
+            L.Label(new Rect(0f, 60f * s, Screen.width, 20f * s), string.Format("Up to {0} heroes, any school. Choose one to enter the Realm, or make a new one.", RealmSave.MaxSlots), St(13f, UIKit.Text2, TextAnchor.MiddleCenter, UIKit.Face.Body, false));
 
             // A negative slot means no selection yet: the first filled slot is chosen, or slot 0
             // when all six are empty.
             if (heroSlot < 0)
             {
                 heroSlot = 0;
-                for (int slot = 0; slot < 6; slot++)
+                for (int slot = 0; slot < RealmSave.MaxSlots; slot++)
                 {
                     if (saves.ContainsKey(slot))
                     {
@@ -43,7 +43,7 @@ namespace Realm
             float listY = 120f * s;
             float rowH = 78f * s;
             float listW = 400f * s;
-            for (int slot = 0; slot < 6; slot++)
+            for (int slot = 0; slot < RealmSave.MaxSlots; slot++)
             {
                 Rect row = Block(new Rect(listX, listY + slot * (rowH + 10f * s), listW, rowH));
                 bool selected = heroSlot == slot;
@@ -166,7 +166,7 @@ namespace Realm
                         int free = -1;
                         // The loop stops at the first empty slot; if all six are filled free stays
                         // -1 and a toast is shown instead.
-                        for (int slot = 0; slot < 6 && free < 0; slot++)
+                        for (int slot = 0; slot < RealmSave.MaxSlots && free < 0; slot++)
                         {
                             if (!saves.ContainsKey(slot))
                             {
@@ -180,7 +180,7 @@ namespace Realm
                         }
                         else
                         {
-                            RealmGame.Toast(string.Format("All {0} hero slots are taken: delete one to make a new hero.", 6));
+                            RealmGame.Toast(string.Format("All {0} hero slots are taken: delete one to make a new hero.", RealmSave.MaxSlots));
                         }
                     }
                     // Deleting needs two clicks on the same slot: the first stores the slot in

@@ -435,7 +435,7 @@ namespace Realm
             saves.Clear();
             // Legacy saves are moved over before the slots are read, so they are loaded too.
             RealmSave.MigrateLegacy();
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < RealmSave.MaxSlots; i++)
             {
                 var d = RealmSave.LoadSlot(i);
                 if (d != null) saves[i] = d;
