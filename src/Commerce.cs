@@ -90,7 +90,7 @@ namespace Realm
         {
             int price = BuyPrice(it);
             if (hero.gold < price) { RealmGame.Toast("Not enough gold"); return false; }
-            if (hero.bag.Count >= 20) { RealmGame.Toast("Your bag is full"); return false; }
+            if (hero.bag.Count >= Hero.BagSize) { RealmGame.Toast("Your bag is full"); return false; }
             hero.gold -= price;
             GameStats.Gold(-price);
             // Removal goes through Stock so the cached list loses the item. This relies on the
@@ -148,7 +148,7 @@ namespace Realm
         public static void Withdraw(Hero hero, Item it)
         {
             // The bag limit of 20 matches Commerce.Buy. The vault Slots limit is not checked here.
-            if (hero.bag.Count >= 20) { RealmGame.Toast("Your bag is full"); return; }
+            if (hero.bag.Count >= Hero.BagSize) { RealmGame.Toast("Your bag is full"); return; }
             if (!Items.Remove(it)) return;
             hero.bag.Add(it);
             RealmAudio.Play(Sfx.Pickup, 1f, 0.05f);

@@ -98,7 +98,7 @@ namespace Realm
             RealmHUD.Feed("+" + gold.ToString("N0") + " gold  ·  contract", new Color(1f, 0.84f, 0.4f), "two-coins");
             RealmAudio.Play(Sfx.Coin);
             // all three done — the extra Warriors reward: a bound piece for your group
-            if (Today.TrueForAll(x => x.claimed) && hero.bag.Count < 20)
+            if (Today.TrueForAll(x => x.claimed) && hero.bag.Count < Hero.BagSize)
             {
                 Item bonus = null;
                 // Rerolls up to 60 times for an Epic-or-better item bound to the hero's class.

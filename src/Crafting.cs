@@ -70,7 +70,7 @@ namespace Realm
             foreach (var (bar, n) in Cost(r, s))
                 if (Skills.Count(bar) < n) { why = $"Needs {n} {Skills.Get(bar).name.ToLowerInvariant()}"; return false; }
             // Forging adds exactly one item, so the bag must have a free place below 20.
-            if (hero.bag.Count >= 20) { why = "Your bag is full"; return false; }
+            if (hero.bag.Count >= Hero.BagSize) { why = "Your bag is full"; return false; }
             return true;
         }
 

@@ -269,7 +269,7 @@ namespace Realm
             hero.GainXp(q.xp);
             // The legendary item is only given while the bag holds fewer than 20 items; with a
             // full bag it is lost, and the quest is still marked Done.
-            if (q.legendaryReward && hero.bag.Count < 20)
+            if (q.legendaryReward && hero.bag.Count < Hero.BagSize)
             {
                 Item reward = null;
                 // Rerolls up to 60 times looking for a Legendary bound to the hero's class. If

@@ -155,7 +155,7 @@ namespace Realm {
                     unequip = it;
             }
             // Taking gear off needs a free bag cell; with 20 items held the click does nothing.
-            if (unequip != null && hero.bag.Count < 20) hero.Unequip(unequip);
+            if (unequip != null && hero.bag.Count < Hero.BagSize) hero.Unequip(unequip);
 
             // Base damage, the level bonus, then the worn weapon's own number.
             float wMax = hero.def.baseDamage + (Combat.Level(Combat.PowerSkill(hero.def.id)) - 1) * 0.32f + (hero.weapon?.damage ?? 0);
@@ -181,7 +181,7 @@ namespace Realm {
 
             // Right: the bag.
             Rect bag = new Rect(r.x + 360 * s, r.y + 84 * s, w - 390 * s, h - 110 * s);
-            L.Label(new Rect(bag.x, bag.y, bag.width, 18 * s), UIKit.Caps("Bag") + $"   <color=#{UIKit.Hex(UIKit.Text3)}>{hero.bag.Count} / {20}</color>",
+            L.Label(new Rect(bag.x, bag.y, bag.width, 18 * s), UIKit.Caps("Bag") + $"   <color=#{UIKit.Hex(UIKit.Text3)}>{hero.bag.Count} / {Hero.BagSize}</color>",
                 St(11, Gold, TextAnchor.MiddleLeft, UIKit.Face.Bold));
             L.Label(new Rect(bag.x, bag.y, bag.width, 18 * s), "Click to equip",
                 St(11.5f, UIKit.Text3, TextAnchor.MiddleRight));
@@ -192,7 +192,7 @@ namespace Realm {
             Item clicked = null;
             // The bag is drawn as a fixed 20-cell grid, five across; cells past the bag's count
             // draw empty and take no clicks.
-            for (int i = 0; i < 20; i++) {
+            for (int i = 0; i < Hero.BagSize; i++) {
                 Rect at = new Rect(bag.x + (i % cols) * (slot + 10 * s), bag.y + 28 * s + (i / cols) * (slot + 10 * s), slot, slot);
                 Item it = i < hero.bag.Count ? hero.bag[i] : null;
                 bool hov = it != null && at.Contains(Event.current.mousePosition);

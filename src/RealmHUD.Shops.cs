@@ -312,7 +312,7 @@ namespace Realm
             {
                 SectionTitle(bagArea.x, bagArea.y, bagArea.width, "Sell from your bag", $"{hero.bag.Count} / 20");
                 Item bagHover = null; Rect bagRect = default;
-                Item sell = Grid(new Rect(bagArea.x, bagArea.y + 28f * s, bagArea.width, 400f * s), hero.bag, 20, 5, hero, ref bagHover, ref bagRect);
+                Item sell = Grid(new Rect(bagArea.x, bagArea.y + 28f * s, bagArea.width, 400f * s), hero.bag, Hero.BagSize, 5, hero, ref bagHover, ref bagRect);
                 if (bagHover != null) { hover = bagHover; hoverRect = bagRect; footer = $"Click to sell for {Commerce.SellPrice(bagHover):N0} gold  ·  the Exchange pays more"; }
                 // Selling is saved soon after, so the gold and bag change persists.
                 if (sell != null) { hero.Sell(sell); RealmGame.SaveSoon(); }
@@ -401,7 +401,7 @@ namespace Realm
 
             SectionTitle(bagArea.x, bagArea.y, bagArea.width, "Your bag", "click to deposit");
             Item dep = null; Rect depRect = default;
-            Item put = Grid(new Rect(bagArea.x, bagArea.y + 28f * s, bagArea.width, 0), hero.bag, 20, 5, hero, ref dep, ref depRect);
+            Item put = Grid(new Rect(bagArea.x, bagArea.y + 28f * s, bagArea.width, 0), hero.bag, Hero.BagSize, 5, hero, ref dep, ref depRect);
             if (dep != null) { hover = dep; hoverRect = depRect; footer = "Click to store in the vault"; }
             if (put != null) Bank.Deposit(hero, put);
 

@@ -151,7 +151,7 @@ namespace Realm
             UIKit.VLine(sellR.x - 20 * s, sellR.y, H - 130 * s, UIKit.Line);
             SectionTitle(sellR.x, sellR.y, sellR.width, "Sell to the Exchange", "+50% over the stalls");
             Item h2 = null; Rect hr2 = default;
-            var sold = Grid(new Rect(sellR.x, sellR.y + 28 * s, sellR.width, 0), hero.bag, 20, 5, hero, ref h2, ref hr2);
+            var sold = Grid(new Rect(sellR.x, sellR.y + 28 * s, sellR.width, 0), hero.bag, Hero.BagSize, 5, hero, ref h2, ref hr2);
             // The sell grid's hover takes priority over the listing hover, so only one tooltip is
             // shown.
             if (h2 != null) { hoverItem = h2; hoverRect = hr2; hoverNote = $"Click to sell for {Commerce.ExchangeSellPrice(h2):N0} gold"; }

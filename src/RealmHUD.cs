@@ -346,7 +346,7 @@ public partial class RealmHUD : MonoBehaviour
         if (Btn("+20 potions", ref i))      hero.potions += 20;
         // The bag check sits after Btn, so the click still counts a button slot. A full bag of 20
         // simply does nothing.
-        if (Btn("Legendary item", ref i) && hero.bag.Count < 20)
+        if (Btn("Legendary item", ref i) && hero.bag.Count < Hero.BagSize)
         {
             Item leg = null;
             // This rerolls up to 80 times looking for a legendary bound to the hero's class. If
@@ -399,7 +399,7 @@ public partial class RealmHUD : MonoBehaviour
         if (Btn("+5 Season tiers", ref i))      Season.AddXp(100000f);
         if (Btn("Grant 1,000 CVT", ref i))      RoyalSouq.Credit(1000, "Admin grant");
         // The relic is created even when the bag is full. It is only added if there is room.
-        if (Btn("Relic for my class", ref i))   { var r = Combat.CreateRelic(Combat.LineOf(hero.def.id)); if (hero.bag.Count < 20) { hero.bag.Add(r); } }
+        if (Btn("Relic for my class", ref i))   { var r = Combat.CreateRelic(Combat.LineOf(hero.def.id)); if (hero.bag.Count < Hero.BagSize) { hero.bag.Add(r); } }
         y += (bh + gap) * Mathf.CeilToInt(i / (float)perRow) + 10 * s;
 
         Head("Teleport");

@@ -654,7 +654,7 @@ namespace Realm
             if (Trade == null || h == null) return;
             // the bag cap and the gold check, BEFORE accepting, so a full
             // bag does not make both sides accept and the swap be refused
-            int space = 20 - h.bag.Count + Trade.mine.Count;
+            int space = Hero.BagSize - h.bag.Count + Trade.mine.Count;
             if (Trade.theirs.Count > space) { RealmGame.Toast("Not enough room in your bag for what they're giving."); return; }
             if (Trade.myGold > h.gold)       { RealmGame.Toast("You don't have that much gold.");                    return; }
             Send(M("trade_accept"));
@@ -1136,7 +1136,7 @@ namespace Realm
             var got = Items(get);
             // Items that would take the bag past 20 are not added, yet they still count in the
             // banner below.
-            foreach (var i in got) if (h.bag.Count < 20) h.bag.Add(i);
+            foreach (var i in got) if (h.bag.Count < Hero.BagSize) h.bag.Add(i);
             int gold = (int)MiniJson.N(get, "gold", 0);
             h.gold += gold;
 

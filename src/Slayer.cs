@@ -364,7 +364,7 @@ namespace Realm
             if (Points < r.cost) { RealmGame.Toast("Not enough Slayer points"); return; }
             if (Level < r.minLevel) { RealmGame.Toast($"Needs Slayer level {r.minLevel}"); return; }
             // Potions do not take a bag slot, so only gear checks the 20-item limit.
-            if (r.id != "satchel" && hero.bag.Count >= 20) { RealmGame.Toast("Your bag is full"); return; }
+            if (r.id != "satchel" && hero.bag.Count >= Hero.BagSize) { RealmGame.Toast("Your bag is full"); return; }
             Points -= r.cost;
             if (r.id == "satchel")
             {

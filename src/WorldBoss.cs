@@ -46,7 +46,7 @@ namespace Realm
                 drop = ItemGen.Roll(14, 9f, h.def.id);
             // With 20 items the bag counts as full, so the item drops at the corpse instead of
             // being lost.
-            if (h.bag.Count < 20) h.bag.Add(drop);
+            if (h.bag.Count < Hero.BagSize) h.bag.Add(drop);
             else LootDrop.SpawnItem(e.transform.position, drop);
             RealmHUD.Banner("Al-Ghoul is slain", "+200,000 gold  ·  10 cobalt ore  ·  3 Dana pearls  ·  " + drop.name, new Color(1f, 0.55f, 0.4f));
             Current = null;
