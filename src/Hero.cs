@@ -800,7 +800,7 @@ namespace Realm
         public void UseSkill(int slot, Vector3 aim)
         {
             // Slots outside 0..9 act as empty.
-            int ability = slot >= 0 && slot < 10 ? Spellbook.Loadout[slot] : -1;
+            int ability = slot >= 0 && slot < Spellbook.Slots ? Spellbook.Loadout[slot] : -1;
             if (ability < 0) return; // an empty slot
             UseAbility(ability, aim);
         }

@@ -58,9 +58,9 @@ namespace Realm {
 
             // Ten slots share the inner width less nine 8-unit gaps (72 at s = 1); at s = 1, (1000
             // - 60 - 72) / 10 gives slots 86.8 wide.
-            float slotW = (w - 60f * s - 72f * s) / 10f;
+            float slotW = (w - 60f * s - 72f * s) / Spellbook.Slots;
             float slotH = 76f * s;
-            for (int i = 0; i < 10; i++) {
+            for (int i = 0; i < Spellbook.Slots; i++) {
                 Rect sr = new Rect(x + i * (slotW + 8f * s), y, slotW, slotH);
                 // A loadout entry below zero marks an empty slot; anything else is an index into
                 // this class's skills array.
@@ -152,8 +152,8 @@ namespace Realm {
                     L.Label(new Rect(km.x, km.y, 70f * s, km.height), "Place on", St(11.5f, UIKit.Text3, TextAnchor.MiddleLeft, UIKit.Face.Body));
                     // Key buttons are at most 40 wide and shrink to fit ten of them after the
                     // 74-unit "Place on" label, each with a 4-unit gap.
-                    float mw = Mathf.Min(40f * s, (km.width - 74f * s) / 10f - 4f * s);
-                    for (int k = 0; k < 10; k++) {
+                    float mw = Mathf.Min(40f * s, (km.width - 74f * s) / Spellbook.Slots - 4f * s);
+                    for (int k = 0; k < Spellbook.Slots; k++) {
                         Rect kr = new Rect(km.x + 74f * s + k * (mw + 4f * s), km.y, mw, km.height);
                         bool here = onKey == k;
                         bool hov = kr.Contains(e.mousePosition);

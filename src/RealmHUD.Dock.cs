@@ -107,12 +107,12 @@ namespace Realm
             // powers in a smaller row above the dock.
             for (int i = 0; i <= 10; i++)
             {
-                bool isHeal = i == 6;
+                bool isHeal = i == Spellbook.MainSlots;
                 // Slots past the heal are shifted down by one so Loadout stays contiguous: i 0-5
                 // map to 0-5, i 7-10 map to 6-9, and i 6 (the heal) never reads its index.
-                int slotIdx = i < 6 ? i : i - 1; // ability slots run 0-5
+                int slotIdx = i < Spellbook.MainSlots ? i : i - 1; // ability slots run 0-5
                 Rect r;
-                if (i <= 6)
+                if (i <= Spellbook.MainSlots)
                 {
                     r = new Rect(dock.x + 20 * s + i * (slot + gap), dock.y + 10 * s, slot, slot);
                 }
@@ -122,7 +122,7 @@ namespace Realm
                     float ws = slot * 0.62f, wg = gap * 0.6f;
                     // Weapon powers are Loadout entries 6-9; wi runs 0-3 for i 7-10, which matches
                     // the four slots totalW is sized for.
-                    int wi = slotIdx - 6;
+                    int wi = slotIdx - Spellbook.MainSlots;
                     float totalW = 4 * ws + 3 * wg;
                     r = Block(new Rect(
                         dock.center.x - totalW / 2f + wi * (ws + wg),
