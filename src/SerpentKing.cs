@@ -183,18 +183,18 @@ namespace Realm
                 var next = NextHead();
                 if (next != null) StartCoroutine(Breath(next, hero));
                 // Five seconds with three heads, four with two, three with one.
-                breathTimer = 5f - (3 - Alive) * 1f; // fewer heads breathe slightly faster
+                breathTimer = BreathInterval - (3 - Alive) * BreathSpeedupPerBrokenHead; // fewer heads breathe slightly faster
             }
             // A bite waits for any breath to finish and shares the head rotation with breathing,
             // so a bite also moves the turn along.
             if (!breathing && dist < 6.5f && biteTimer <= 0f)
             {
-                biteTimer = 2f;
+                biteTimer = BiteInterval;
                 var head = NextHead();
                 if (head?.anim != null) head.anim.OneShot("attack", 1.2f);
                 if (head != null) head.strike = 1f;
                 RealmAudio.Play(Sfx.Bite, transform.position, 1f, 0.05f);
-                hero.Health.TakeDamage(enemy.damage * 0.8f * Random.Range(0.85f, 1.15f) * hero.DamageTakenMult);
+                hero.Health.TakeDamage(enemy.damage * BiteMult * Random.Range(0.85f, 1.15f) * hero.DamageTakenMult);
             }
         }
 
@@ -259,15 +259,15 @@ namespace Realm
                 // through to venom.
                 switch (head.name)
                 {
-                    case "Fire head": hero.Health.TakeDamage(baseDmg * 3.8f); break;
+                    case "Fire head": hero.Health.TakeDamage(baseDmg * FireMult); break;
                     case "Frost head":
-                        hero.Health.TakeDamage(baseDmg * 2.2f);
+                        hero.Health.TakeDamage(baseDmg * FrostMult);
                         hero.Chill(3f);
                         RealmGame.Toast("Frost breath: you are chilled", head.color);
                         break;
                     default:
-                        hero.Health.TakeDamage(baseDmg * 1.2f);
-                        hero.Poison(enemy.damage * 0.5f, 5f);
+                        hero.Health.TakeDamage(baseDmg * VenomMult);
+                        hero.Poison(enemy.damage * PoisonMult, 5f);
                         RealmGame.Toast("Venom breath: you are poisoned", head.color);
                         break;
                 }
