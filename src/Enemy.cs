@@ -1172,18 +1172,18 @@ namespace Realm
             switch (bossState)
             {
                 case BossState.Normal:
-                    if (gustCd <= 0f && dist < 6f)
+                    if (gustCd <= 0f && dist < KeeperSpinRadius)
                     {
                         bossState = BossState.GustWindup; bossTimer = 1.1f;
-                        Fx.TelegraphCircle(transform.position, 6f, c, bossTimer);
+                        Fx.TelegraphCircle(transform.position, KeeperSpinRadius, c, bossTimer);
                         RealmAudio.Play(Sfx.Warning, transform.position, 0.8f);
                     }
-                    else if (breathCd <= 0f && dist < 9f)
+                    else if (breathCd <= 0f && dist < KeeperCleaveLength)
                     {
                         bossState = BossState.BreathWindup; bossTimer = 1.0f;
                         breathDir = Flat(hero.transform.position - transform.position).normalized;
                         if (breathDir.sqrMagnitude < 0.01f) breathDir = transform.forward;
-                        Fx.Telegraph(transform.position + breathDir * 9f * 0.5f, new Vector3(6f, 0f, 9f),
+                        Fx.Telegraph(transform.position + breathDir * KeeperCleaveLength * 0.5f, new Vector3(KeeperCleaveWidth, 0f, KeeperCleaveLength),
                             Quaternion.LookRotation(breathDir), c, bossTimer);
                         RealmAudio.Play(Sfx.Warning, transform.position);
                         if (anim != null) anim.OneShot("attack", 0.6f);
@@ -1199,15 +1199,14 @@ namespace Realm
                     {
                         bossState = BossState.Normal; breathCd = enraged ? 3.5f : 5f;
                         RealmAudio.Play(Sfx.RexStomp, transform.position, 0.9f);
-                        FxParticles.Shockwave(transform.position + breathDir * (9f * 0.5f), 3.6f, new Color(0.5f, 0.6f, 0.55f, 0.6f));
+                        FxParticles.Shockwave(transform.position + breathDir * (KeeperCleaveLength * 0.5f), 3.6f, new Color(0.5f, 0.6f, 0.55f, 0.6f));
                         IsoCamera.ShakeAt(transform.position, 0.3f, 25f);
                         var local = Quaternion.Inverse(Quaternion.LookRotation(breathDir)) * Flat(hero.transform.position - transform.position);
-                        // This cleave uses literal values equal to KeeperCleaveWidth / 2 and
-                        // KeeperCleaveLength; changing the constants alone will not change the hit
-                        // area.
-                        if (Mathf.Abs(local.x) < 3f + hero.Radius && local.z > -1f && local.z < 9f)
+                        // The half-width here is a literal equal to KeeperCleaveWidth / 2;
+                        // changing KeeperCleaveWidth alone will not change how wide the hit area is.
+                        if (Mathf.Abs(local.x) < 3f + hero.Radius && local.z > -1f && local.z < KeeperCleaveLength)
                         {
-                            hero.Health.TakeDamage(damage * 2.8f * hero.DamageTakenMult);
+                            hero.Health.TakeDamage(damage * KeeperCleaveMult * hero.DamageTakenMult);
                             hero.Knockback(breathDir * 4f);
                         }
                     }
@@ -1222,9 +1221,9 @@ namespace Realm
                     {
                         bossState = BossState.Normal; gustCd = enraged ? 4.5f : 7f; body.localRotation = Quaternion.identity;
                         if (anim != null) anim.OneShot("attack", 1.4f);
-                        Fx.Pulse(transform.position + Vector3.up * 0.5f, new Color(0.5f, 1f, 0.85f, 0.4f), 1f, 6f, 0.3f);
+                        Fx.Pulse(transform.position + Vector3.up * 0.5f, new Color(0.5f, 1f, 0.85f, 0.4f), 1f, KeeperSpinRadius, 0.3f);
                         RealmAudio.Play(Sfx.Bite, transform.position, 1f);
-                        if (dist < 6f + hero.Radius)
+                        if (dist < KeeperSpinRadius + hero.Radius)
                             hero.Health.TakeDamage(damage * KeeperSpinMult * hero.DamageTakenMult);
                     }
                     break;
