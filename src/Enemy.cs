@@ -639,7 +639,7 @@ namespace Realm
                     crit ? new Color(1f, 0.85f, 0.3f, 1f) : new Color(1f, 0.95f, 0.8f, 1f), crit);
                 if (crit) IsoCamera.Shake(0.12f);
             }
-            if (Slayer.IsTask(type)) amount *= 1.15f;
+            if (Slayer.IsTask(type)) amount *= Slayer.EdgeMult;
             // Forcing damage to twice max health also places the hit past the 1.5x threshold, so
             // it cannot miss.
             if (Admin.OneHit) amount = Mathf.Max(amount, Health.max * 2f);
