@@ -196,21 +196,21 @@ namespace Realm
                 bool evaded = false;
                 // During a roar windup the hero stands still and does nothing else this step.
                 if (boss.RoarWindup) { hero.CommandStop(); return; }
-                if (boss.StompWindup) evaded = EvadeCircle(hero, hp, bp, 6.5f);
+                if (boss.StompWindup) evaded = EvadeCircle(hero, hp, bp, Enemy.RexStompRadius);
                 else if (boss.ChargeWindup) evaded = EvadeLine(hero, hp, bp, boss.ChargeDirection, 2.6f, 24f);
-                else if (boss.Serpent != null && boss.Serpent.BreathWarning) evaded = EvadeLine(hero, hp, Flat(boss.Serpent.BreathStart), boss.Serpent.BreathDirection, 2.1f, 18f);
+                else if (boss.Serpent != null && boss.Serpent.BreathWarning) evaded = EvadeLine(hero, hp, Flat(boss.Serpent.BreathStart), boss.Serpent.BreathDirection, 2.1f, SerpentKing.BreathLength);
                 else if (WyrmLike(boss.type))
                 {
-                    if (boss.BreathWindup) evaded = EvadeLine(hero, hp, bp, boss.BreathDirection, 2.1f, 16f);
-                    else if (boss.GustWindup) evaded = EvadeCircle(hero, hp, bp, 7.5f);
+                    if (boss.BreathWindup) evaded = EvadeLine(hero, hp, bp, boss.BreathDirection, 2.1f, Enemy.WyrmBreathLength);
+                    else if (boss.GustWindup) evaded = EvadeCircle(hero, hp, bp, Enemy.WyrmGustRadius);
                     else if (boss.EmberWindup)
                         foreach (var ember in boss.Embers)
-                            if ((Flat(ember) - hp).magnitude < 2.6f + hero.Radius + 0.6f) { evaded = EvadeCircle(hero, hp, ember, 2.6f); break; }
+                            if ((Flat(ember) - hp).magnitude < Enemy.WyrmEmberRadius + hero.Radius + 0.6f) { evaded = EvadeCircle(hero, hp, ember, Enemy.WyrmEmberRadius); break; }
                 }
                 else if (KeeperLike(boss.type))
                 {
-                    if (boss.BreathWindup) evaded = EvadeLine(hero, hp, bp, boss.BreathDirection, 3f, 9f);
-                    else if (boss.GustWindup) evaded = EvadeCircle(hero, hp, bp, 6f);
+                    if (boss.BreathWindup) evaded = EvadeLine(hero, hp, bp, boss.BreathDirection, 3f, Enemy.KeeperCleaveLength);
+                    else if (boss.GustWindup) evaded = EvadeCircle(hero, hp, bp, Enemy.KeeperSpinRadius);
                 }
                 else if (boss.SlamAt != null) evaded = EvadeCircle(hero, hp, boss.SlamAt.Value, 2.6f);
                 if (evaded) return;
