@@ -155,7 +155,7 @@ namespace Realm
                 var p = transform.position;
                 // Any one of these areas counts. The bare 14 m radius is measured from the world
                 // origin, the town centre.
-                return p.magnitude < 14f || Regions.InCastle(p) || Regions.InParkGate(p) || Regions.InMallPlaza(p) || Regions.InGateHall(p)
+                return p.magnitude < RealmGame.SafeRadius || Regions.InCastle(p) || Regions.InParkGate(p) || Regions.InMallPlaza(p) || Regions.InGateHall(p)
                     || (p - RealmGame.WarriorsPoint).magnitude < 9f || Regions.InAlAin(p) || Regions.InCaveMouthHall(p)
                     || Frontier.InCamp(p) || Regions.InHouse(p) || (p - TouristClub.Camp).magnitude < 12f;
             }
@@ -537,7 +537,7 @@ namespace Realm
             {
                 // keep the walk on the ruins, not off the rim of the mound
                 var c = Regions.CastleCenter;
-                const float limit = 40.5f;
+                const float limit = Regions.CastleWalkHalf;
                 float nx = Mathf.Clamp(p.x, c.x - limit, c.x + limit);
                 float nz = Mathf.Clamp(p.z, c.z - limit, c.z + limit);
                 if (nx != p.x || nz != p.z) { p.x = nx; p.z = nz; snapped = true; }
@@ -545,7 +545,7 @@ namespace Realm
             else if (Regions.InPark(p))
             {
                 var c = Regions.ParkCenter;
-                const float limit = 63f;   // the walled beds
+                const float limit = Regions.ParkWalkHalf;   // the walled beds
                 float nx = Mathf.Clamp(p.x, c.x - limit, c.x + limit);
                 float nz = Mathf.Clamp(p.z, c.z - limit, c.z + limit);
                 if (nx != p.x || nz != p.z) { p.x = nx; p.z = nz; snapped = true; }
@@ -558,8 +558,8 @@ namespace Realm
                 // The crossing street is a strip 2.6 m either side of local x = -40. Inside it the
                 // inland limit rises from 27 to 61.
                 bool intersection = Mathf.Abs(lx - -40f) < 2.6f && lz > 15f;
-                float clx = Mathf.Clamp(lx, -108f, 108f);
-                float clz = Mathf.Clamp(lz, -66f, intersection ? 61f : 27f);
+                float clx = Mathf.Clamp(lx, -Regions.CornicheHalfX, Regions.CornicheHalfX);
+                float clz = Mathf.Clamp(lz, Regions.CornicheMinZ, intersection ? 61f : Regions.CornicheMaxZ);
                 if (clx != lx || clz != lz)
                 {
                     p.x = c.x + clx; p.z = c.z + clz; snapped = true;
@@ -597,7 +597,7 @@ namespace Realm
                     // the frontier's own acre; a wall still stops the walk
                     var f = Frontier.At(p);
                     var c = f.center;
-                    const float frontierLimit = 86f;
+                    const float frontierLimit = Frontier.Half;
                     float nx = Mathf.Clamp(p.x, c.x - frontierLimit, c.x + frontierLimit);
                     float nz = Mathf.Clamp(p.z, c.z - frontierLimit, c.z + frontierLimit);
                     if (nx != p.x || nz != p.z) { p.x = nx; p.z = nz; snapped = true; }
@@ -616,7 +616,7 @@ namespace Realm
                 }
                 else
                 {
-                    const float limit = 200f;
+                    const float limit = RealmGame.WorldRadius;
                     // The catch-all limit is a circle of 200 m around the world origin.
                     if (flat.magnitude > limit)
                     {
