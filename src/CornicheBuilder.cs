@@ -228,8 +228,8 @@ namespace Realm
             {
                 // Skipped parasols still use their draws, so the Random stream stays aligned.
                 Vector3 at = new Vector3(Random.Range(-100f, 100f), 0f, Random.Range(19f, 25f));
-                // -40 is the jetty's x, the px in Pier. Change the two together.
-                if (Mathf.Abs(at.x - -40f) < 6f) { continue; } // keep clear of the jetty
+                // Regions.PierX is the jetty's x, the px in Pier.
+                if (Mathf.Abs(at.x - Regions.PierX) < 6f) { continue; } // keep clear of the jetty
                 Color c = k % 3 == 0 ? new Color(0.90f, 0.85f, 0.75f)
                         : k % 3 == 1 ? new Color(0.20f, 0.45f, 0.65f)
                         : new Color(0.85f, 0.45f, 0.20f);
@@ -347,7 +347,7 @@ namespace Realm
         // The wooden jetty with traditional dhows around it
         static void Pier()
         {
-            float px = -40f;
+            float px = Regions.PierX;
             foreach (Vector4 boat in new[]
             {
                 new Vector4(px + 10f, 34f, 8f, 1f),
@@ -372,12 +372,12 @@ namespace Realm
             // The posts stand at z 20, 26, ... 62, which is 8 rows per side. A rail is added only
             // when a next post exists, giving 7 rails per side. Each rail is 6 long and centred at
             // z+3, running from post to post.
-            for (float z = 20f; z <= 62f; z += 6f)
+            for (float z = 20f; z <= Regions.PierEnd; z += 6f)
             {
                 foreach (float lx in new[] { -3f, 3f })
                 {
                     Box(new Vector3(px + lx, 0.6f, z), new Vector3(0.3f, 1.6f, 0.3f), wood * 0.8f);
-                    if (z + 6f <= 62f) Box(new Vector3(px + lx, 1.2f, z + 3f), new Vector3(0.06f, 0.06f, 6f), new Color(0.8f, 0.7f, 0.5f));
+                    if (z + 6f <= Regions.PierEnd) Box(new Vector3(px + lx, 1.2f, z + 3f), new Vector3(0.06f, 0.06f, 6f), new Color(0.8f, 0.7f, 0.5f));
                 }
             }
             // The end of the jetty: a lantern, a low table and the captain's sail
