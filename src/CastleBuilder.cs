@@ -89,7 +89,7 @@ namespace Realm
 
         private static void Walls()
         {
-            float c = 44f;                                          // centre line x/z
+            float c = Regions.CastleHalf;                            // centre line x/z
             // Wall segments run every 4 units from -40 to 40. The corners at ±44 are left to the
             // towers.
             for (float t = -c + 4f; t <= c - 4f; t += 4f)
@@ -114,7 +114,7 @@ namespace Realm
 
         private static void Gate()
         {
-            float c = 44f;
+            float c = Regions.CastleHalf;
             Tower(new Vector3(-8, 0, -c), 1.2f, false);
             Tower(new Vector3(8, 0, -c), 1.2f, false);
             K("CBanner", new Vector3(-8, 0.2f, -c + 3.2f), 0, 0.7f);

@@ -191,7 +191,7 @@ namespace Realm
             float H = style == 0 ? 1.4f : 3.2f;   // log barn has low walls
             float T = style == 0 ? 0.15f : 0.4f;
 
-            float hw = 13f, hd = 10f;
+            float hw = House.HalfX, hd = House.HalfZ;
             float doorW = 1.6f;
 
             void Wall(Vector3 centre, Vector3 size) => Mats.Surface(PrimitiveType.Cube, room, centre, size, mat, true);

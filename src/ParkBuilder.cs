@@ -212,7 +212,7 @@ namespace Realm
         {
             // Boundary and Gate must use the same half-extent. The hedge runs at ±66, and the
             // south side leaves a gap from -6 to 6 for the gate.
-            float b = 66f;
+            float b = Regions.ParkHalf;
             var hedgeMat = Mats.Surface(ProcTex.GrassAlbedo, ProcTex.GrassNormal, new Vector2(8, 1), new Color(0.55f, 0.75f, 0.5f), 0.05f, 2f);
             void Run(Vector3 a, Vector3 e)
             {
@@ -237,7 +237,7 @@ namespace Realm
 
         static void Gate()
         {
-            float b = 66f;
+            float b = Regions.ParkHalf;
             // Arched gate over the south opening
             Column.Create(root, C + new Vector3(-5.5f, 0, -b), 6.5f, 0.55f, Marble, Gold);
             Column.Create(root, C + new Vector3(5.5f, 0, -b), 6.5f, 0.55f, Marble, Gold);
