@@ -32,7 +32,7 @@ namespace Realm
             // At level 99 there is no next level, so only the total xp is shown. Below that, the
             // line shows xp within the current level. For example, with XpFor(5)=400, XpFor(6)=550
             // and Xp=460, it reads "60 / 150 xp to level 6".
-            string xpLine = lvl >= 99
+            string xpLine = lvl >= Slayer.MaxLevel
                 ? $"{Slayer.Xp:N0} xp  ·  mastered"
                 : $"{Slayer.Xp - Slayer.XpFor(lvl):N0} / {Slayer.XpFor(lvl + 1) - Slayer.XpFor(lvl):N0} xp to level {lvl + 1}";
             L.Label(new Rect(mi.xMax + 16 * s, my + 32 * s, 340 * s, 18 * s), xpLine, St(12, UIKit.Text2));
@@ -77,7 +77,7 @@ namespace Realm
                     "Slayer's edge: +15% damage to them while on task",
                     St(11.5f, UIKit.Accent2, TextAnchor.MiddleLeft, UIKit.Face.Body));
                 float gw = (task.width - 50 * s) / 2f;
-                if (UIKit.GhostButton(new Rect(task.x + 20 * s, task.yMax - 46 * s, gw, 36 * s), "Skip  ·  20 points", Slayer.Points >= 20))
+                if (UIKit.GhostButton(new Rect(task.x + 20 * s, task.yMax - 46 * s, gw, 36 * s), "Skip  ·  20 points", Slayer.Points >= Slayer.SkipCost))
                     Slayer.Cancel(true);
                 if (UIKit.GhostButton(new Rect(task.x + 30 * s + gw, task.yMax - 46 * s, gw, 36 * s), "Drop  ·  resets streak"))
                     Slayer.Cancel(false);
@@ -341,7 +341,7 @@ namespace Realm
             {
                 // Tags are checked nearest first, so when the cap of 7 is reached it is always the
                 // farthest candidates that get dropped.
-                if (tagRects.Count >= 7) break;                                         // hard cap: clear, never cluttered
+                if (tagRects.Count >= MaxTags) break;                                   // hard cap: clear, never cluttered
                 float d = (a.Position - hp).magnitude;
 
                 string what, sub;
