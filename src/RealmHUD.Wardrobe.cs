@@ -94,8 +94,8 @@ namespace Realm
             L.Label(new Rect(badge.xMax + 16 * s, prog.y + 14 * s, 400 * s, 26 * s),
                 tier > 0 ? $"{Season.TierName(tier)} tier  ·  {tier} / 30" : "Tier 0 / 30",
                 St(19, UIKit.Text, TextAnchor.MiddleLeft, UIKit.Face.DisplayBold));
-            string progressText = tier >= 30 ? "Season complete" :
-                string.Format("{0:N0} / {1:N0} to tier {2}", Season.Xp % 5000f, 5000, tier + 1);
+            string progressText = tier >= Season.Tiers ? "Season complete" :
+                string.Format("{0:N0} / {1:N0} to tier {2}", Season.Xp % Season.XpPer, Season.XpPer, tier + 1);
             L.Label(new Rect(badge.xMax + 16 * s, prog.y + 42 * s, 400 * s, 18 * s), progressText,
                 St(12, UIKit.Text2, TextAnchor.MiddleLeft, UIKit.Face.Body));
             UIKit.Bar(new Rect(badge.xMax + 16 * s, prog.y + 64 * s, 420 * s, 8 * s), Season.TierProgress, UIKit.A(tierCol, .6f), tierCol);
