@@ -183,7 +183,7 @@ namespace Realm
             L.Label(new Rect(bar.x + 66 * S, bar.y + 10 * S, 400 * S, 24 * S), $"{bal:N0} CVT",
                 St(20, GoldHi, TextAnchor.MiddleLeft, UIKit.Face.DisplayBold));
             // The shown value is 0.1 AED per CVT. For example, 250 CVT shows "about AED 25.00".
-            L.Label(new Rect(bar.x + 66 * S, bar.y + 34 * S, 500 * S, 18 * S), string.Format("Your CAVE Token balance  ·  about AED {0:0.00}", bal * 0.1f),
+            L.Label(new Rect(bar.x + 66 * S, bar.y + 34 * S, 500 * S, 18 * S), string.Format("Your CAVE Token balance  ·  about AED {0:0.00}", bal * RoyalSouq.CvtToAed),
                 St(12, UIKit.Text2, TextAnchor.MiddleLeft, UIKit.Face.Body));
             L.Label(new Rect(bar.xMax - 520 * S, bar.y + 10 * S, 500 * S, 44 * S), Admin.Unlocked
                     ? "Admin: Souq items are free for you." : "Buy CVT and Souq items on the Realm website: Apple Pay, Google Pay, Botim Pay or card.",
