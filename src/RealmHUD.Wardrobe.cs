@@ -284,7 +284,7 @@ namespace Realm
                 int count = Holidays.Count(day);
                 string reward = Holidays.RewardCosmetic(day);
                 string progress = reward != null && Wardrobe.Owns(reward) ? "reward earned"
-                    : $"{Holidays.Collectible(day)} {Mathf.Min(count, 30)} / 30";
+                    : $"{Holidays.Collectible(day)} {Mathf.Min(count, Holidays.Needed)} / 30";
                 string text = Holidays.Greeting(day) + "  ·  " + progress;
                 var st = St(12, UIKit.Text, TextAnchor.MiddleLeft, UIKit.Face.Bold);
                 float cw = st.CalcSize(new GUIContent(text)).x + 40 * s;
