@@ -303,7 +303,7 @@ namespace Realm
                 L.Label(new Rect(note.x + 20 * s, note.y + 14 * s, w - 40 * s, 44 * s), "“A plot in KLD with an empty room you can build up into a palace. 25,000 gold, keys today.”", St(15f, UIKit.Text, TextAnchor.UpperLeft, UIKit.Face.Body, true));
                 // Admin.Unlocked lets the purchase through without enough gold; otherwise it needs
                 // 25,000.
-                if (UIKit.GoldButton(new Rect(note.x + 20 * s, note.yMax - 56 * s, 260 * s, 40 * s), $"Buy the plot  ·  {25000:N0} gold", Admin.Unlocked || hero.gold >= 25000))
+                if (UIKit.GoldButton(new Rect(note.x + 20 * s, note.yMax - 56 * s, 260 * s, 40 * s), $"Buy the plot  ·  {House.PlotPrice:N0} gold", Admin.Unlocked || hero.gold >= House.PlotPrice))
                     houseNote = House.BuyPlot(hero);
             }
 
