@@ -255,9 +255,9 @@ namespace Realm
             bool canOne = hero.gold >= Commerce.PotionPrice(hero) && hero.potions < hero.MaxPotions;
             if (UIKit.GhostButton(new Rect(card.xMax - btnW * 2 - TagRange * s, by, btnW, 38f * s), $"1  ·  {Commerce.PotionPrice(hero)}", canOne))
                 Commerce.BuyPotions(hero, 1, Commerce.PotionPrice(hero));
-            bool canFive = hero.gold >= Commerce.PotionBundlePrice(hero) && hero.potions + 5 <= hero.MaxPotions;
+            bool canFive = hero.gold >= Commerce.PotionBundlePrice(hero) && hero.potions + Commerce.PotionBundle <= hero.MaxPotions;
             if (UIKit.GoldButton(new Rect(card.xMax - btnW - 12f * s, by, btnW, 38f * s), $"5  ·  {Commerce.PotionBundlePrice(hero)}", canFive))
-                Commerce.BuyPotions(hero, 5, Commerce.PotionBundlePrice(hero));
+                Commerce.BuyPotions(hero, Commerce.PotionBundle, Commerce.PotionBundlePrice(hero));
         }
 
         void DrawStall(Hero hero)
