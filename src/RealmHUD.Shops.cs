@@ -373,7 +373,7 @@ namespace Realm
             SectionTitle(vaultArea.x, vaultArea.y, vaultArea.width, "Vault", $"{Bank.Items.Count} stored  ·  no limit  ·  click to withdraw");
             // The vault shows at least 40 slots and always keeps one empty slot, rounded up to
             // full rows of 8. For example, 40 items give ceil(41/8)*8 = 48 slots.
-            int count = Mathf.Max(40, Mathf.CeilToInt((list.Count + 1) / 8f) * 8);
+            int count = Mathf.Max(Bank.Slots, Mathf.CeilToInt((list.Count + 1) / 8f) * 8);
             // The grid fills the whole card, and scrolls, so the window only ever has one size regardless of
             // how much has been stored in it.
             float cellEst = (vaultArea.width - 16f * s - 7 * 8f * s) / 8f + 8f * s;
