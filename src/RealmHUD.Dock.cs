@@ -394,7 +394,7 @@ namespace Realm
             foreach (var ft in Fx.Texts)
             {
                 // k runs 0 to 1 over the 1.15s life of the number and drives both drift curves.
-                float k = Mathf.Clamp01(ft.age / 1.15f);
+                float k = Mathf.Clamp01(ft.age / Fx.TextLife);
                 Vector3 wp = ft.worldPos;
                 bool hit = ft.kind == Fx.Kind.Hit || ft.kind == Fx.Kind.Crit;
                 // An ease-out: 1-(1-k)^2 moves fast at first and stops at the full drift, e.g.
