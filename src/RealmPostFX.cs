@@ -29,7 +29,7 @@ public class RealmPostFX : MonoBehaviour {
     public Color highlights = new Color(1.10f, 1.00f, 0.88f);
 
     Material mat;
-    readonly RenderTexture[] chain = new RenderTexture[5];
+    readonly RenderTexture[] chain = new RenderTexture[Iterations];
     const int Iterations = 5;
 
     // A burst of brightness, decaying at 1.5 per second. Additive into the
