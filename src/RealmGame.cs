@@ -52,7 +52,7 @@ namespace Realm
         /// Counts down in unscaled seconds from the first Update after StartGame. The same value as
         /// AutosaveInterval, so the first save lands one interval after play starts.
         /// </summary>
-        float autosaveTimer = 10f;
+        float autosaveTimer = AutosaveInterval;
         public int kills, bossKills, rexKills, serpentKills;
         IsoCamera iso;
 
