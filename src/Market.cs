@@ -49,12 +49,12 @@ namespace Realm
         /// it. Example: basePrice 10 gives a floor of 6; a market price of 5 would pay floor(5 *
         /// 0.95 * 0.98) = 4, so 6 is paid.
         /// </summary>
-        public static int SellPrice(string id) => Mathf.Max(FixedSellPrice(id), Mathf.FloorToInt(Price(id) * SellCut * 0.98f));
+        public static int SellPrice(string id) => Mathf.Max(FixedSellPrice(id), Mathf.FloorToInt(Price(id) * SellCut * (1f - Tax)));
         /// <summary>
         /// Capped by the fixed merchant asking price. Example: basePrice 10 caps at 14; a market
         /// price of 12 asks ceil(12 * 1.12 * 1.02) = 14.
         /// </summary>
-        public static int BuyPrice(string id) => Mathf.Min(FixedBuyPrice(id), Mathf.CeilToInt(Price(id) * BuySpread * 1.02f));
+        public static int BuyPrice(string id) => Mathf.Min(FixedBuyPrice(id), Mathf.CeilToInt(Price(id) * BuySpread * (1f + Tax)));
 
         public static List<float> History(string id)
         {
