@@ -62,7 +62,6 @@ namespace Realm.Tests
             try
             {
                 Sheet.Playing();
-                PrayerTimes.Reminders = true;
                 Key(KeyCode.Escape);
                 Sheet.Tab(5);                                        // Gameplay
                 Click(1400, Sheet.RowY(4));                          // "Prayer times for" ›
@@ -75,6 +74,7 @@ namespace Realm.Tests
                 if (next.at.Date == now.Date) Assert.Equal(alAin[next.index], next.at);
                 Key(KeyCode.Escape);
 
+                PrayerTimes.Reminders = true;                        // on only now: a real prayer's banner would take the clicks above
                 Schedule((2, -5), (3, 570));                         // Dhuhr just came, Asr in 9.5 minutes
                 Game.Steps(2);
                 Assert.True(RealmHUD.PrayerOpen);
